@@ -397,9 +397,9 @@ namespace DalviRo.Licensing
         /// </summary>
         public async Task<LicenseOutcome> RevalidateWithKeyAsync(string licenseKey)
         {
-            // The raw key goes to the match check untrimmed, while the trimmed key is what gets
-            // sent to the server.
-            if (!_storage.MatchesStoredKey(_productId, licenseKey))
+            // The key is trimmed for the match check, as it was when its hash was stored, and is
+            // sent to the server trimmed too.
+            if (!_storage.MatchesStoredKey(_productId, licenseKey?.Trim()))
             {
                 return LicenseOutcome.Fail(LicenseResultCode.InvalidKey,
                     "This key does not match the one activated on this device.");

@@ -88,7 +88,7 @@ namespace DalviRo.Licensing
                     LicenseType = Enum.TryParse(principal.FindFirst("license_type")?.Value, ignoreCase: true, out LicenseType licenseType)
                         ? licenseType
                         : LicenseType.Unknown,
-                    IssuedAtUtc = securityToken.ValidFrom,
+                    IssuedAtUtc = DateTime.SpecifyKind(securityToken.ValidFrom, DateTimeKind.Utc),
                     ExpiresAtUtc = securityToken.ValidTo,
                     Entitlement = Entitlement.Read(jwtToken.Payload)
                 };
