@@ -56,7 +56,7 @@ namespace DalviRo.BWICExtractor.UI
                 LogoImage.Source     = bmp;
                 // The image starts Collapsed in XAML, so any failure above leaves no empty logo
                 // space.
-                LogoImage.Visibility = Visibility.Visible;
+                LogoImage.Visibility = System.Windows.Visibility.Visible;
             }
             catch (System.Exception) { }
         }
@@ -141,8 +141,8 @@ namespace DalviRo.BWICExtractor.UI
                 ActiveDocumentRoles = _viewModel.ActiveDocumentRoles,
                 LinkRoles = _viewModel.LinkRoles,
                 ServiceCategoryIds = _viewModel.SelectedServiceCategoryIds,
-                Mode = _viewModel.IsImportMode ? RunMode.WriteToBwic : RunMode.ExportToExcel,
-                ScanScope = _viewModel.ScanActiveView ? ScanScope.ActiveView : ScanScope.WholeProject,
+                Mode = _viewModel.IsImportMode ? RunMode.Import : RunMode.Export,
+                ScanScope = _viewModel.ScanActiveView ? ScanScope.ActiveView : ScanScope.WholeModel,
                 ActiveViewId = _viewModel.ActiveViewId,
                 IntersectionMode = _viewModel.UseSolidMode ? IntersectionMode.Solid : IntersectionMode.BoundingBox,
                 ToleranceMm = _viewModel.GetToleranceMm(),

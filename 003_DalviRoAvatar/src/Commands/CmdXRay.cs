@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using DalviRo.Avatar.Core;
 using DalviRo.Avatar.UI;

@@ -533,7 +533,7 @@ internal sealed class RevitQueryHandler : IExternalEventHandler
             int count = 0;
             try
             {
-                var topics = BcfBuilder.Build(uidoc, Markups, Coordinates, ModelName);
+                var topics = BcfBuilder.Build(uidoc, Markups, Coordinates ?? BcfCoordinates.Internal, ModelName);
                 if (topics.Count == 0)
                 {
                     error = "There are no markups to export.";
@@ -593,7 +593,7 @@ internal sealed class RevitQueryHandler : IExternalEventHandler
                 else
                 {
                     var file = BcfImport.Read(FilePath);
-                    outcome = BcfBuilder.Apply(uidoc, file, Coordinates, Store);
+                    outcome = BcfBuilder.Apply(uidoc, file, Coordinates ?? BcfCoordinates.Internal, Store);
                     // The store is changed by Apply before this point. It is written back to the
                     // document only when something was imported. A failed save is logged but does
                     // not set error.

@@ -68,9 +68,9 @@ namespace DalviRo.Avatar.Core
         public static void StartInRoom(UIApplication uiApp, View view, RoomTarget room)
         {
             if (uiApp == null || uiApp.ActiveUIDocument == null)
-                throw new InvalidOperationException("No active document.");
+                throw new System.InvalidOperationException("No active document.");
             if (room == null || room.Point == null)
-                throw new InvalidOperationException("No point inside the chosen room.");
+                throw new System.InvalidOperationException("No point inside the chosen room.");
 
             // Close raises Closed synchronously, so OnWindowClosed has cleared the static state
             // before Launch sets it again.
@@ -108,10 +108,10 @@ namespace DalviRo.Avatar.Core
                                        Action<EscapeSimulation> onReport)
         {
             if (uiApp == null || uiApp.ActiveUIDocument == null)
-                throw new InvalidOperationException("No active document.");
+                throw new System.InvalidOperationException("No active document.");
             // An invalid route shows its own Problem text to the user.
             if (route == null || !route.IsValid)
-                throw new InvalidOperationException(route == null ? "Select an escape route first." : route.Problem);
+                throw new System.InvalidOperationException(route == null ? "Select an escape route first." : route.Problem);
 
             if (_window != null) Stop();
 

@@ -17,6 +17,7 @@ namespace DalviRo.Avatar.Escape
         private bool _ghostBefore;          // what the user had, restored when the run ends
         private bool _ghostSaved;           // the ghost flag was switched while the run was on
         private double _duration;           // measured when the run ends - see Elapsed
+        private string _startedAt = "";     // when the watch started, for the saved result
         private bool _settled;              // the run has been released once
         private int _crossings;             // steps the plan had to cross through
         private double _crossedFeet;
@@ -121,6 +122,7 @@ namespace DalviRo.Avatar.Escape
 
                 engine.Driver = Pilot;
                 _watch.Restart();
+                _startedAt = EscapeSimulation.UtcNow();
                 // Running is set last, so Step does nothing until driver, camera and watch are all
                 // in place.
                 Status = EscapeStatus.Running;
@@ -241,7 +243,7 @@ namespace DalviRo.Avatar.Escape
                 RouteName = Route != null ? Route.Name : "",
                 LevelName = Route != null ? Route.LevelName : "",
                 ModelName = _modelName,
-                StartedAt = EscapeSimulation.UtcNow(),
+                StartedAt = _startedAt,
                 DurationSeconds = _duration,
                 DistanceFeet = done,
                 NominalSpeedFeetPerSecond = Pilot != null ? Pilot.NominalSpeed : AvatarController.RunSpeedFeetPerSecond,

@@ -1,4 +1,3 @@
-using DalviRo.Avatar.Geometry;
 
 namespace DalviRo.Avatar.Rendering;
 

@@ -49,9 +49,9 @@ namespace DalviRo.Avatar.Review
         public double FovDegrees = 55;
     }
 
-    internal enum MarkupKind { Issue, Viewpoint, RedLine, Question, Approved }
+    internal enum MarkupKind { Issue, Viewpoint, RedLine, Question, Approved, Comment, Warning, Note }
 
-    internal enum MarkupStatus { Open, Assigned, Resolved, Closed }
+    internal enum MarkupStatus { Open, Assigned, Resolved, Closed, InProgress }
 
     internal enum MarkupPriority { Low, Medium, High, Critical }
 

@@ -255,6 +255,7 @@ namespace DalviRo.Avatar.Review
                 w.BeginObject("elementA");
                 w.Prop("elementId", m.ElementA.ElementId);
                 w.Prop("uniqueId", m.ElementA.UniqueId);
+                if (m.ElementA.LinkId != 0) w.Prop("linkId", m.ElementA.LinkId);
                 w.EndObject();
             }
             if (m.ElementB != null && !m.ElementB.IsEmpty)
@@ -262,6 +263,7 @@ namespace DalviRo.Avatar.Review
                 w.BeginObject("elementB");
                 w.Prop("elementId", m.ElementB.ElementId);
                 w.Prop("uniqueId", m.ElementB.UniqueId);
+                if (m.ElementB.LinkId != 0) w.Prop("linkId", m.ElementB.LinkId);
                 w.EndObject();
             }
             w.EndObject();
@@ -462,6 +464,7 @@ namespace DalviRo.Avatar.Review
                 m.ElementA = new ElementRef();
                 m.ElementA.ElementId = a.Get("elementId").Int64(0);
                 m.ElementA.UniqueId = a.Get("uniqueId").Str("");
+                m.ElementA.LinkId = a.Get("linkId").Int64(0);
             }
             Json.Value b = v.Get("elementB");
             if (b.IsObject)
@@ -469,6 +472,7 @@ namespace DalviRo.Avatar.Review
                 m.ElementB = new ElementRef();
                 m.ElementB.ElementId = b.Get("elementId").Int64(0);
                 m.ElementB.UniqueId = b.Get("uniqueId").Str("");
+                m.ElementB.LinkId = b.Get("linkId").Int64(0);
             }
             return m;
         }

@@ -177,7 +177,7 @@ namespace DalviRo.Avatar.UI
                 return;
             }
 
-            var detail = RendererFactory.Probe();
+            var detail = GpuCapabilities.Probe();
             _status.Text = detail.ToString();
         }
 

@@ -155,7 +155,7 @@ namespace DalviRo.Avatar.UI
             Separator(into);
 
             // Diagnostics
-            Add(into, "Final", delegate { WithD3D(delegate(D3D11Renderer r) { r.Debug = DebugView.None; }); });
+            Add(into, "Final", delegate { WithD3D(delegate(D3D11Renderer r) { r.Debug = DebugView.Final; }); });
             Add(into, "AO only", delegate { WithD3D(delegate(D3D11Renderer r) { r.Debug = DebugView.Occlusion; }); });
             Add(into, "Normals", delegate { WithD3D(delegate(D3D11Renderer r) { r.Debug = DebugView.Normals; }); });
             Add(into, "Depth", delegate { WithD3D(delegate(D3D11Renderer r) { r.Debug = DebugView.Depth; }); });

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Numerics;
 using System.Text;
 using Vortice.Direct3D;
@@ -281,9 +282,9 @@ internal sealed class CharacterGpu : IDisposable
             {
                 // A single baked colour atlas and, if present, its normal atlas.
                 if (asset.ColorAtlas is not null)
-                    _textures!.Load(_atlasName, asset.ColorAtlas, asset.AtlasWidth, asset.AtlasHeight);
+                    _textures!.Load(_atlasName, asset.ColorAtlas, asset.AtlasWidth, asset.AtlasHeight, sRgb: true);
                 if (asset.NormalAtlas is not null && _normalName is not null)
-                    _textures!.Load(_normalName, asset.NormalAtlas, asset.AtlasWidth, asset.AtlasHeight, srgb: false);
+                    _textures!.Load(_normalName, asset.NormalAtlas, asset.AtlasWidth, asset.AtlasHeight, sRgb: false);
             }
 
             Ready = true;

@@ -181,7 +181,7 @@ namespace DalviRo.Avatar.Rendering.D3D
                 });
                 context.CopyResource(readback, colourTarget);
 
-                MappedSubresource map = context.Map(readback, 0, MapMode.Read, MapFlags.None);
+                MappedSubresource map = context.Map(readback, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
                 // RowPitch can exceed W * 4 because of row padding, so rows are stepped by
                 // RowPitch. With W = H = 8 and a pitch of 32, the offset is 4*32 + 4*4 = 144.
                 int centre = (H / 2) * (int)map.RowPitch + (W / 2) * 4;
@@ -214,7 +214,7 @@ namespace DalviRo.Avatar.Rendering.D3D
             {
                 // Unbinds the targets so the context no longer references the views released
                 // below.
-                context.OMSetRenderTargets(null, null);
+                context.OMSetRenderTargets((ID3D11RenderTargetView)null, null);
                 Drop(vertices); Drop(layout); Drop(ps); Drop(vs);
                 Drop(dsv); Drop(rtv);
                 Drop(readback); Drop(depthTarget); Drop(colourTarget);

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Media;
 using DalviRo.Avatar.Character;
 using DalviRo.Avatar.Core;
-using DalviRo.Avatar.Diagnostics;
 using DalviRo.Avatar.Util;
 using V3 = System.Numerics.Vector3;
 using Vortice.Direct3D11;

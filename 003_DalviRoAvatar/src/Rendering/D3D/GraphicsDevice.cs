@@ -33,6 +33,44 @@ internal sealed class GraphicsDevice : IDisposable
     /// <summary>True once the device is gone and must be recreated.</summary>
     public bool DeviceLost { get; private set; }
 
+    /// <summary>
+    /// Creates the device and its immediate context, then the swap chain for the window and the
+    /// targets at the given size. Runs on the render thread. False, with LastError, on failure.
+    /// </summary>
+    public bool Create(IntPtr hwnd, int width, int height)
+    {
+        try
+        {
+            // BGRA support for the B8G8R8A8 textures of TextureManager. The highest level the
+            // driver offers wins, down to 10_0, where ShaderCompiler falls back to model 4.
+            var result = D3D11.D3D11CreateDevice(null, DriverType.Hardware, DeviceCreationFlags.BgraSupport,
+                new[] { FeatureLevel.Level_11_1, FeatureLevel.Level_11_0, FeatureLevel.Level_10_1, FeatureLevel.Level_10_0 },
+                out _device, out FeatureLevel level, out _context);
+            if (result.Failure || _device == null || _context == null)
+            {
+                LastError = "creazione del device fallita (" + result.ToString() + ")";
+                Log.Warn("D3D11: " + LastError);
+                return false;
+            }
+            Level = level;
+            _width = width;
+            _height = height;
+            if (!CreateSwapChain(hwnd) || !CreateTargets())
+            {
+                LastError = "swap chain o bersagli non creati";
+                Log.Warn("D3D11: " + LastError);
+                return false;
+            }
+            return true;
+        }
+        catch (Exception ex)
+        {
+            LastError = "creazione del device: " + ex.Message;
+            Log.Warn("D3D11: " + LastError);
+            return false;
+        }
+    }
+
     /// <summary>Creates the swap chain for an already-created device. Runs on the render thread.</summary>
     private bool CreateSwapChain(IntPtr hwnd)
     {
@@ -213,7 +251,7 @@ internal sealed class GraphicsDevice : IDisposable
 
             // Map waits until the GPU has finished the copy, so this call can stall the render
             // thread.
-            var map = _context.Map(staging, 0, MapMode.Read, MapFlags.None);
+            var map = _context.Map(staging, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
             mapped = true;
 
             int w = _width;
@@ -284,7 +322,7 @@ internal sealed class GraphicsDevice : IDisposable
             // Sync interval 1 makes Present wait for a vertical blank, which paces the render
             // thread to the display.
             var r = _swapChain!.Present(1, PresentFlags.None);
-            if (r == ResultCode.DeviceRemoved || r == ResultCode.DeviceReset)
+            if (r == Vortice.DXGI.ResultCode.DeviceRemoved || r == Vortice.DXGI.ResultCode.DeviceReset)
             {
                 DeviceLost = true;
                 LastError = "device perso durante il Present (" + r.ToString() + ")";

@@ -213,6 +213,7 @@ namespace DalviRo.Avatar.Rendering.D3D
                 }
 
                 batch.IsDoor = true;
+                batch.DoorIndex = i;
                 if (doors != null)
                 {
                     for (int j = 0; j < doors.Count; j++)
@@ -296,13 +297,13 @@ namespace DalviRo.Avatar.Rendering.D3D
         /// </summary>
         public void SetDoorAngle(int index, double radians)
         {
-            // The index counts only doors that uploaded, in the order of the batches list. An
-            // out-of-range index is ignored.
-            if (index < 0 || index >= _doors.Count)
+            // The index is the door's position in the batches list given to SetDoors, as the
+            // renderer passes it. A door whose batch did not upload, or an unknown index, is ignored.
+            Batch door = _doors.Find(d => d.DoorIndex == index);
+            if (door == null)
             {
                 return;
             }
-            Batch door = _doors[index];
             // Row vectors, so the point is moved to the hinge first, then rotated, then moved
             // back. Example: hinge (2, 3), 90°, point (3, 3) → (1, 0) → (0, 1) → (2, 4). Only X
             // and Y of the hinge are used, and Z stays fixed.
@@ -468,7 +469,7 @@ namespace DalviRo.Avatar.Rendering.D3D
                 }
                 // Il lotto trasparente si disegna nella passata di filo di ferro, l'opaco in
                 // quella piena; nell'ombra i trasparenti non proiettano.
-                bool translucent = (xrayMask & RevitModelReader.XRayOpeningsAndVoids) != 0 || (b.XRay & xrayMask) != 0;
+                bool translucent = (xrayMask & XRayCategories.Everything) != 0 || (b.XRay & xrayMask) != 0;
                 if (translucent != xrayPass)
                 {
                     continue;
@@ -530,6 +531,7 @@ namespace DalviRo.Avatar.Rendering.D3D
             public double Cx, Cy, Cz, Radius;
             public double HingeX, HingeY;   // le porte: cardine
             public bool IsDoor;
+            public int DoorIndex;           // le porte: posizione nella lista passata a SetDoors
             public long ElementId;
             public byte XRay;
             public bool Visible = true;

@@ -1,0 +1,176 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using DalviRo.Avatar.Rendering;
+using DalviRo.Avatar.Scene;
+using DalviRo.Avatar.Util;
+
+namespace DalviRo.Avatar.Core
+{
+    /// <summary>
+    /// The user's choices, kept between Revit sessions in one file under the roaming application
+    /// data (DalviRo\Avatar\settings.txt), one "key=value" line each. Every setter writes the file
+    /// at once; a file that is missing or unreadable gives the defaults, and a value that fails to
+    /// parse keeps its default.
+    /// </summary>
+    internal static class AvatarSettings
+    {
+        // The renderer thread, the Revit thread and the windows all read and write these.
+        private static readonly object Gate = new object();
+        private static readonly string FilePath = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DalviRo", "Avatar", "settings.txt");
+
+        private static string _character = "leon";
+        private static bool _snapshotJpeg;
+        private static string _snapshotFolder = "";
+        private static bool _xrayEnabled;
+        // Ceilings alone: the usual case, the services above the ceiling.
+        private static byte _xrayMask = (byte)XRayCategory.Ceilings;
+        private static bool _projectLights = true;
+        private static bool _escapeWalk;
+        private static bool _escapeObserver;
+        private static int _escapeObserverMode;
+
+        static AvatarSettings() { Load(); }
+
+        /// <summary>
+        /// Raised after X-ray is switched or its categories change, from whichever thread made
+        /// the change.
+        /// </summary>
+        public static event Action XRayChanged;
+
+        /// <summary>The character to walk as; a new preset is built on every read.</summary>
+        public static CharacterPreset Character
+        {
+            get { return CharacterPreset.ById(_character); }
+            set { Set(ref _character, value != null ? value.Id : "leon"); }
+        }
+
+        public static bool SnapshotJpeg
+        {
+            get { return _snapshotJpeg; }
+            set { Set(ref _snapshotJpeg, value); }
+        }
+
+        /// <summary>Where snapshots go; empty means <see cref="DefaultSnapshotFolder"/>.</summary>
+        public static string SnapshotFolder
+        {
+            get { return _snapshotFolder; }
+            set { Set(ref _snapshotFolder, value ?? ""); }
+        }
+
+        public static string DefaultSnapshotFolder
+        {
+            get
+            {
+                string pictures = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
+                if (string.IsNullOrEmpty(pictures))
+                    pictures = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+                return Path.Combine(pictures, "Syvonor Avatar");
+            }
+        }
+
+        public static bool XRayEnabled
+        {
+            get { return _xrayEnabled; }
+            set { if (Set(ref _xrayEnabled, value)) XRayChanged?.Invoke(); }
+        }
+
+        /// <summary>Sum of <see cref="XRayCategory"/> bits drawn see-through.</summary>
+        public static byte XRayCategoriesMask
+        {
+            get { return _xrayMask; }
+            set { if (Set(ref _xrayMask, value)) XRayChanged?.Invoke(); }
+        }
+
+        /// <summary>Whether the model's own light fixtures light the scene at night.</summary>
+        public static bool ProjectLightsEnabled
+        {
+            get { return _projectLights; }
+            set { Set(ref _projectLights, value); }
+        }
+
+        /// <summary>Escape simulation at walking pace; false runs it at the design running pace.</summary>
+        public static bool EscapeWalk
+        {
+            get { return _escapeWalk; }
+            set { Set(ref _escapeWalk, value); }
+        }
+
+        /// <summary>Escape simulation watched from a distance rather than from behind.</summary>
+        public static bool EscapeObserver
+        {
+            get { return _escapeObserver; }
+            set { Set(ref _escapeObserver, value); }
+        }
+
+        /// <summary>The observer camera: 1 shows the whole route, anything else follows the person.</summary>
+        public static int EscapeObserverMode
+        {
+            get { return _escapeObserverMode; }
+            set { Set(ref _escapeObserverMode, value); }
+        }
+
+        /// <summary>Stores the value and saves when it changed; true if it did.</summary>
+        private static bool Set<T>(ref T field, T value)
+        {
+            lock (Gate)
+            {
+                if (EqualityComparer<T>.Default.Equals(field, value)) return false;
+                field = value;
+                Save();
+            }
+            return true;
+        }
+
+        private static void Load()
+        {
+            try
+            {
+                if (!File.Exists(FilePath)) return;
+                foreach (string line in File.ReadAllLines(FilePath))
+                {
+                    int eq = line.IndexOf('=');
+                    if (eq <= 0) continue;
+                    string key = line.Substring(0, eq).Trim();
+                    string v = line.Substring(eq + 1).Trim();
+                    switch (key)
+                    {
+                        case "Character": _character = v; break;
+                        case "SnapshotJpeg": bool.TryParse(v, out _snapshotJpeg); break;
+                        case "SnapshotFolder": _snapshotFolder = v; break;
+                        case "XRayEnabled": bool.TryParse(v, out _xrayEnabled); break;
+                        case "XRayCategoriesMask": if (byte.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out byte m)) _xrayMask = m; break;
+                        case "ProjectLightsEnabled": if (bool.TryParse(v, out bool pl)) _projectLights = pl; break;
+                        case "EscapeWalk": bool.TryParse(v, out _escapeWalk); break;
+                        case "EscapeObserver": bool.TryParse(v, out _escapeObserver); break;
+                        case "EscapeObserverMode": if (int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out int om)) _escapeObserverMode = om; break;
+                    }
+                }
+            }
+            catch (Exception ex) { Log.Warn("AvatarSettings: impostazioni non lette: " + ex.Message); }
+        }
+
+        private static void Save()
+        {
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+                File.WriteAllLines(FilePath, new[]
+                {
+                    "Character=" + _character,
+                    "SnapshotJpeg=" + _snapshotJpeg,
+                    "SnapshotFolder=" + _snapshotFolder,
+                    "XRayEnabled=" + _xrayEnabled,
+                    "XRayCategoriesMask=" + _xrayMask.ToString(CultureInfo.InvariantCulture),
+                    "ProjectLightsEnabled=" + _projectLights,
+                    "EscapeWalk=" + _escapeWalk,
+                    "EscapeObserver=" + _escapeObserver,
+                    "EscapeObserverMode=" + _escapeObserverMode.ToString(CultureInfo.InvariantCulture),
+                });
+            }
+            catch (Exception ex) { Log.Warn("AvatarSettings: impostazioni non salvate: " + ex.Message); }
+        }
+    }
+}

@@ -1,0 +1,20 @@
+// Stand-in for Revit's API (Autodesk.Revit.Attributes): how a command asks for transactions and regeneration.
+namespace Autodesk.Revit.Attributes;
+
+public enum TransactionMode { Automatic, Manual, ReadOnly }
+
+public enum RegenerationOption { Automatic, Manual }
+
+[AttributeUsage(AttributeTargets.Class)]
+public class TransactionAttribute : Attribute
+{
+    public TransactionAttribute(TransactionMode mode) { Mode = mode; }
+    public TransactionMode Mode { get; }
+}
+
+[AttributeUsage(AttributeTargets.Class)]
+public class RegenerationAttribute : Attribute
+{
+    public RegenerationAttribute(RegenerationOption option) { Option = option; }
+    public RegenerationOption Option { get; }
+}
