@@ -346,9 +346,9 @@ namespace DalviRo.Avatar.Core
 
             double radius = _squeeze ? Radius * TurnSpeedPenalty : Radius;
             double maxRise = _riseAllowed > _maxStepUp ? _riseAllowed : _maxStepUp;
-            // The band starts above the larger step allowance, so a riser the body is allowed to
-            // climb never pushes it back.
-            double bottom = Position.Z + maxRise + radius * 0.15;
+            // The band starts a radius above the larger step allowance, so the lowest sample's
+            // sphere stays clear of a riser the body is allowed to climb and never pushes it back.
+            double bottom = Position.Z + maxRise + radius;
             double top = Position.Z + Height - AvatarUnits.M(0.16);
             if (top <= bottom) return;
 

@@ -31,6 +31,12 @@ namespace DalviRo.Avatar.Core
         private static bool _escapeWalk;
         private static bool _escapeObserver;
         private static int _escapeObserverMode;
+        private static bool _snapshotOverlay = true;
+        // The sky starts off: the studio light the renderers draw before a sky is set.
+        private static bool _skyEnabled;
+        private static double _skyHour = 14.0;
+        private static bool _skyClouds;
+        private static bool _skyRain;
 
         static AvatarSettings() { Load(); }
 
@@ -51,6 +57,13 @@ namespace DalviRo.Avatar.Core
         {
             get { return _snapshotJpeg; }
             set { Set(ref _snapshotJpeg, value); }
+        }
+
+        /// <summary>Whether a snapshot carries the measurements and markups drawn over the scene.</summary>
+        public static bool SnapshotOverlay
+        {
+            get { return _snapshotOverlay; }
+            set { Set(ref _snapshotOverlay, value); }
         }
 
         /// <summary>Where snapshots go; empty means <see cref="DefaultSnapshotFolder"/>.</summary>
@@ -112,6 +125,41 @@ namespace DalviRo.Avatar.Core
             set { Set(ref _escapeObserverMode, value); }
         }
 
+        public static bool SkyEnabled
+        {
+            get { return _skyEnabled; }
+            set { Set(ref _skyEnabled, value); }
+        }
+
+        /// <summary>The clock hour the sun stands at, 0 to 24.</summary>
+        public static double SkyHour
+        {
+            get { return _skyHour; }
+            set { Set(ref _skyHour, value); }
+        }
+
+        public static bool SkyClouds
+        {
+            get { return _skyClouds; }
+            set { Set(ref _skyClouds, value); }
+        }
+
+        public static bool SkyRain
+        {
+            get { return _skyRain; }
+            set { Set(ref _skyRain, value); }
+        }
+
+        /// <summary>
+        /// The sky these choices describe, built on every read: the 3D view compares it with the
+        /// one it draws (SkySettings.SameAs) and applies it when it differs, so a change made in
+        /// Settings shows at once.
+        /// </summary>
+        public static SkySettings Sky
+        {
+            get { return SkySettings.Build(_skyEnabled, _skyHour, _skyClouds, _skyRain); }
+        }
+
         /// <summary>Stores the value and saves when it changed; true if it did.</summary>
         private static bool Set<T>(ref T field, T value)
         {
@@ -146,6 +194,11 @@ namespace DalviRo.Avatar.Core
                         case "EscapeWalk": bool.TryParse(v, out _escapeWalk); break;
                         case "EscapeObserver": bool.TryParse(v, out _escapeObserver); break;
                         case "EscapeObserverMode": if (int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out int om)) _escapeObserverMode = om; break;
+                        case "SnapshotOverlay": if (bool.TryParse(v, out bool so)) _snapshotOverlay = so; break;
+                        case "SkyEnabled": bool.TryParse(v, out _skyEnabled); break;
+                        case "SkyHour": if (double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out double h)) _skyHour = h; break;
+                        case "SkyClouds": bool.TryParse(v, out _skyClouds); break;
+                        case "SkyRain": bool.TryParse(v, out _skyRain); break;
                     }
                 }
             }
@@ -168,6 +221,11 @@ namespace DalviRo.Avatar.Core
                     "EscapeWalk=" + _escapeWalk,
                     "EscapeObserver=" + _escapeObserver,
                     "EscapeObserverMode=" + _escapeObserverMode.ToString(CultureInfo.InvariantCulture),
+                    "SnapshotOverlay=" + _snapshotOverlay,
+                    "SkyEnabled=" + _skyEnabled,
+                    "SkyHour=" + _skyHour.ToString("R", CultureInfo.InvariantCulture),
+                    "SkyClouds=" + _skyClouds,
+                    "SkyRain=" + _skyRain,
                 });
             }
             catch (Exception ex) { Log.Warn("AvatarSettings: impostazioni non salvate: " + ex.Message); }

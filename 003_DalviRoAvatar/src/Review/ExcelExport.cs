@@ -157,7 +157,7 @@ namespace DalviRo.Avatar.Review
             return s.ToString();
         }
 
-        private static string StatusText(MarkupStatus status)
+        internal static string StatusText(MarkupStatus status)
         {
             return status == MarkupStatus.InProgress ? "In progress" : status.ToString();
         }
@@ -178,7 +178,7 @@ namespace DalviRo.Avatar.Review
         /// Category and name, the id, and the link it lives in; the free-point text for a markup
         /// placed on no element.
         /// </summary>
-        private static string ElementText(ElementRef e)
+        internal static string ElementText(ElementRef e)
         {
             if (e == null || e.IsEmpty) return Strings.MarkupNoElement;
             string s = string.IsNullOrEmpty(e.Category) ? (e.Name ?? "")
@@ -190,7 +190,7 @@ namespace DalviRo.Avatar.Review
         }
 
         /// <summary>A stored UTC time shown in local time; text that does not parse is shown as stored.</summary>
-        private static string LocalTime(string iso)
+        internal static string LocalTime(string iso)
         {
             DateTime when;
             if (string.IsNullOrEmpty(iso)) return "";

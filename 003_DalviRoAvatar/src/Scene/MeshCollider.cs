@@ -240,8 +240,8 @@ namespace DalviRo.Avatar.Scene
             if (start < 0 || count <= 0 || _disabled.Length == 0)
                 return;
             // Ranges past the end are cut at the triangle count; a start beyond it changes
-            // nothing. Disabled triangles are skipped by rays and sweeps but still returned by
-            // CollectNear and CollectElement.
+            // nothing. Disabled triangles are skipped by rays, sweeps and CollectNear but still
+            // returned by CollectElement.
             int end = Math.Min(_triangleCount, start + count);
             for (int i = start; i < end; i++)
                 _disabled[i] = !enabled;
@@ -849,7 +849,7 @@ namespace DalviRo.Avatar.Scene
                         if (_stamp[t] != _currentStamp)
                         {
                     _stamp[t] = _currentStamp;
-                            into.Add(t);
+                            if (!_disabled[t]) into.Add(t);
                         }
                     }
                 }
@@ -861,7 +861,7 @@ namespace DalviRo.Avatar.Scene
                 if (_stamp[t] != _currentStamp)
                 {
                     _stamp[t] = _currentStamp;
-                    into.Add(t);
+                    if (!_disabled[t]) into.Add(t);
                 }
             }
         }

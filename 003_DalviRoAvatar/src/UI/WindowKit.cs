@@ -25,7 +25,7 @@ namespace DalviRo.Avatar.UI
         /// Owned by Revit's main window, so the window stays above it; a zero handle or a failure
         /// leaves it free-standing, as the other windows do.
         /// </summary>
-        public static void Frame(Window w, IntPtr ownerHandle, string title)
+        public static void Setup(Window w, IntPtr ownerHandle, string title)
         {
             w.Title = title;
             w.Background = new SolidColorBrush(Panel);
@@ -80,7 +80,7 @@ namespace DalviRo.Avatar.UI
             };
         }
 
-        public static Button Button(string text, bool accent, Action click)
+        public static Button Push(string text, bool accent, Action click)
         {
             Button b = new Button
             {
@@ -162,6 +162,18 @@ namespace DalviRo.Avatar.UI
                 g.Children.Add(t);
             }
             return g;
+        }
+
+        /// <summary>
+        /// The frame of a window built round a list: row 0 the heading, 1 the column headers, 2 the
+        /// list taking the rest of the height, 3 the status line, 4 the buttons.
+        /// </summary>
+        public static Grid ListLayout()
+        {
+            Grid root = new Grid { Margin = new Thickness(22) };
+            for (int i = 0; i < 5; i++)
+                root.RowDefinitions.Add(new RowDefinition { Height = i == 2 ? new GridLength(1, GridUnitType.Star) : GridLength.Auto });
+            return root;
         }
 
         /// <summary>A list of table rows on the dark panel; each item's Tag holds what it shows.</summary>

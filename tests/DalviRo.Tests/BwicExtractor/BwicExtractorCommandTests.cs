@@ -7,11 +7,14 @@ using ClosedXML.Excel;
 using DalviRo.BWICExtractor.Commands;
 using DalviRo.BWICExtractor.Models;
 using DalviRo.Licensing;
+using DalviRo.Tests.Avatar;
 using DalviRo.Tests.Licensing;
 using Xunit;
 
 namespace DalviRo.Tests.BwicExtractor;
 
+// Reads the console, where the stand-in TaskDialog prints.
+[Collection(ProcessWideState.Name)]
 public class BwicExtractorCommandTests
 {
     [Fact]
