@@ -10,16 +10,6 @@ using Xunit;
 
 namespace DalviRo.Tests.Avatar;
 
-/// <summary>
-/// These tests set the process's current directory, where the licence config is looked for first,
-/// and read the console, where the stand-in TaskDialog prints: so they run with no other test beside them.
-/// </summary>
-[CollectionDefinition(Name, DisableParallelization = true)]
-public class ProcessWideState
-{
-    public const string Name = "Current directory and console";
-}
-
 /// <summary>The Avatar add-in as Revit starts it, and its licence check in front of the commands.</summary>
 [Collection(ProcessWideState.Name)]
 public class AvatarAppTests

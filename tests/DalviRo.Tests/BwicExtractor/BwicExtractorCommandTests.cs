@@ -7,7 +7,6 @@ using ClosedXML.Excel;
 using DalviRo.BWICExtractor.Commands;
 using DalviRo.BWICExtractor.Models;
 using DalviRo.Licensing;
-using DalviRo.Tests.Avatar;
 using DalviRo.Tests.Licensing;
 using Xunit;
 

@@ -8,6 +8,8 @@ using Xunit;
 namespace DalviRo.Tests.Licensing;
 
 /// <summary>Tokens are signed here with a key pair made for the test; no key ships with the product.</summary>
+// One test sets the process's time zone.
+[Collection(ProcessWideState.Name)]
 public class TokenValidatorTests
 {
     private static readonly RSA ServerKey = RSA.Create(2048);
