@@ -39,8 +39,6 @@ namespace DalviRo.Avatar.Rendering
         // ------------------------------------------------------------ model
 
         void SetScene(SceneModel scene);
-        void SetCulling(bool enabled);
-        bool CullingEnabled { get; }
         void SetMerged(bool merged);
         bool MergedMode { get; }
         bool MergedAvailable { get; }
@@ -49,26 +47,21 @@ namespace DalviRo.Avatar.Rendering
         void SetHighlight(SceneModel scene, long elementId, long linkId);
         void ClearHighlight();
         void SetXRay(byte categoryMask);
-        byte XRayMask { get; }
         void SetCutHeight(double feet);
-        double CutHeight { get; }
 
         // ------------------------------------------------------------ avatar
 
         void SetAvatar(IAvatarPoseSource pose);
         void UpdateAvatar(XYZ position, double heading, double dt, double groundZ);
         void SetAvatarGhost(bool ghost);
-        bool AvatarGhost { get; }
         void SetAvatarHidden(bool hidden);
         bool AvatarHidden { get; }
         void SetAvatarAutoHidden(bool hidden);
-        string AvatarDiagnostic { get; }
 
         // ------------------------------------------------------------ sky and weather
 
         void SetSky(SkySettings sky);
         void SetWeatherExposure(double outdoor);
-        int ArtificialLights { get; }
 
         // ------------------------------------------------------------ capture
 
@@ -77,15 +70,9 @@ namespace DalviRo.Avatar.Rendering
 
         // ------------------------------------------------------------ statistics
 
-        int TotalBatches { get; }
-        int VisibleBatches { get; }
         int TotalTriangles { get; }
         int VisibleTriangles { get; }
         int DoorCount { get; }
-        int DoorTriangles { get; }
-        double CullMs { get; }
-        double SceneBuildSeconds { get; }
-        string GpuTimings { get; }
     }
 
     /// <summary>What the Direct3D renderer shows instead of the finished frame (passed to the post shader as a number).</summary>

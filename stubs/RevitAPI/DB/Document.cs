@@ -39,7 +39,6 @@ public partial class Document
     public Element GetElement(string uniqueId) => _order.FirstOrDefault(e => e.UniqueId == uniqueId);
 
     public Units GetUnits() => _units;
-    public void SetUnits(Units units) => _units = units;
 
     public WorksetTable GetWorksetTable() =>
         IsWorkshared ? new WorksetTable(_worksets) : throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not workshared.");

@@ -68,7 +68,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public SchemaBuilder SetWriteAccessLevel(AccessLevel writeAccessLevel) => this;
         public SchemaBuilder SetDocumentation(string documentation) => this;
 
-        public FieldBuilder AddSimpleField(string fieldName, Type fieldType) => Add(new Field(fieldName, fieldType, false));
         public FieldBuilder AddArrayField(string fieldName, Type fieldType) => Add(new Field(fieldName, fieldType, true));
 
         private FieldBuilder Add(Field field)

@@ -69,8 +69,6 @@ public class Units
     public FormatOptions GetFormatOptions(ForgeTypeId specTypeId) =>
         _options.TryGetValue(specTypeId, out var o) ? o
         : throw new Autodesk.Revit.Exceptions.ArgumentException("No format options for " + specTypeId + ".");
-
-    public void SetFormatOptions(ForgeTypeId specTypeId, FormatOptions options) => _options[specTypeId] = options;
 }
 
 public class FormatOptions

@@ -1,6 +1,6 @@
 // Stand-in for Revit's API (views): only the members the add-ins call. A view-scoped FilteredElementCollector
-// returns the model elements the view shows: not element types or views, not hidden in it, and inside a 3D
-// view's active section box. Changes to a view in a model need a transaction, as in Revit.
+// returns the model elements the view shows: not element types or views, and not hidden in it. Changes to a
+// view in a model need a transaction, as in Revit.
 namespace Autodesk.Revit.DB;
 
 public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, Report, DraftingView, Legend, EngineeringPlan, AreaPlan, Section, Detail, Walkthrough, Rendering }
@@ -96,7 +96,6 @@ public class View3D : View
 {
     private ViewOrientation3D _orientation;
     private bool _sectionBoxActive, _locked;
-    private BoundingBoxXYZ _sectionBox;
 
     /// <summary>Fill: a 3D view looking as <paramref name="orientation"/> says.</summary>
     public View3D(ViewOrientation3D orientation, bool isPerspective = false) : base(ViewType.ThreeD)
@@ -121,14 +120,6 @@ public class View3D : View
     {
         get => _sectionBoxActive;
         set { bool old = _sectionBoxActive; Change(() => _sectionBoxActive = old); _sectionBoxActive = value; }
-    }
-
-    /// <summary>Sets the section box and turns it on.</summary>
-    public void SetSectionBox(BoundingBoxXYZ boundingBox)
-    {
-        var (oldBox, oldActive) = (_sectionBox, _sectionBoxActive);
-        Change(() => (_sectionBox, _sectionBoxActive) = (oldBox, oldActive));
-        (_sectionBox, _sectionBoxActive) = (boundingBox, true);
     }
 
     public ViewOrientation3D GetOrientation() => _orientation;
@@ -161,17 +152,5 @@ public class View3D : View
         while (document.Elements.Any(e => e is View && e.Name == "3D View " + n)) n++;
         view.Name = "3D View " + n;
         return document.Create(view);
-    }
-
-    internal override bool Shows(Element element)
-    {
-        if (!base.Shows(element)) return false;
-        if (!_sectionBoxActive || _sectionBox == null) return true;
-        BoundingBoxXYZ box = element.get_BoundingBox(null);
-        if (box == null) return true;
-        // The element's corners carried into the section box's frame, then compared with it there.
-        Transform toBox = _sectionBox.Transform.Inverse;
-        BoundingBoxXYZ local = BoundingBoxXYZ.Around(box.WorldCorners().Select(toBox.OfPoint));
-        return new Outline(_sectionBox.Min, _sectionBox.Max).Intersects(new Outline(local.Min, local.Max), 0.0);
     }
 }
