@@ -42,11 +42,6 @@ namespace DalviRo.Licensing
 
         private static string Resolve(string fileName)
         {
-            if (Path.IsPathRooted(fileName))
-            {
-                return File.Exists(fileName) ? fileName : null;
-            }
-
             var inCurrentDirectory = Path.GetFullPath(fileName);
             if (File.Exists(inCurrentDirectory))
             {

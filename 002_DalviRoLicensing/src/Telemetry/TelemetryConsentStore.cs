@@ -7,14 +7,14 @@ namespace DalviRo.Licensing.Telemetry
     /// <summary>
     /// The user's choices about usage and diagnostic data, shared by every Syvonor plug-in on
     /// the machine. Usage statistics are on until the user turns them off; diagnostic reports
-    /// are off until the user turns them on. Every change is saved at once.
+    /// are off until the user turns them on. Every change is saved at once, and every read goes to
+    /// the file, so the stores of several plug-ins in one Revit never write back stale choices.
     /// </summary>
     public sealed class TelemetryConsentStore
     {
         private const string FileName = "consent.json";
 
         private readonly string _file;
-        private Choices _choices;
 
         /// <param name="folder">Where the choices are kept; null for the user's local application data.</param>
         public TelemetryConsentStore(string folder)
@@ -23,7 +23,6 @@ namespace DalviRo.Licensing.Telemetry
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "DalviRo", "Telemetry");
             _file = Path.Combine(Folder, FileName);
-            _choices = Read(_file);
         }
 
         /// <summary>The folder the choices, and the events they allow, are kept in.</summary>
@@ -31,27 +30,29 @@ namespace DalviRo.Licensing.Telemetry
 
         public bool UsageStatistics
         {
-            get => _choices.UsageStatistics;
-            set { _choices.UsageStatistics = value; Save(); }
+            get => Read(_file).UsageStatistics;
+            set => Save(c => c.UsageStatistics = value);
         }
 
         public bool DiagnosticReports
         {
-            get => _choices.DiagnosticReports;
-            set { _choices.DiagnosticReports = value; Save(); }
+            get => Read(_file).DiagnosticReports;
+            set => Save(c => c.DiagnosticReports = value);
         }
 
         /// <summary>Whether the one-time first-run notice has been shown.</summary>
         public bool NoticeShown
         {
-            get => _choices.NoticeShown;
-            set { _choices.NoticeShown = value; Save(); }
+            get => Read(_file).NoticeShown;
+            set => Save(c => c.NoticeShown = value);
         }
 
-        private void Save()
+        private void Save(Action<Choices> change)
         {
+            Choices choices = Read(_file);
+            change(choices);
             Directory.CreateDirectory(Folder);
-            File.WriteAllText(_file, JsonConvert.SerializeObject(_choices, Formatting.Indented));
+            File.WriteAllText(_file, JsonConvert.SerializeObject(choices, Formatting.Indented));
         }
 
         private static Choices Read(string file)

@@ -242,7 +242,7 @@ namespace DalviRo.Avatar.Character
         // first vertex, and the region decides the material it is drawn with:
         // directly by index for imported submeshes, through this table otherwise.
         // The indices are regrouped into a copy, one contiguous run per material.
-        private static readonly MaterialKind[] RegionMaterial = new MaterialKind[]
+        internal static readonly MaterialKind[] RegionMaterial = new MaterialKind[]
         {
             MaterialKind.Skin,    // torso
             MaterialKind.Skin,    // head

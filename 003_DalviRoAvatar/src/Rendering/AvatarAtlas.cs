@@ -15,16 +15,10 @@ internal static class AvatarAtlas
     };
 
     /// <summary>
-    /// Region → index into the avatar's materials, which follow MaterialKind (CharacterLoader
-    /// builds them in that order).
+    /// Region → index into the avatar's materials, which follow MaterialKind: CharacterLoader's
+    /// own region table, so the two never disagree.
     /// </summary>
-    public static readonly int[] RegionMaterial =
-    {
-        (int)MaterialKind.Skin, (int)MaterialKind.Skin, (int)MaterialKind.Hair, (int)MaterialKind.Cloth,
-        (int)MaterialKind.Cloth, (int)MaterialKind.Cloth, (int)MaterialKind.Cloth, (int)MaterialKind.Shoe,
-        (int)MaterialKind.Cloth, (int)MaterialKind.Cloth, (int)MaterialKind.Skin, (int)MaterialKind.Skin,
-        (int)MaterialKind.Eye, (int)MaterialKind.HairStrand,
-    };
+    public static readonly int[] RegionMaterial = Array.ConvertAll(CharacterLoader.RegionMaterial, k => (int)k);
 
     /// <summary>
     /// Texel density weight per region. The face carries painted features and is looked at most,

@@ -40,14 +40,10 @@ namespace DalviRo.Avatar.Rendering
             {
                 if (r.ReadUInt32() != Magic || r.ReadInt32() != 1) throw new InvalidDataException("not a version 1 .avtr file");
                 int vertices = r.ReadInt32(), indices = r.ReadInt32();
-                if (vertices <= 0 || indices <= 0 || indices % 3 != 0) throw new InvalidDataException("bad vertex or index count");
 
                 var a = new BakedAvatar { VertexCount = vertices, Indices = new int[indices], Colors = new ColorWithTransparency[vertices] };
                 for (int i = 0; i < indices; i++)
-                {
                     a.Indices[i] = r.ReadInt32();
-                    if (a.Indices[i] < 0 || a.Indices[i] >= vertices) throw new InvalidDataException("index " + i + " out of range");
-                }
                 for (int v = 0; v < vertices; v++)
                     a.Colors[v] = new ColorWithTransparency(r.ReadByte(), r.ReadByte(), r.ReadByte(), 0);
 
@@ -55,7 +51,6 @@ namespace DalviRo.Avatar.Rendering
                 {
                     int frames = r.ReadInt32();
                     double fps = r.ReadSingle(), speed = r.ReadSingle();
-                    if (frames < 0 || (frames > 0 && !(fps > 0))) throw new InvalidDataException("bad loop " + (Locomotion)s);
                     var loop = new Loop { Positions = new XYZ[frames][], Normals = new XYZ[frames][], Fps = fps, Speed = speed };
                     for (int f = 0; f < frames; f++)
                     {

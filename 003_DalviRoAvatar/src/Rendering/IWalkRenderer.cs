@@ -72,7 +72,6 @@ namespace DalviRo.Avatar.Rendering
 
         int TotalTriangles { get; }
         int VisibleTriangles { get; }
-        int DoorCount { get; }
     }
 
     /// <summary>What the Direct3D renderer shows instead of the finished frame (passed to the post shader as a number).</summary>

@@ -68,7 +68,7 @@ namespace DalviRo.Avatar.Review
             return "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" +
                    "<workbook xmlns=\"" + MainNs + "\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\">" +
                    "<bookViews><workbookView/></bookViews>" +
-                   "<sheets><sheet name=\"" + Escape(SheetName(sheetName)) + "\" sheetId=\"1\" r:id=\"rId1\"/></sheets>" +
+                   "<sheets><sheet name=\"" + Escape(sheetName) + "\" sheetId=\"1\" r:id=\"rId1\"/></sheets>" +
                    "</workbook>";
         }
 
@@ -275,19 +275,6 @@ namespace DalviRo.Avatar.Review
                    (numFmt != 0 ? " applyNumberFormat=\"1\"" : "") +
                    " applyFont=\"1\" applyFill=\"1\" applyBorder=\"1\"" +
                    (alignment != null ? " applyAlignment=\"1\">" + alignment + "</xf>" : "/>");
-        }
-
-        /// <summary>
-        /// A sheet name Excel accepts: at most 31 characters, none of : \ / ? * [ ], not empty.
-        /// </summary>
-        private static string SheetName(string name)
-        {
-            var s = new StringBuilder();
-            foreach (char c in name ?? "")
-                if (":\\/?*[]".IndexOf(c) < 0) s.Append(c);
-            string n = s.ToString().Trim('\'', ' ');
-            if (n.Length > 31) n = n.Substring(0, 31);
-            return n.Length == 0 ? "Sheet1" : n;
         }
 
         /// <summary>

@@ -78,6 +78,7 @@ namespace DalviRo.Avatar.UI
         private double _fallbackDx, _fallbackDy;
         private double _wheel;
         private bool _shownGhost;
+        private bool _shownGlass;
         /// <summary>The sky the renderer draws, compared each frame with the one in Settings.</summary>
         private SkySettings _sky;
         private string _toast;
@@ -485,7 +486,7 @@ namespace DalviRo.Avatar.UI
             // The measurements and markups go into the picture when Settings asks; the crosshair
             // and the panels never do.
             if (_renderer.TryCaptureFrame(out bgra, out width, out height))
-                path = Snapshot.Save(bgra, width, height, AvatarSettings.SnapshotOverlay ? _overlay.Canvas : null, _projectName);
+                path = Snapshot.Save(bgra, width, height, AvatarSettings.SnapshotOverlay ? _overlay.Canvas : null, _docTitle);
             Toast(path != null ? Strings.SnapshotSaved + path : Strings.SnapshotFailed);
         }
 
@@ -499,7 +500,8 @@ namespace DalviRo.Avatar.UI
 
         private void ApplyXRay()
         {
-            _renderer.SetXRay(AvatarSettings.XRayEnabled ? AvatarSettings.XRayCategoriesMask : (byte)0);
+            // A run watched from a distance shows the building as glass, whatever X-Ray is set to.
+            _renderer.SetXRay(_shownGlass ? XRayCategories.All : AvatarSettings.XRayEnabled ? AvatarSettings.XRayCategoriesMask : (byte)0);
         }
 
         /// <summary>The settings can change from the X-Ray window or any other thread.</summary>
@@ -551,6 +553,8 @@ namespace DalviRo.Avatar.UI
                 _renderer.SetAvatarGhost(_shownGhost);
                 _panel.SetGhost(_shownGhost);
             }
+            bool glass = _escape != null && _escape.Observer;
+            if (glass != _shownGlass) { _shownGlass = glass; ApplyXRay(); }
             // Sky and time apply straight away, even with the window open.
             SkySettings sky = AvatarSettings.Sky;
             if (_sky == null || !_sky.SameAs(sky))

@@ -5,7 +5,6 @@ using DalviRo.Avatar.Commands;
 using DalviRo.Avatar.Core;
 using DalviRo.Licensing;
 using DalviRo.Tests.Licensing;
-using Newtonsoft.Json;
 using Xunit;
 
 namespace DalviRo.Tests.Avatar;
@@ -14,12 +13,6 @@ namespace DalviRo.Tests.Avatar;
 [Collection(ProcessWideState.Name)]
 public class AvatarAppTests
 {
-    public AvatarAppTests()
-    {
-        // Telemetry, token and presence files go under the redirected profile, never the real one.
-        _ = LicensingHost.Root;
-    }
-
     [Fact]
     public void Startup_puts_each_command_once_on_the_shared_tab()
     {
@@ -50,12 +43,11 @@ public class AvatarAppTests
         var data = new ExternalCommandData(new UIApplication(model.Doc.Application) { ActiveUIDocument = new UIDocument(model.Doc) });
         // No key is kept on this machine (keys are kept with Windows' data protection), and the
         // only server the check could ask is the refusing stand-in.
-        string config = JsonConvert.SerializeObject(new LicenseServerConfig { BaseUrl = $"http://127.0.0.1:{LicensingHost.ServerPort}", RequestTimeoutSeconds = 5 });
         string message = string.Empty;
 
         // Past the check, the command's first look at the session reaches its window, which throws
         // here (WPF can't load on this machine), and the command would fail.
-        var (result, printed) = WithConfig(config, () => new CmdWalk3D().Execute(data, ref message, new ElementSet()));
+        var (result, printed) = LicensingHost.Run(LicensingHost.Config(), () => new CmdWalk3D().Execute(data, ref message, new ElementSet()));
 
         Assert.Equal(Result.Cancelled, result);
         Assert.Equal(string.Empty, message);
@@ -65,28 +57,9 @@ public class AvatarAppTests
     [Fact]
     public void An_unreadable_licence_config_is_told_as_an_installation_problem()
     {
-        var (valid, printed) = WithConfig("{ not json", () => AvatarLicense.EnsureValid(new UIApplication(new Autodesk.Revit.ApplicationServices.Application())));
+        var (valid, printed) = LicensingHost.Run("{ not json", () => AvatarLicense.EnsureValid(new UIApplication(new Autodesk.Revit.ApplicationServices.Application())));
 
         Assert.False(valid);
         Assert.Contains("[TaskDialog] Syvonor Avatar: " + Strings.LicenseConfigMissing, printed);
-    }
-
-    /// <summary>Runs <paramref name="action"/> with <paramref name="config"/> as the licence config in the current directory, and what it printed.</summary>
-    private static (T, string) WithConfig<T>(string config, Func<T> action)
-    {
-        string folder = Directory.CreateDirectory(Path.Combine(LicensingHost.Root, Guid.NewGuid().ToString("N"))).FullName;
-        File.WriteAllText(Path.Combine(folder, "raldalia-license-config.json"), config);
-        var (directory, console, printed) = (Environment.CurrentDirectory, Console.Out, new StringWriter());
-        Environment.CurrentDirectory = folder;
-        Console.SetOut(printed);
-        try
-        {
-            return (action(), printed.ToString());
-        }
-        finally
-        {
-            Environment.CurrentDirectory = directory;
-            Console.SetOut(console);
-        }
     }
 }

@@ -11,7 +11,7 @@ public class CharacterTests
     private static double Metres(double feet) => AvatarUnits.ToMeters(feet);
 
     [Fact]
-    public void Rest_pose_leaves_every_bone_where_it_was_bound()
+    public void Rest_pose_leaves_every_bone_where_it_was_bound_and_a_swung_thigh_carries_its_knee()
     {
         var skeleton = new Skeleton(CharacterPreset.Leon(), 1.0);
 
@@ -24,15 +24,9 @@ public class CharacterTests
             double[] identity = { 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0 };
             for (int i = 0; i < 12; i++) Assert.Equal(identity[i], got[i], 9);
         }
-    }
 
-    [Fact]
-    public void Swinging_a_thigh_carries_its_knee_forward_and_skins_the_knee_onto_it()
-    {
-        var skeleton = new Skeleton(CharacterPreset.Leon(), 1.0);
         var pose = new Pose();
         pose.Rx[23] = 0.5;
-
         skeleton.Apply(pose);
 
         // The left knee swings toward +Y, about the hip, by the thigh's length; the right stays.
@@ -41,9 +35,9 @@ public class CharacterTests
         Assert.Equal(AvatarUnits.M(0.44) * (1 - Math.Cos(0.5)), knee.Tz - rest.Tz, 9);
         Assert.Equal(skeleton.RestWorld[28].Ty, skeleton.World[28].Ty, 12);
         // Skin takes the knee's rest place to its posed one.
-        Transform3 s = skeleton.Skin[24];
-        Assert.Equal(knee.Ty, s.A10 * rest.Tx + s.A11 * rest.Ty + s.A12 * rest.Tz + s.Ty, 9);
-        Assert.Equal(knee.Tz, s.A20 * rest.Tx + s.A21 * rest.Ty + s.A22 * rest.Tz + s.Tz, 9);
+        Transform3 skin = skeleton.Skin[24];
+        Assert.Equal(knee.Ty, skin.A10 * rest.Tx + skin.A11 * rest.Ty + skin.A12 * rest.Tz + skin.Ty, 9);
+        Assert.Equal(knee.Tz, skin.A20 * rest.Tx + skin.A21 * rest.Ty + skin.A22 * rest.Tz + skin.Tz, 9);
     }
 
     [Fact]
@@ -89,7 +83,7 @@ public class CharacterTests
     }
 
     [Fact]
-    public void Graph_starts_a_walk_as_speed_rises_and_settles_into_it()
+    public void Graph_starts_a_walk_as_speed_rises_and_holds_its_gait_between_the_enter_and_exit_speeds()
     {
         var graph = new LocoGraph();
         const double dt = 1.0 / 60.0;
@@ -105,16 +99,8 @@ public class CharacterTests
         Assert.Equal(LocoState.Walk, graph.State);
         Assert.Equal(1.0, graph.Move);
         Assert.False(graph.PhaseDriven);
-    }
 
-    [Fact]
-    public void Graph_holds_its_gait_between_the_enter_and_exit_speeds()
-    {
-        const double dt = 1.0 / 60.0;
-        var graph = new LocoGraph();
         void Hold(double speed, double seconds) { for (int i = 0; i < seconds / dt; i++) graph.Update(dt, speed, 0, 0.3, false, 0); }
-
-        Hold(1.2, 1.0);
         Hold(0.1, 1.0);                       // under the start speed, over the stop speed
         Assert.Equal(LocoState.Walk, graph.State);
         Hold(2.5, 1.0);

@@ -13,7 +13,7 @@ namespace DalviRo.Tests.Avatar;
 public class D3DStructSizeTests
 {
     [Fact]
-    public void Constant_buffer_structs_have_the_sizes_the_buffers_are_created_with()
+    public void Structs_have_the_sizes_of_their_constant_buffers_and_the_strides_and_offsets_of_their_input_layouts()
     {
         // D3D11Renderer.Initialise and D3D11Surface.Initialise: 224, 208, 32 and 48 bytes.
         Assert.Equal(224, Unsafe.SizeOf<FrameConstants>());
@@ -25,11 +25,7 @@ public class D3DStructSizeTests
         Assert.Equal(96, ObjectConstants.Size);
         // CharacterGpu creates the material buffer with 64 bytes.
         Assert.Equal(64, Unsafe.SizeOf<MaterialConstants>());
-    }
 
-    [Fact]
-    public void Vertex_structs_match_the_strides_and_offsets_of_the_input_layouts()
-    {
         // SceneGpu: POSITION at 0, NORMAL at 12, stride SceneVertex.Size.
         Assert.Equal(24, SceneVertex.Size);
         Assert.Equal(SceneVertex.Size, Unsafe.SizeOf<SceneVertex>());

@@ -4,7 +4,7 @@ using DalviRo.Avatar.Escape;
 using DalviRo.Avatar.Review;
 using DalviRo.Avatar.Scene;
 using Xunit;
-using static DalviRo.Tests.Avatar.EscapeModel;
+using static DalviRo.Tests.Avatar.AvatarModel;
 
 namespace DalviRo.Tests.Avatar;
 
@@ -14,8 +14,8 @@ public class EscapeNavigationTests
     [Fact]
     public void NavGrid_walks_round_a_wall_instead_of_through_it()
     {
-        var model = new EscapeModel();
-        model.Box(BuiltInCategory.OST_Walls, -3, -0.1, 0, 3, 0.1, 3);
+        var model = new AvatarModel(slabOnly: true);
+        Box(model.Doc, BuiltInCategory.OST_Walls, P(-3, -0.1, 0), P(3, 0.1, 3));
         model.Scene(out MeshCollider collider);
 
         NavResult r = NavGrid.Find(new ColliderNavProbe(collider), ColliderNavProbe.Options(),
@@ -37,10 +37,10 @@ public class EscapeNavigationTests
     [Fact]
     public void Planner_routes_through_the_doorway_of_a_closed_door()
     {
-        var model = new EscapeModel();
-        model.Box(BuiltInCategory.OST_Walls, -6, -0.1, 0, -0.5, 0.1, 3);
-        model.Box(BuiltInCategory.OST_Walls, 0.5, -0.1, 0, 6, 0.1, 3);
-        model.Door(0, 0);
+        var model = new AvatarModel(slabOnly: true);
+        Box(model.Doc, BuiltInCategory.OST_Walls, P(-6, -0.1, 0), P(-0.5, 0.1, 3));
+        Box(model.Doc, BuiltInCategory.OST_Walls, P(0.5, -0.1, 0), P(6, 0.1, 3));
+        model.AddDoor(0, 0);
         SceneModel scene = model.Scene(out MeshCollider collider);
         var doors = new DoorController(scene.Doors, collider);
         var route = new EscapeRoute { Auto = true, Points = { new Vec3(M(-3), M(-3), 0), new Vec3(M(3), M(3), 0) } };
@@ -61,8 +61,8 @@ public class EscapeNavigationTests
     [Fact]
     public void Planner_crosses_a_wall_with_no_way_round_and_names_it()
     {
-        var model = new EscapeModel();
-        Element wall = model.Box(BuiltInCategory.OST_Walls, -6, -0.1, 0, 6, 0.1, 3);
+        var model = new AvatarModel(slabOnly: true);
+        Element wall = Box(model.Doc, BuiltInCategory.OST_Walls, P(-6, -0.1, 0), P(6, 0.1, 3));
         model.Scene(out MeshCollider collider);
         var route = new EscapeRoute { Auto = true, Points = { new Vec3(0, M(-3), 0), new Vec3(0, M(3), 0) } };
 
@@ -79,7 +79,7 @@ public class EscapeNavigationTests
     [Fact]
     public void Planner_refuses_an_end_off_the_model_and_says_which()
     {
-        var model = new EscapeModel();
+        var model = new AvatarModel(slabOnly: true);
         model.Scene(out MeshCollider collider);
         var offStart = new EscapeRoute { Auto = true, Points = { new Vec3(M(30), 0, 0), new Vec3(0, 0, 0) } };
         var offExit = new EscapeRoute { Auto = true, Points = { new Vec3(0, 0, 0), new Vec3(M(30), 0, 0) } };

@@ -4,7 +4,7 @@ using Autodesk.Revit.UI;
 using DalviRo.Avatar.Escape;
 using DalviRo.Avatar.Review;
 using Xunit;
-using static DalviRo.Tests.Avatar.EscapeModel;
+using static DalviRo.Tests.Avatar.AvatarModel;
 
 namespace DalviRo.Tests.Avatar;
 
@@ -26,7 +26,7 @@ public class EscapeRouteBuilderTests
         _doc.Add(new CurveElement(Autodesk.Revit.DB.Line.CreateBound(new XYZ(x0, y0, 12), new XYZ(x1, y1, 12)))).Id;
 
     [Fact]
-    public void Selected_lines_are_joined_into_one_route_on_the_plan_level()
+    public void Selected_lines_are_joined_into_one_route_on_the_plan_level_and_a_selection_without_lines_is_refused()
     {
         // Drawn out of order and one of them backwards; the two along X are one straight run.
         var exit = new Room(10, new List<Curve>
@@ -49,15 +49,10 @@ public class EscapeRouteBuilderTests
         Assert.Equal(("Level 2", _level.Id.Value, false), (route.LevelName, route.LevelId, route.Auto));
         Assert.Equal(("", "Stair S1", "Route to Stair S1"), (route.StartLabel, route.ExitLabel, route.Name));
         Assert.Equal(30, route.LengthFeet, 9);
-    }
 
-    [Fact]
-    public void A_selection_without_lines_is_refused()
-    {
-        var wall = _doc.Add(new Element(), BuiltInCategory.OST_Walls).Id;
+        // A selection that holds no line is refused.
         _uidoc.Selection.SetElementIds(new List<ElementId> { wall });
-
-        Assert.Null(RouteBuilder.FromSelection(_uidoc, out string error));
+        Assert.Null(RouteBuilder.FromSelection(_uidoc, out error));
         Assert.StartsWith("The selection holds no model or detail lines.", error);
     }
 }

@@ -5,7 +5,7 @@ using DalviRo.Avatar.Rendering;
 using DalviRo.Avatar.Review;
 using DalviRo.Avatar.Scene;
 using Xunit;
-using static DalviRo.Tests.Avatar.EscapeModel;
+using static DalviRo.Tests.Avatar.AvatarModel;
 
 namespace DalviRo.Tests.Avatar;
 
@@ -15,8 +15,8 @@ public class EscapeRunTests
     [Fact]
     public void A_drawn_route_runs_to_Completed_and_records_the_obstacle_it_crosses()
     {
-        var model = new EscapeModel();
-        Element column = model.Box(BuiltInCategory.OST_Columns, -0.2, -0.2, 0, 0.2, 0.2, 2.5);
+        var model = new AvatarModel(slabOnly: true);
+        Element column = Box(model.Doc, BuiltInCategory.OST_Columns, P(-0.2, -0.2, 0), P(0.2, 0.2, 2.5));
         SceneModel scene = model.Scene(out MeshCollider collider);
         var route = new EscapeRoute
         {
@@ -32,9 +32,10 @@ public class EscapeRunTests
 
         DateTime begun = DateTime.UtcNow;
         Assert.True(run.Begin(engine, out string error), error);
+        DateTime running = DateTime.UtcNow;
         Assert.Equal(EscapeStatus.Running, run.Status);
-        // The first frame comes 1.5 s later, so the start and the end are seconds apart.
-        Thread.Sleep(1500);
+        // The first frame comes a second later, so the end, cut to whole seconds, is after Begin returned.
+        Thread.Sleep(1000);
         var input = new WalkInput();
         for (int frame = 0; frame < 3000 && run.IsRunning; frame++)
         {
@@ -50,7 +51,7 @@ public class EscapeRunTests
         Assert.Equal(route.LengthFeet, result.DistanceFeet, 6);
         // The saved start is when the run began, not when it ended.
         DateTime started = DateTime.Parse(result.StartedAt, null, System.Globalization.DateTimeStyles.AdjustToUniversal);
-        Assert.InRange(started, begun.AddSeconds(-1), begun.AddSeconds(0.5));
+        Assert.InRange(started, begun.AddSeconds(-1), running);
         // The column is crossed, and the floor under the feet is not a clash.
         EscapeClashEvent clash = Assert.Single(result.Clashes);
         Assert.Equal(column.Id.Value, clash.ElementId);
@@ -61,9 +62,9 @@ public class EscapeRunTests
     }
 
     [Fact]
-    public void Begin_refuses_a_one_point_route_or_no_scene_and_leaves_the_engine_alone()
+    public void Begin_refuses_a_route_with_a_problem_or_no_scene_and_leaves_the_engine_alone()
     {
-        var model = new EscapeModel();
+        var model = new AvatarModel(slabOnly: true);
         SceneModel scene = model.Scene(out MeshCollider collider);
         var engine = new Walk3DEngine(collider, new ProceduralAvatar(), XYZ.Zero, 0, scene.Doors);
         var onePoint = new EscapeRun(new EscapeRoute { Points = { new Vec3(1, 1, 0) } }, "m");
@@ -77,13 +78,24 @@ public class EscapeRunTests
         Assert.Equal("The 3D environment is not available.", noEngineError);
         Assert.Null(engine.Driver);
         Assert.False(engine.Ghost);
+
+        // The route's other checks, in order, and an A-to-B route of two points stays valid.
+        var empty = new EscapeRoute();
+        var tooShort = new EscapeRoute { Points = { new Vec3(0, 0, 0), new Vec3(M(0.3), 0, 0) } };
+        var broken = new EscapeRoute { Points = { new Vec3(0, 0, 0), new Vec3(M(5), 0, 0), new Vec3(double.NaN, 0, 0) } };
+        var aToB = new EscapeRoute { Auto = true, Points = { new Vec3(0, 0, 0), new Vec3(M(3), M(4), 0) } };
+        Assert.Equal(Strings.EscapeRouteEmpty, empty.Problem);
+        Assert.Equal(Strings.EscapeRouteTooShort, tooShort.Problem);
+        Assert.Equal(Strings.EscapeRouteBadCoordinates, broken.Problem);
+        Assert.True(aToB.IsValid);
+        Assert.Equal(5.0, aToB.LengthMeters, 9);
     }
 
     [Fact]
     public void Clash_detector_splits_contacts_after_a_pause_and_ignores_a_near_miss()
     {
-        var model = new EscapeModel();
-        Element touched = model.Box(BuiltInCategory.OST_Columns, -0.2, -3.2, 0, 0.2, -2.8, 2.5);
+        var model = new AvatarModel(slabOnly: true);
+        Element touched = Box(model.Doc, BuiltInCategory.OST_Columns, P(-0.2, -3.2, 0), P(0.2, -2.8, 2.5));
         // A column turned 45 degrees whose nearest face is 0.32 m from the body's axis at the
         // origin: inside the 0.28 m footprint square, outside its circle.
         Transform diagonal = Transform.CreateRotation(XYZ.BasisZ, Math.PI / 4);

@@ -31,7 +31,7 @@ public class EscapeStoreTests
     }
 
     [Fact]
-    public void Json_round_trip_keeps_routes_simulations_and_linked_clashes()
+    public void Json_round_trip_keeps_routes_simulations_and_linked_clashes_and_another_major_version_is_refused()
     {
         EscapeStore saved = Sample();
         var loaded = new EscapeStore();
@@ -52,18 +52,13 @@ public class EscapeStoreTests
         // New ids carry on after the loaded ones.
         Assert.Equal("ER-002", loaded.NextRouteId());
         Assert.Equal("ES-002", loaded.NextSimulationId());
-    }
 
-    [Fact]
-    public void Json_of_another_major_version_is_refused_and_the_store_kept()
-    {
-        EscapeStore store = Sample();
-        EscapeStore.LoadResult r = store.LoadJson("{\"formatVersion\": \"2.0\", \"routes\": [], \"simulations\": []}");
-
+        // Data of another major version is refused, and what the store held is kept.
+        r = loaded.LoadJson("{\"formatVersion\": \"2.0\", \"routes\": [], \"simulations\": []}");
         Assert.False(r.Ok);
         Assert.Equal("Unsupported escape data version 2.0", r.Error);
-        Assert.Single(store.Routes);
-        Assert.Single(store.Simulations);
+        Assert.Single(loaded.Routes);
+        Assert.Single(loaded.Simulations);
     }
 
     [Fact]

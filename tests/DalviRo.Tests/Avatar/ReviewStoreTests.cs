@@ -29,11 +29,12 @@ public class ReviewStoreTests
     }
 
     [Fact]
-    public void Json_round_trip_keeps_markups_measurements_and_links()
+    public void Json_round_trip_keeps_markups_measurements_and_links_and_a_second_load_renumbers_ids_already_held()
     {
         var loaded = new ReviewStore();
+        string json = Sample().ToJson();
 
-        ReviewStore.ImportResult r = loaded.LoadJson(Sample().ToJson());
+        ReviewStore.ImportResult r = loaded.LoadJson(json);
 
         Assert.True(r.Ok, r.Error);
         Assert.Equal((1, 1, 0), (r.MarkupsAdded, r.MeasurementsAdded, r.Renumbered));
@@ -45,22 +46,16 @@ public class ReviewStoreTests
         Measurement d = loaded.FindMeasurement("M-001");
         Assert.Equal((MeasureKind.ElementDistance, 7.25), (d.Kind, d.Value));
         Assert.Equal((0L, 9001L), (d.ElementA.LinkId, d.ElementB.LinkId));
-    }
 
-    [Fact]
-    public void Loading_ids_already_in_the_store_renumbers_them_and_follows_the_markup_references()
-    {
-        ReviewStore store = Sample();
-        string json = store.ToJson();
-
-        ReviewStore.ImportResult r = store.LoadJson(json);
+        // The same file again: its ids are taken, so they are renumbered and the markup follows its measurement.
+        r = loaded.LoadJson(json);
 
         Assert.True(r.Ok, r.Error);
         Assert.Equal(2, r.Renumbered);
-        Assert.Equal(new[] { "MK-001", "MK-002" }, store.Markups.Select(m => m.Id));
-        Assert.Equal(new[] { "M-001", "M-002" }, store.Measurements.Select(m => m.Id));
-        Assert.Equal("M-002", store.FindMarkup("MK-002").MeasurementIds.Single());
-        Assert.Equal(9001L, store.FindMeasurement("M-002").ElementB.LinkId);
+        Assert.Equal(new[] { "MK-001", "MK-002" }, loaded.Markups.Select(x => x.Id));
+        Assert.Equal(new[] { "M-001", "M-002" }, loaded.Measurements.Select(x => x.Id));
+        Assert.Equal("M-002", loaded.FindMarkup("MK-002").MeasurementIds.Single());
+        Assert.Equal(9001L, loaded.FindMeasurement("M-002").ElementB.LinkId);
     }
 
     [Fact]

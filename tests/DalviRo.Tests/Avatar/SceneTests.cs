@@ -8,15 +8,12 @@ namespace DalviRo.Tests.Avatar;
 /// <summary>Walk 3D's first steps: the scene extracted around the start, and the collider built on it.</summary>
 public class SceneTests
 {
-    private static SceneModel Build(AvatarModel m, SceneBuilder.BuildOptions options = null) =>
-        SceneBuilder.Build(m.Doc, m.View, P(0, 0, 0), options ?? new SceneBuilder.BuildOptions());
-
     [Fact]
     public void Build_batches_walls_and_floors_collides_with_everything_and_keeps_the_door_apart()
     {
         var m = new AvatarModel();
 
-        SceneModel scene = Build(m);
+        SceneModel scene = m.Scene(out _);
 
         // Five boxes of twelve triangles each, drawn and collided; the room and the level have none.
         Assert.Equal(5, scene.ElementsProcessed);
@@ -45,7 +42,7 @@ public class SceneTests
     public void Collider_ray_stops_at_the_wall_face_and_ground_is_the_top_of_the_floor_under_the_point()
     {
         var m = new AvatarModel();
-        var collider = new MeshCollider(Build(m).Collision, 0);
+        m.Scene(out MeshCollider collider);
 
         Assert.True(collider.Raycast(P(0, 0, 1), XYZ.BasisY, M(10), out double distance, out long element, out long link));
         Assert.Equal(M(4.0), distance, 4);
@@ -70,8 +67,7 @@ public class SceneTests
         // The annex is set 10 m further north: its wall stands at y 10.9..11.1.
         RevitLinkInstance link = m.Doc.Add(new RevitLinkInstance(linked, Transform.CreateTranslation(P(0, 10, 0))));
 
-        SceneModel scene = Build(m);
-        var collider = new MeshCollider(scene.Collision, 0);
+        SceneModel scene = m.Scene(out MeshCollider collider);
 
         Assert.Equal(72, scene.Collision.Count);
         // Seen from inside the annex's room, past the host's north wall.
@@ -91,7 +87,7 @@ public class SceneTests
         Element panel = Box(m.Doc, BuiltInCategory.OST_CurtainWallPanels, P(4, 4.12, 1), P(5, 4.18, 2));
         ((Solid)panel.GeometryObjects[0]).MaterialElementId = glass.Id;
 
-        SceneModel scene = Build(m);
+        SceneModel scene = m.Scene(out _);
 
         Assert.Equal(84, scene.Collision.Count);
         Assert.Equal(72, scene.RenderTriangles);
@@ -111,12 +107,11 @@ public class SceneTests
         Element table = Box(m.Doc, BuiltInCategory.OST_Furniture, P(0, -1, 0.7), P(3, 0.5, 0.75));
         table.GeometryObjects.Add(new Solid(P(0, -1, 0), P(0.05, -0.95, 0.7)));
 
-        SceneModel scene = Build(m, new SceneBuilder.BuildOptions { MaxCollisionTrianglesPerElement = 12 });
+        SceneModel scene = m.Scene(out MeshCollider collider, options: new SceneBuilder.BuildOptions { MaxCollisionTrianglesPerElement = 12 });
 
         Assert.Equal(1, scene.ElementsBoxed);
         Assert.Equal(60 + 12 + 24, scene.Collision.Count);
         Assert.Equal(60 + 24 + 24, scene.RenderTriangles);
-        var collider = new MeshCollider(scene.Collision, 0);
         // The chair's box is its whole extent, back included.
         Assert.True(collider.GroundHeight(M(-0.7), M(-0.7), M(1.5), M(0.1), M(2), out double top));
         Assert.Equal(M(0.9), top, 4);

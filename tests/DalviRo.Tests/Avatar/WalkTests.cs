@@ -17,8 +17,8 @@ public class WalkTests
 
     private static Walk3DEngine Start(AvatarModel m, XYZ start, double yaw, bool placeOnFloor = true)
     {
-        SceneModel scene = SceneBuilder.Build(m.Doc, m.View, start, new SceneBuilder.BuildOptions());
-        var engine = new Walk3DEngine(new MeshCollider(scene.Collision, 0), new ProceduralAvatar(), start, yaw, scene.Doors);
+        SceneModel scene = m.Scene(out MeshCollider collider, start);
+        var engine = new Walk3DEngine(collider, new ProceduralAvatar(), start, yaw, scene.Doors);
         if (placeOnFloor) engine.PlaceOnFloor(start);
         return engine;
     }

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace DalviRo.Tests.BwicExtractor;
 
-// Reads the console, where the stand-in TaskDialog prints.
+// Reads the console, where the stand-in TaskDialog prints, and sets the current directory.
 [Collection(ProcessWideState.Name)]
 public class BwicExtractorCommandTests
 {
@@ -25,23 +25,13 @@ public class BwicExtractorCommandTests
         model.Place(model.Opening);
         var data = new ExternalCommandData(new UIApplication(model.Doc.Application) { ActiveUIDocument = new UIDocument(model.Doc) });
 
-        var console = new StringWriter();
-        var previous = Console.Out;
-        Console.SetOut(console);
-        Result result;
         string message = string.Empty;
-        try
-        {
-            // Reaching the window would throw here: WPF can't load on this machine.
-            result = new BwicExtractorCommand().Execute(data, ref message, new ElementSet());
-        }
-        finally
-        {
-            Console.SetOut(previous);
-        }
+
+        // Reaching the window would throw here: WPF can't load on this machine.
+        var (result, printed) = LicensingHost.Run(LicensingHost.Config(), () => new BwicExtractorCommand().Execute(data, ref message, new ElementSet()));
 
         Assert.Equal(Result.Cancelled, result);
-        Assert.Contains("[TaskDialog] Syvonor - BWIC Extractor: " + LicenseMessages.ForOutcome(LicenseOutcome.Fail(LicenseResultCode.TokenInvalid, "")), console.ToString());
+        Assert.Contains("[TaskDialog] Syvonor - BWIC Extractor: " + LicenseMessages.ForOutcome(LicenseOutcome.Fail(LicenseResultCode.TokenInvalid, "")), printed);
         Assert.False(model.Doc.ParameterBindings.ForwardIterator().MoveNext());
     }
 

@@ -3,6 +3,8 @@ using Xunit;
 
 namespace DalviRo.Tests.Licensing;
 
+// Each manager reads its config from the current directory.
+[Collection(ProcessWideState.Name)]
 public class LicenseManagerTests
 {
     [Fact]

@@ -6,32 +6,18 @@ using Newtonsoft.Json;
 namespace DalviRo.Tests.Licensing;
 
 /// <summary>
-/// Starts the refusing licence-server stand-in once on a free 127.0.0.1 port, points this
-/// process's application-data folders at a temp folder (so token and presence files never reach
-/// the real profile), and builds LicenseManagers whose config, found by bare name in the current
-/// directory, points at a given port.
+/// Starts the refusing licence-server stand-in once on a free 127.0.0.1 port, and runs code with a
+/// licence config, found by bare name in the current directory, that points at it or at a given port.
+/// Callers change the current directory and the console: they run in <see cref="ProcessWideState"/>.
 /// </summary>
 internal static class LicensingHost
 {
-    private static readonly object Gate = new();
+    public static readonly int ServerPort = FreePort();
 
-    public static readonly string Root = Directory.CreateTempSubdirectory("dalviro-lic-").FullName;
-
-    public static readonly int ServerPort;
-
-    private static readonly HttpListener Server;
-
-    static LicensingHost()
-    {
-        // The folders must exist, or the runtime reports no application-data folder at all.
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "config")).FullName);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "data")).FullName);
-        ServerPort = FreePort();
-        Server = LicenseServer.Program.Start(ServerPort);
-    }
+    private static readonly HttpListener Server = LicenseServer.Program.Start(ServerPort);
 
     /// <summary>Where TokenStorage keeps its files under the redirected profile.</summary>
-    public static string LicensesFolder => Path.Combine(Root, "config", "DalviRo", "Licenses");
+    public static string LicensesFolder => Path.Combine(ProcessWideState.Profile, "config", "DalviRo", "Licenses");
 
     public static int FreePort()
     {
@@ -42,24 +28,30 @@ internal static class LicensingHost
         return port;
     }
 
+    /// <summary>A config whose server is the stand-in, or <paramref name="port"/>.</summary>
+    public static string Config(int? port = null) =>
+        JsonConvert.SerializeObject(new LicenseServerConfig { BaseUrl = $"http://127.0.0.1:{port ?? ServerPort}", RequestTimeoutSeconds = 5 });
+
     /// <summary>A manager for <paramref name="productId"/> whose server is the stand-in, or <paramref name="port"/>.</summary>
-    public static LicenseManager Manager(string productId, int? port = null)
+    public static LicenseManager Manager(string productId, int? port = null) =>
+        Run(Config(port), () => new LicenseManager(productId, "1.0.0")).Result;
+
+    /// <summary>Runs <paramref name="action"/> with <paramref name="config"/> as the licence config in the current directory; gives what it returned and printed.</summary>
+    public static (T Result, string Printed) Run<T>(string config, Func<T> action)
     {
-        var folder = Directory.CreateDirectory(Path.Combine(Root, Guid.NewGuid().ToString("N"))).FullName;
-        var config = new LicenseServerConfig { BaseUrl = $"http://127.0.0.1:{port ?? ServerPort}", RequestTimeoutSeconds = 5 };
-        File.WriteAllText(Path.Combine(folder, "raldalia-license-config.json"), JsonConvert.SerializeObject(config));
-        lock (Gate)
+        string folder = Directory.CreateDirectory(Path.Combine(ProcessWideState.Profile, Guid.NewGuid().ToString("N"))).FullName;
+        File.WriteAllText(Path.Combine(folder, "raldalia-license-config.json"), config);
+        var (directory, console, printed) = (Environment.CurrentDirectory, Console.Out, new StringWriter());
+        Environment.CurrentDirectory = folder;
+        Console.SetOut(printed);
+        try
         {
-            var previous = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = folder;
-            try
-            {
-                return new LicenseManager(productId, "1.0.0");
-            }
-            finally
-            {
-                Environment.CurrentDirectory = previous;
-            }
+            return (action(), printed.ToString());
+        }
+        finally
+        {
+            Environment.CurrentDirectory = directory;
+            Console.SetOut(console);
         }
     }
 }

@@ -11,9 +11,6 @@ public class RaldaLiaModuleRegistryTests
     [Fact]
     public void Registering_twice_keeps_the_latest_and_modules_sort_by_display_name()
     {
-        // Presence files go under the redirected profile, never the real one.
-        _ = LicensingHost.Root;
-
         RaldaLiaModuleRegistry.Register(new RaldaLiaModule("test.reg.b", "Zeta Tool", null, "1.0", "2027"));
         RaldaLiaModuleRegistry.Register(new RaldaLiaModule("test.reg.a", "Alpha Tool", null, "1.0", "2027"));
         RaldaLiaModuleRegistry.Register(new RaldaLiaModule("TEST.REG.B", "Beta Tool", null, "2.0", "2027"));

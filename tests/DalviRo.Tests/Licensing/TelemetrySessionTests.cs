@@ -5,27 +5,32 @@ namespace DalviRo.Tests.Licensing;
 
 public class TelemetrySessionTests
 {
-    private static (TelemetrySession Session, string Events) Start(bool usage, bool diagnostics)
+    /// <summary>A session over a new consent folder, with <paramref name="choose"/> made there first (none: the defaults).</summary>
+    private static (TelemetrySession Session, string Folder) Start(Action<TelemetryConsentStore> choose = null)
     {
         var folder = Directory.CreateTempSubdirectory("dalviro-tel-").FullName;
-        var store = new TelemetryConsentStore(folder) { UsageStatistics = usage, DiagnosticReports = diagnostics };
+        choose?.Invoke(new TelemetryConsentStore(folder));
         // A new store over the same folder: the choices must have been saved.
         var session = TelemetrySession.TryCreate("bwic-extractor", "1.0.0", "2027", new TelemetryConsentStore(folder));
-        return (session, Path.Combine(folder, "events.jsonl"));
+        return (session, folder);
     }
 
-    private static string[] Lines(string file) => File.Exists(file) ? File.ReadAllLines(file) : Array.Empty<string>();
+    private static string[] Lines(string folder)
+    {
+        var file = Path.Combine(folder, "events.jsonl");
+        return File.Exists(file) ? File.ReadAllLines(file) : Array.Empty<string>();
+    }
 
     [Fact]
     public void Events_are_recorded_as_consent_allows()
     {
-        var (session, events) = Start(usage: true, diagnostics: true);
+        var (session, folder) = Start(store => store.DiagnosticReports = true);
 
         session.Startup();
         session.Command("About", "Succeeded");
         session.Crash("About", new InvalidOperationException("C:\\Projects\\Secret.rvt"));
 
-        var lines = Lines(events);
+        var lines = Lines(folder);
         Assert.Equal(3, lines.Length);
         Assert.Contains("\"Name\":\"About\"", lines[1]);
         Assert.Contains("System.InvalidOperationException", lines[2]);
@@ -33,27 +38,20 @@ public class TelemetrySessionTests
     }
 
     [Fact]
-    public void Nothing_is_recorded_without_consent_and_crashes_need_diagnostics()
+    public void Nothing_is_recorded_without_consent_and_by_default_usage_is_but_crashes_are_not()
     {
-        var (silent, silentEvents) = Start(usage: false, diagnostics: false);
-        var (usageOnly, usageEvents) = Start(usage: true, diagnostics: false);
+        var (silent, silentFolder) = Start(store => (store.UsageStatistics, store.DiagnosticReports) = (false, false));
+        var (byDefault, defaultFolder) = Start();
 
         silent.Startup();
         silent.Command("About", "Succeeded");
         silent.Crash("About", new InvalidOperationException());
-        usageOnly.Crash("About", new InvalidOperationException());
+        byDefault.Command("About", "Succeeded");
+        byDefault.Crash("About", new InvalidOperationException());
 
-        Assert.Empty(Lines(silentEvents));
-        Assert.Empty(Lines(usageEvents));
-    }
-
-    [Fact]
-    public void Defaults_are_usage_on_diagnostics_off()
-    {
-        var store = new TelemetryConsentStore(Directory.CreateTempSubdirectory("dalviro-tel-").FullName);
-
-        Assert.True(store.UsageStatistics);
-        Assert.False(store.DiagnosticReports);
-        Assert.False(store.NoticeShown);
+        Assert.Empty(Lines(silentFolder));
+        Assert.Contains("\"Name\":\"About\"", Assert.Single(Lines(defaultFolder)));
+        // The first-run notice is still to be shown.
+        Assert.False(new TelemetryConsentStore(defaultFolder).NoticeShown);
     }
 }

@@ -32,7 +32,7 @@ public class TokenValidatorTests
     }
 
     [Fact]
-    public void Token_without_nbf_verifies_east_of_utc()
+    public void Token_without_nbf_verifies_east_of_utc_and_without_entitlement_claims_is_unlimited_of_its_type()
     {
         var zone = Environment.GetEnvironmentVariable("TZ");
         try
@@ -43,6 +43,10 @@ public class TokenValidatorTests
             Assert.True(Validator.TryValidate(Token(DateTime.UtcNow.AddDays(30)), out var payload, out var code));
             Assert.Equal(LicenseResultCode.Success, code);
             Assert.Equal(LicenseType.MultiUser, payload.LicenseType);
+            Assert.False(payload.Entitlement.IsTrial);
+            Assert.False(payload.Entitlement.HasExportLimit);
+            Assert.Null(payload.Entitlement.DaysRemaining(DateTimeOffset.UtcNow));
+            Assert.Equal(LicenseType.MultiUser, payload.Entitlement.LicenseType);
         }
         finally
         {
@@ -85,16 +89,5 @@ public class TokenValidatorTests
         Assert.Equal(5, running.Entitlement.DaysRemaining(now));
         Assert.True(running.IsUsable);
         Assert.False(ended.IsUsable);
-    }
-
-    [Fact]
-    public void Entitlement_of_a_token_without_entitlement_claims_is_unlimited_of_its_type()
-    {
-        Assert.True(Validator.TryValidate(Token(DateTime.UtcNow.AddDays(30)), out var payload, out _));
-
-        Assert.False(payload.Entitlement.IsTrial);
-        Assert.False(payload.Entitlement.HasExportLimit);
-        Assert.Null(payload.Entitlement.DaysRemaining(DateTimeOffset.UtcNow));
-        Assert.Equal(LicenseType.MultiUser, payload.Entitlement.LicenseType);
     }
 }

@@ -6,23 +6,25 @@ namespace DalviRo.Tests.Licensing;
 
 public class TolerantEnumConverterTests
 {
-    [Theory]
-    [InlineData("{\"ResultCode\":\"SomethingNewer\",\"LicenseType\":\"Enterprise\"}")]
-    [InlineData("{\"ResultCode\":99,\"LicenseType\":42}")]
-    [InlineData("{\"ResultCode\":\"99\",\"LicenseType\":1.5}")]
-    public void Unknown_values_read_as_the_fallback(string json)
-    {
-        var response = JsonConvert.DeserializeObject<LicenseResponse>(json);
-
-        Assert.Equal(LicenseResultCode.Unknown, response.ResultCode);
-        Assert.Equal(LicenseType.Unknown, response.LicenseType);
-    }
+    private static LicenseResponse Read(string json) => JsonConvert.DeserializeObject<LicenseResponse>(json);
 
     [Fact]
-    public void Known_values_read_by_name_or_number_and_null_stays_null()
+    public void Known_values_read_by_name_or_number_and_anything_else_as_the_fallback()
     {
-        var byName = JsonConvert.DeserializeObject<LicenseResponse>("{\"ResultCode\":\"activationlimitexceeded\",\"LicenseType\":null}");
-        var byNumber = JsonConvert.DeserializeObject<LicenseResponse>("{\"ResultCode\":2,\"LicenseType\":2}");
+        // An unknown name, an unknown number, a numeric string and a float: each its own branch.
+        foreach (var unknown in new[]
+                 {
+                     Read("{\"ResultCode\":\"SomethingNewer\",\"LicenseType\":\"Enterprise\"}"),
+                     Read("{\"ResultCode\":99,\"LicenseType\":42}"),
+                     Read("{\"ResultCode\":\"99\",\"LicenseType\":1.5}"),
+                 })
+        {
+            Assert.Equal(LicenseResultCode.Unknown, unknown.ResultCode);
+            Assert.Equal(LicenseType.Unknown, unknown.LicenseType);
+        }
+
+        var byName = Read("{\"ResultCode\":\"activationlimitexceeded\",\"LicenseType\":null}");
+        var byNumber = Read("{\"ResultCode\":2,\"LicenseType\":2}");
 
         Assert.Equal(LicenseResultCode.ActivationLimitExceeded, byName.ResultCode);
         Assert.Null(byName.LicenseType);
