@@ -31,6 +31,7 @@ namespace DalviRo.Avatar.Core
         private static bool _escapeWalk;
         private static bool _escapeObserver;
         private static int _escapeObserverMode;
+        private static bool _escapeObserverCutaway;
         private static bool _snapshotOverlay = true;
         // The sky starts off: the studio light the renderers draw before a sky is set.
         private static bool _skyEnabled;
@@ -125,6 +126,13 @@ namespace DalviRo.Avatar.Core
             set { Set(ref _escapeObserverMode, value); }
         }
 
+        /// <summary>The observer has the model cut away above the person's head instead of seeing through everything.</summary>
+        public static bool EscapeObserverCutaway
+        {
+            get { return _escapeObserverCutaway; }
+            set { Set(ref _escapeObserverCutaway, value); }
+        }
+
         public static bool SkyEnabled
         {
             get { return _skyEnabled; }
@@ -194,6 +202,7 @@ namespace DalviRo.Avatar.Core
                         case "EscapeWalk": bool.TryParse(v, out _escapeWalk); break;
                         case "EscapeObserver": bool.TryParse(v, out _escapeObserver); break;
                         case "EscapeObserverMode": if (int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out int om)) _escapeObserverMode = om; break;
+                        case "EscapeObserverCutaway": bool.TryParse(v, out _escapeObserverCutaway); break;
                         case "SnapshotOverlay": if (bool.TryParse(v, out bool so)) _snapshotOverlay = so; break;
                         case "SkyEnabled": bool.TryParse(v, out _skyEnabled); break;
                         case "SkyHour": if (double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out double h)) _skyHour = h; break;
@@ -221,6 +230,7 @@ namespace DalviRo.Avatar.Core
                     "EscapeWalk=" + _escapeWalk,
                     "EscapeObserver=" + _escapeObserver,
                     "EscapeObserverMode=" + _escapeObserverMode.ToString(CultureInfo.InvariantCulture),
+                    "EscapeObserverCutaway=" + _escapeObserverCutaway,
                     "SnapshotOverlay=" + _snapshotOverlay,
                     "SkyEnabled=" + _skyEnabled,
                     "SkyHour=" + _skyHour.ToString("R", CultureInfo.InvariantCulture),

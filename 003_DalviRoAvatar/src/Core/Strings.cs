@@ -304,7 +304,7 @@ namespace DalviRo.Avatar.Core
         /// must match the name of the 3D view actually created, otherwise the user goes looking for
         /// a view that does not exist.
         /// </summary>
-        public const string MarkupsShowDone = "The 3D view \"Syvonor Avatar - Markup\" now shows the viewpoint of ";
+        public const string MarkupsShowDone = "The 3D view \"RaldaLia Avatar - Markup\" now shows the viewpoint of ";
 
         public const string MarkupsDeleteTitle = "Delete markup";
         public const string MarkupsDeleteBody = "The markup is removed from the model. This cannot be undone from here.";

@@ -660,8 +660,9 @@ namespace DalviRo.Avatar.Review
             switch (s)
             {
                 case MarkupStatus.Open:       return "Open";
-                case MarkupStatus.InProgress: return "In Progress";
-                // Every other status, Resolved included, is written as "Closed".
+                case MarkupStatus.InProgress:
+                case MarkupStatus.Assigned:   return "In Progress";
+                // Resolved and Closed are written as "Closed"; Assigned is still in progress.
                 default:                      return "Closed";
             }
         }

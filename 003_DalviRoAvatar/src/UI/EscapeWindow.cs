@@ -125,6 +125,12 @@ namespace DalviRo.Avatar.UI
             observerModes.Children.Add(Radio(Strings.EscapeObserverOverview, "observer", AvatarSettings.EscapeObserverMode == 1,
                                              () => AvatarSettings.EscapeObserverMode = 1));
             observerModes.Children.Add(Text(Strings.EscapeObserverOverviewHint, 11, new Thickness(20, 0, 0, 0)));
+            observerModes.Children.Add(Radio(Strings.EscapeObserverGlassAll, "observerLook", !AvatarSettings.EscapeObserverCutaway,
+                                             () => AvatarSettings.EscapeObserverCutaway = false));
+            observerModes.Children.Add(Text(Strings.EscapeObserverGlassAllHint, 11, new Thickness(20, 0, 0, 0)));
+            observerModes.Children.Add(Radio(Strings.EscapeObserverCutaway, "observerLook", AvatarSettings.EscapeObserverCutaway,
+                                             () => AvatarSettings.EscapeObserverCutaway = true));
+            observerModes.Children.Add(Text(Strings.EscapeObserverCutawayHint, 11, new Thickness(20, 0, 0, 0)));
             root.Children.Add(observerModes);
 
             Button start = Push(Strings.EscapeStart, true, Start);

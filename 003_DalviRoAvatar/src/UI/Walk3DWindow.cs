@@ -79,6 +79,8 @@ namespace DalviRo.Avatar.UI
         private double _wheel;
         private bool _shownGhost;
         private bool _shownGlass;
+        /// <summary>The cut height handed to the renderer, NaN while there is none.</summary>
+        private double _shownCut = double.NaN;
         /// <summary>The sky the renderer draws, compared each frame with the one in Settings.</summary>
         private SkySettings _sky;
         private string _toast;
@@ -180,6 +182,7 @@ namespace DalviRo.Avatar.UI
                 // must not walk the avatar or begin a run.
                 _lastFrame = _clock.Elapsed.TotalSeconds;
                 CompositionTarget.Rendering += OnFrame;
+                if (_renderer is WpfSceneRenderer) Toast(Strings.RendererUnavailable);
             };
             LocationChanged += (s, e) => _hud.Reposition();
             StateChanged += (s, e) => _hud.Reposition();
@@ -243,7 +246,7 @@ namespace DalviRo.Avatar.UI
         private UIElement BuildExitButton()
         {
             Button exit = SideButton(Strings.ExitButton, Card, new Thickness(0, 0, 16, 16));
-            exit.Click += (s, e) => Close();
+            exit.Click += (s, e) => AskToLeave();
             return exit;
         }
 
@@ -458,8 +461,19 @@ namespace DalviRo.Avatar.UI
         {
             if (_escape != null && _escape.IsRunning) { _escape.Cancel(_engine); return; }
             if (_measureTool.PendingCount > 0) { _measureTool.Reset(); return; }
-            // Closed from the queue, not from inside the frame callback.
-            Dispatcher.BeginInvoke((Action)Close);
+            // Asked from the queue, not from inside the frame callback.
+            Dispatcher.BeginInvoke((Action)AskToLeave);
+        }
+
+        /// <summary>Esc and the Exit button ask before leaving; Walk3DSession.Stop closes without asking.</summary>
+        private void AskToLeave()
+        {
+            if (_closed) return;
+            bool was = ReleaseCursor();
+            int choice = ChoiceWindow.Ask(this, Strings.ExitConfirmTitle, Strings.ExitConfirmHeading, Strings.ExitConfirmBody,
+                new[] { Strings.ExitConfirmLeave, Strings.ExitConfirmStay }, null, null);
+            if (choice == 0) Close();
+            else if (was && !_closed) SetLooking(true);
         }
 
         private void ToggleGhost()
@@ -500,8 +514,8 @@ namespace DalviRo.Avatar.UI
 
         private void ApplyXRay()
         {
-            // A run watched from a distance shows the building as glass, whatever X-Ray is set to.
-            _renderer.SetXRay(_shownGlass ? XRayCategories.All : AvatarSettings.XRayEnabled ? AvatarSettings.XRayCategoriesMask : (byte)0);
+            // A run watched from a distance through glass shows everything as glass, whatever X-Ray is set to.
+            _renderer.SetXRay(_shownGlass ? XRayCategories.Mask : AvatarSettings.XRayEnabled ? AvatarSettings.XRayCategoriesMask : (byte)0);
         }
 
         /// <summary>The settings can change from the X-Ray window or any other thread.</summary>
@@ -553,8 +567,13 @@ namespace DalviRo.Avatar.UI
                 _renderer.SetAvatarGhost(_shownGhost);
                 _panel.SetGhost(_shownGhost);
             }
-            bool glass = _escape != null && _escape.Observer;
+            // The observer sees through everything, or has the model cut away a metre above the
+            // person's head, following them up and down stairs; the cut goes when the run ends.
+            bool observing = _escape != null && _escape.Observer;
+            bool glass = observing && !AvatarSettings.EscapeObserverCutaway;
             if (glass != _shownGlass) { _shownGlass = glass; ApplyXRay(); }
+            double cut = observing && !glass ? avatar.Position.Z + AvatarController.Height + AvatarUnits.M(1.0) : double.NaN;
+            if (!double.IsNaN(cut) || !double.IsNaN(_shownCut)) { _shownCut = cut; _renderer.SetCutHeight(cut); }
             // Sky and time apply straight away, even with the window open.
             SkySettings sky = AvatarSettings.Sky;
             if (_sky == null || !_sky.SameAs(sky))
@@ -566,7 +585,19 @@ namespace DalviRo.Avatar.UI
             _renderer.UpdateAvatar(avatar.Position, avatar.Heading, dt, avatar.GroundZ);
             _renderer.SetVerticalFov(camera.VerticalFov, _renderer.SurfaceWidth, _renderer.SurfaceHeight);
             _renderer.UpdateCamera(camera.Eye, camera.Forward, dt);
+            _renderer.SetWeatherExposure(WeatherExposure(camera.Eye, camera.Forward));
             _miniMap.Update(avatar.Position.X, avatar.Position.Y, avatar.Position.Z, camera.Yaw);
+        }
+
+        /// <summary>
+        /// 1 outdoors, 0 indoors, for the rain: covered above the eye is indoors, unless the view
+        /// looks out past the model - out of a window, through an open door.
+        /// </summary>
+        private double WeatherExposure(XYZ eye, XYZ forward)
+        {
+            double reach = _renderer.ViewDistanceFeet, distance;
+            if (!_engine.Collider.Raycast(eye, XYZ.BasisZ, reach, out distance)) return 1.0;
+            return _engine.Collider.Raycast(eye, forward, reach, out distance) ? 0.0 : 1.0;
         }
 
         private ViewProjection CurrentView()

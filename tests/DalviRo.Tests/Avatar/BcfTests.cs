@@ -36,7 +36,7 @@ public class BcfTests
         },
         new Markup
         {
-            Id = "MK-002", Kind = MarkupKind.Question, Status = MarkupStatus.InProgress, Title = "Ceiling height?",
+            Id = "MK-002", Kind = MarkupKind.Question, Status = MarkupStatus.Assigned, Title = "Ceiling height?",
             Author = "ben", CreatedAt = "2025-03-12T11:00:00Z", Position = new Vec3(3, 3, 8),
             Camera = new CameraState { Eye = new Vec3(-5, -5, 6), Target = new Vec3(3, 3, 8) },
         },
@@ -63,6 +63,7 @@ public class BcfTests
         Markup issue = store.Markups.Single(m => m.Title == "Door blocked");
         Markup question = store.Markups.Single(m => m.Title == "Ceiling height?");
         Assert.Equal((MarkupKind.Warning, MarkupStatus.Open, MarkupPriority.High), (issue.Kind, issue.Status, issue.Priority));
+        // Assigned has no BCF status of its own: it goes out as "In Progress", not closed.
         Assert.Equal((MarkupKind.Question, MarkupStatus.InProgress), (question.Kind, question.Status));
         Assert.Equal(("Move the cabinet", "anna", "2025-03-12T10:00:00Z"), (issue.Comment, issue.Author, issue.CreatedAt));
         Assert.Equal((_wall.Id.Value, _wall.UniqueId, 0L), (issue.Element.ElementId, issue.Element.UniqueId, issue.Element.LinkId));

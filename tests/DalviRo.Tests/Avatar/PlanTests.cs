@@ -79,7 +79,7 @@ public class PlanTests
         doc.Add(new Level(M(3)) { Name = "First" });
         doc.Add(new Level(M(6)) { Name = "Second" });
         Wall(doc, ground, 0, 5, 0, 5.2);                // up to 5.2 m: ground and first
-        Wall(doc, ground, 0, 5, 8, 2.4);                // one storey
+        Wall(doc, ground, 0, 5, 8, 3);                  // storey-high: ground only
         Box(doc, BuiltInCategory.OST_Stairs, P(10, 0, 0), P(11, 4, 3), ground);
 
         PlanMap map = PlanReader.Read(doc);
