@@ -64,6 +64,9 @@ namespace DalviRo.BWICExtractor.UI
         private void SelectAllButton_Click(object sender, RoutedEventArgs e) => _viewModel.SelectAllVisible();
         private void ClearSelectionButton_Click(object sender, RoutedEventArgs e) => _viewModel.ClearAllSelections();
 
+        private void SelectAllCategoriesButton_Click(object sender, RoutedEventArgs e) => _viewModel.SelectAllCategories();
+        private void ClearCategoriesButton_Click(object sender, RoutedEventArgs e) => _viewModel.ClearCategories();
+
         private void SelectAllServicesButton_Click(object sender, RoutedEventArgs e) => _viewModel.SelectAllServiceCategories();
         private void ClearServicesButton_Click(object sender, RoutedEventArgs e) => _viewModel.ClearServiceCategories();
         private void ResetServicesButton_Click(object sender, RoutedEventArgs e) => _viewModel.ResetServiceCategories();
