@@ -10,9 +10,9 @@ namespace DalviRo.Licensing
     public static class LicenseConfigLoader
     {
         /// <summary>
-        /// Loads the config by file name. A bare name is looked for in the process's current
-        /// directory first, then beside this DLL, where the installer puts it. Throws when the
-        /// file is missing or is not a readable config, since no licence work can go on without it.
+        /// Loads the config by file name. A bare name is looked for beside this DLL only, where
+        /// the installer puts it. Throws when the file is missing or is not a readable config,
+        /// since no licence work can go on without it.
         /// </summary>
         public static LicenseServerConfig Load(string fileName)
         {
@@ -42,12 +42,6 @@ namespace DalviRo.Licensing
 
         private static string Resolve(string fileName)
         {
-            var inCurrentDirectory = Path.GetFullPath(fileName);
-            if (File.Exists(inCurrentDirectory))
-            {
-                return inCurrentDirectory;
-            }
-
             var dllDirectory = Path.GetDirectoryName(typeof(LicenseConfigLoader).Assembly.Location);
             var besideDll = string.IsNullOrEmpty(dllDirectory) ? null : Path.Combine(dllDirectory, fileName);
             return besideDll != null && File.Exists(besideDll) ? besideDll : null;

@@ -104,7 +104,7 @@ namespace DalviRo.Licensing
         {
             var token = _storage.LoadToken(_productId);
             LicenseTokenPayload localPayload = null;
-            LicenseResultCode localError = LicenseResultCode.TokenInvalid;
+            LicenseResultCode localError = LicenseResultCode.TokenMissing;
 
             if (token != null)
             {

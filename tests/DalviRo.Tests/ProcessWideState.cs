@@ -4,7 +4,7 @@ using Xunit;
 namespace DalviRo.Tests;
 
 /// <summary>
-/// Tests that set the process's current directory (where the licence config is looked for first) or its
+/// Tests that write the licence config beside the licensing DLL, or set the process's
 /// time zone, or read the console (where the stand-in TaskDialog prints), run with no other test beside them.
 /// </summary>
 [CollectionDefinition(Name, DisableParallelization = true)]

@@ -51,7 +51,7 @@ public class AvatarAppTests
 
         Assert.Equal(Result.Cancelled, result);
         Assert.Equal(string.Empty, message);
-        Assert.Contains("[TaskDialog] Syvonor Avatar: " + LicenseMessages.ForOutcome(LicenseOutcome.Fail(LicenseResultCode.TokenInvalid, "")), printed);
+        Assert.Contains("[TaskDialog] Syvonor Avatar: Licence expired or not present on this device.", printed);
     }
 
     [Fact]

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace DalviRo.Tests.BwicExtractor;
 
-// Reads the console, where the stand-in TaskDialog prints, and sets the current directory.
+// Reads the console, where the stand-in TaskDialog prints, and writes the licence config.
 [Collection(ProcessWideState.Name)]
 public class BwicExtractorCommandTests
 {
@@ -31,7 +31,7 @@ public class BwicExtractorCommandTests
         var (result, printed) = LicensingHost.Run(LicensingHost.Config(), () => new BwicExtractorCommand().Execute(data, ref message, new ElementSet()));
 
         Assert.Equal(Result.Cancelled, result);
-        Assert.Contains("[TaskDialog] Syvonor - BWIC Extractor: " + LicenseMessages.ForOutcome(LicenseOutcome.Fail(LicenseResultCode.TokenInvalid, "")), printed);
+        Assert.Contains("[TaskDialog] Syvonor - BWIC Extractor: Licence expired or not present on this device.", printed);
         Assert.False(model.Doc.ParameterBindings.ForwardIterator().MoveNext());
     }
 

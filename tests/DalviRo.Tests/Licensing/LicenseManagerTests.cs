@@ -3,7 +3,7 @@ using Xunit;
 
 namespace DalviRo.Tests.Licensing;
 
-// Each manager reads its config from the current directory.
+// Each manager reads its config from beside the licensing DLL.
 [Collection(ProcessWideState.Name)]
 public class LicenseManagerTests
 {

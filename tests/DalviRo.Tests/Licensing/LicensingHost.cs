@@ -7,8 +7,8 @@ namespace DalviRo.Tests.Licensing;
 
 /// <summary>
 /// Starts the refusing licence-server stand-in once on a free 127.0.0.1 port, and runs code with a
-/// licence config, found by bare name in the current directory, that points at it or at a given port.
-/// Callers change the current directory and the console: they run in <see cref="ProcessWideState"/>.
+/// licence config, written beside the loaded licensing DLL, that points at it or at a given port.
+/// Callers change that file and the console: they run in <see cref="ProcessWideState"/>.
 /// </summary>
 internal static class LicensingHost
 {
@@ -36,13 +36,13 @@ internal static class LicensingHost
     public static LicenseManager Manager(string productId, int? port = null) =>
         Run(Config(port), () => new LicenseManager(productId, "1.0.0")).Result;
 
-    /// <summary>Runs <paramref name="action"/> with <paramref name="config"/> as the licence config in the current directory; gives what it returned and printed.</summary>
+    /// <summary>Runs <paramref name="action"/> with <paramref name="config"/> as the licence config beside the licensing DLL, then puts back what was there; gives what it returned and printed.</summary>
     public static (T Result, string Printed) Run<T>(string config, Func<T> action)
     {
-        string folder = Directory.CreateDirectory(Path.Combine(ProcessWideState.Profile, Guid.NewGuid().ToString("N"))).FullName;
-        File.WriteAllText(Path.Combine(folder, "raldalia-license-config.json"), config);
-        var (directory, console, printed) = (Environment.CurrentDirectory, Console.Out, new StringWriter());
-        Environment.CurrentDirectory = folder;
+        string path = Path.Combine(Path.GetDirectoryName(typeof(LicenseManager).Assembly.Location), "raldalia-license-config.json");
+        byte[] shipped = File.Exists(path) ? File.ReadAllBytes(path) : null;
+        File.WriteAllText(path, config);
+        var (console, printed) = (Console.Out, new StringWriter());
         Console.SetOut(printed);
         try
         {
@@ -50,7 +50,7 @@ internal static class LicensingHost
         }
         finally
         {
-            Environment.CurrentDirectory = directory;
+            if (shipped == null) File.Delete(path); else File.WriteAllBytes(path, shipped);
             Console.SetOut(console);
         }
     }
