@@ -32,6 +32,10 @@ namespace DalviRo.Avatar.Core
         private static bool _escapeObserver;
         private static int _escapeObserverMode;
         private static bool _escapeObserverCutaway;
+        private static bool _escapeVideo;
+        // Screen: the window's own size, the sensible default.
+        private static int _escapeVideoSize = 1;
+        private static string _escapeVideoFolder = "";
         private static bool _snapshotOverlay = true;
         // The sky starts off: the studio light the renderers draw before a sky is set.
         private static bool _skyEnabled;
@@ -133,6 +137,33 @@ namespace DalviRo.Avatar.Core
             set { Set(ref _escapeObserverCutaway, value); }
         }
 
+        /// <summary>Whether an escape run is recorded and exported as a video once it ends.</summary>
+        public static bool EscapeVideo
+        {
+            get { return _escapeVideo; }
+            set { Set(ref _escapeVideo, value); }
+        }
+
+        /// <summary>The video's size: 0 half the window, 2 twice the window, anything else as the window is.</summary>
+        public static int EscapeVideoSize
+        {
+            get { return _escapeVideoSize; }
+            set { Set(ref _escapeVideoSize, value); }
+        }
+
+        /// <summary>Where run videos go; empty means <see cref="DefaultSnapshotFolder"/>.</summary>
+        public static string EscapeVideoFolder
+        {
+            get { return _escapeVideoFolder; }
+            set { Set(ref _escapeVideoFolder, value ?? ""); }
+        }
+
+        /// <summary>The folder a run's video is written to and the Open button shows.</summary>
+        public static string VideoFolderOrDefault
+        {
+            get { return string.IsNullOrEmpty(_escapeVideoFolder) ? DefaultSnapshotFolder : _escapeVideoFolder; }
+        }
+
         public static bool SkyEnabled
         {
             get { return _skyEnabled; }
@@ -203,6 +234,9 @@ namespace DalviRo.Avatar.Core
                         case "EscapeObserver": bool.TryParse(v, out _escapeObserver); break;
                         case "EscapeObserverMode": if (int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out int om)) _escapeObserverMode = om; break;
                         case "EscapeObserverCutaway": bool.TryParse(v, out _escapeObserverCutaway); break;
+                        case "EscapeVideo": bool.TryParse(v, out _escapeVideo); break;
+                        case "EscapeVideoSize": if (int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out int vs)) _escapeVideoSize = vs; break;
+                        case "EscapeVideoFolder": _escapeVideoFolder = v; break;
                         case "SnapshotOverlay": if (bool.TryParse(v, out bool so)) _snapshotOverlay = so; break;
                         case "SkyEnabled": bool.TryParse(v, out _skyEnabled); break;
                         case "SkyHour": if (double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out double h)) _skyHour = h; break;
@@ -231,6 +265,9 @@ namespace DalviRo.Avatar.Core
                     "EscapeObserver=" + _escapeObserver,
                     "EscapeObserverMode=" + _escapeObserverMode.ToString(CultureInfo.InvariantCulture),
                     "EscapeObserverCutaway=" + _escapeObserverCutaway,
+                    "EscapeVideo=" + _escapeVideo,
+                    "EscapeVideoSize=" + _escapeVideoSize.ToString(CultureInfo.InvariantCulture),
+                    "EscapeVideoFolder=" + _escapeVideoFolder,
                     "SnapshotOverlay=" + _snapshotOverlay,
                     "SkyEnabled=" + _skyEnabled,
                     "SkyHour=" + _skyHour.ToString("R", CultureInfo.InvariantCulture),

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -36,6 +38,7 @@ namespace DalviRo.Avatar.UI
         private ListBox _history;
         private TextBlock _noHistory;
         private TextBlock _status;
+        private TextBlock _videoFolder;
 
         public EscapeWindow(IntPtr ownerHandle, RevitQueryHandler handler, EscapeStore store)
         {
@@ -133,6 +136,43 @@ namespace DalviRo.Avatar.UI
             observerModes.Children.Add(Text(Strings.EscapeObserverCutawayHint, 11, new Thickness(20, 0, 0, 0)));
             root.Children.Add(observerModes);
 
+            StackPanel videoOptions = new StackPanel { Margin = new Thickness(20, 0, 0, 0), IsEnabled = AvatarSettings.EscapeVideo };
+            CheckBox video = Check(Strings.VideoTitle, AvatarSettings.EscapeVideo, on =>
+            {
+                AvatarSettings.EscapeVideo = on;
+                videoOptions.IsEnabled = on;
+            });
+            video.Margin = new Thickness(0, 10, 0, 0);
+            root.Children.Add(video);
+            root.Children.Add(Text(Strings.VideoHint, 11, new Thickness(20, 0, 0, 2)));
+            videoOptions.Children.Add(Caption(Strings.VideoSizeTitle));
+            videoOptions.Children.Add(Text(Strings.VideoSizeHint, 11, new Thickness(0, 0, 0, 2)));
+            // AvatarSettings reads 0 as half the window, 2 as twice and anything else as the window.
+            int size = AvatarSettings.EscapeVideoSize;
+            videoOptions.Children.Add(Radio(Strings.VideoSizeHalf, "videoSize", size == 0, () => AvatarSettings.EscapeVideoSize = 0));
+            videoOptions.Children.Add(Text(Strings.VideoSizeHalfHint, 11, new Thickness(20, 0, 0, 0)));
+            videoOptions.Children.Add(Radio(Strings.VideoSizeScreen, "videoSize", size != 0 && size != 2, () => AvatarSettings.EscapeVideoSize = 1));
+            videoOptions.Children.Add(Text(Strings.VideoSizeScreenHint, 11, new Thickness(20, 0, 0, 0)));
+            videoOptions.Children.Add(Radio(Strings.VideoSizeSharp, "videoSize", size == 2, () => AvatarSettings.EscapeVideoSize = 2));
+            videoOptions.Children.Add(Text(Strings.VideoSizeSharpHint, 11, new Thickness(20, 0, 0, 0)));
+            Grid folder = new Grid { Margin = new Thickness(0, 8, 0, 0) };
+            folder.ColumnDefinitions.Add(new ColumnDefinition());
+            folder.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            folder.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            _videoFolder = Text("", 11.5, new Thickness(0, 0, 8, 0));
+            _videoFolder.VerticalAlignment = VerticalAlignment.Center;
+            folder.Children.Add(_videoFolder);
+            ShowVideoFolder();
+            Button choose = Push(Strings.VideoChooseFolder, false, ChooseVideoFolder);
+            Grid.SetColumn(choose, 1);
+            folder.Children.Add(choose);
+            Button open = Push(Strings.VideoOpenFolder, false, OpenVideoFolder);
+            open.Margin = new Thickness(0);
+            Grid.SetColumn(open, 2);
+            folder.Children.Add(open);
+            videoOptions.Children.Add(folder);
+            root.Children.Add(videoOptions);
+
             Button start = Push(Strings.EscapeStart, true, Start);
             start.Height = 36;
             start.Margin = new Thickness(0, 14, 0, 4);
@@ -169,6 +209,33 @@ namespace DalviRo.Avatar.UI
             close.HorizontalAlignment = HorizontalAlignment.Right;
             close.Margin = new Thickness(0);
             root.Children.Add(close);
+        }
+
+        /// <summary>The folder chosen for videos, or the placeholder until one is: they then go with the snapshots.</summary>
+        private void ShowVideoFolder()
+        {
+            string dir = AvatarSettings.EscapeVideoFolder;
+            _videoFolder.Text = string.IsNullOrEmpty(dir) ? Strings.VideoFolderPlaceholder : dir;
+        }
+
+        private void ChooseVideoFolder()
+        {
+            string dir = AvatarSettings.VideoFolderOrDefault;
+            var dlg = new Microsoft.Win32.OpenFolderDialog
+            {
+                Title = Strings.VideoChooseFolderTitle,
+                InitialDirectory = Directory.Exists(dir) ? dir : ""
+            };
+            if (dlg.ShowDialog(this) != true) return;
+            AvatarSettings.EscapeVideoFolder = dlg.FolderName;
+            ShowVideoFolder();
+        }
+
+        private void OpenVideoFolder()
+        {
+            string dir = AvatarSettings.VideoFolderOrDefault;
+            Directory.CreateDirectory(dir);
+            Process.Start(new ProcessStartInfo(dir) { UseShellExecute = true });
         }
 
         private static TextBlock Caption(string text)

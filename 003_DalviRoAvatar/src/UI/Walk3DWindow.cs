@@ -129,7 +129,11 @@ namespace DalviRo.Avatar.UI
             _renderer.SetDoors(scene.DoorBatches, scene.Doors);
             _renderer.SetAvatar(engine.Pose);
             ApplyXRay();
-            _engine.Doors.OnAngleChanged = (batch, radians) => _renderer.SetDoorAngle(batch, radians);
+            _engine.Doors.OnAngleChanged = (batch, radians) =>
+            {
+                _renderer.SetDoorAngle(batch, radians);
+                if (_take != null) _take.Door(batch, radians);
+            };
             _surfaceHost.Child = _renderer.Surface;
 
             StackPanel side = BuildVisualTree();
@@ -539,6 +543,8 @@ namespace DalviRo.Avatar.UI
             _lastFrame = now;
             try
             {
+                // Live drawing waits while the run's video is drawn.
+                if (_videoWriter != null) { StepVideo(now); return; }
                 ReadInput();
                 // The engine ignores a zero step and caps a stall at 0.1 s.
                 _engine.Update(dt, _input);
@@ -585,8 +591,10 @@ namespace DalviRo.Avatar.UI
             _renderer.UpdateAvatar(avatar.Position, avatar.Heading, dt, avatar.GroundZ);
             _renderer.SetVerticalFov(camera.VerticalFov, _renderer.SurfaceWidth, _renderer.SurfaceHeight);
             _renderer.UpdateCamera(camera.Eye, camera.Forward, dt);
-            _renderer.SetWeatherExposure(WeatherExposure(camera.Eye, camera.Forward));
+            double outdoor = WeatherExposure(camera.Eye, camera.Forward);
+            _renderer.SetWeatherExposure(outdoor);
             _miniMap.Update(avatar.Position.X, avatar.Position.Y, avatar.Position.Z, camera.Yaw);
+            RecordTake(outdoor);
         }
 
         /// <summary>
@@ -633,6 +641,9 @@ namespace DalviRo.Avatar.UI
                 sb.Append('\n').Append(_engine.Doors.NearestIsOpen ? Strings.DoorCloseHint : Strings.DoorOpenHint);
             string hint = ReviewHint();
             if (hint != null) sb.Append('\n').Append(hint);
+            if (_take != null && _escape.IsRunning)
+                sb.Append('\n').Append(Strings.VideoRecording).Append(_take.Seconds.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)).Append(" s");
+            if (_videoStatus != null) sb.Append('\n').Append(_videoStatus);
             if (_toast != null && now < _toastUntil) sb.Append('\n').Append(_toast);
             string text = sb.ToString();
             if (_status.Text != text) _status.Text = text;
@@ -702,6 +713,8 @@ namespace DalviRo.Avatar.UI
             _engine.Doors.OnAngleChanged = null;
             try
             {
+                // Closing stops a video being drawn and keeps what is written.
+                if (_videoWriter != null) EndVideo(true);
                 // A run cut short by closing the window is released without a report.
                 if (_escape != null && _escape.IsRunning)
                 {
