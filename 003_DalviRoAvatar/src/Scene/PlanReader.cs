@@ -136,9 +136,11 @@ internal static class PlanReader
     }
 
     // Slack at a wall's bottom and top, so a wall that merely meets a level
-    // plane is not filed on the storey beyond it. It goes 0.2 m past the half
-    // metre PlanMap.At already allows below a level.
-    static readonly double WallLift = AvatarUnits.M(0.7);
+    // plane is not filed on the storey beyond it. At the bottom it adds to the
+    // half metre PlanMap.At allows below a level, so it stays 0.2 m; at the top
+    // that half metre works against it, so it goes 0.2 m past it.
+    static readonly double WallLift = AvatarUnits.M(0.2);
+    static readonly double WallTopLift = AvatarUnits.M(0.7);
 
     // Slack at a stair's bottom, so it is not filed on the storey below.
     static readonly double StairLift = AvatarUnits.M(0.2);
@@ -234,11 +236,11 @@ internal static class PlanReader
                 }
             }
 
-            // With levels at 0, 3 and 6 m, a wall on level 0 whose top is 5.2 m gives k from 0.7 m
+            // With levels at 0, 3 and 6 m, a wall on level 0 whose top is 5.2 m gives k from 0.2 m
             // (level 0) and j from 4.5 m (level 3 m). It is filed on two storeys; one 3 m high
             // gives j from 2.3 m and stays on level 0.
             int k = LevelIndex(map, height + WallLift);
-            int j = LevelIndex(map, topZ - WallLift);
+            int j = LevelIndex(map, topZ - WallTopLift);
             // The slack at both ends can drop the top index below the bottom one on a short wall,
             // so it is clamped to at least one storey.
             if (j < k) j = k;

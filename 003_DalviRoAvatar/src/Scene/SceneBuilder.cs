@@ -418,13 +418,15 @@ namespace DalviRo.Avatar.Scene
                 if (e is View) continue;
                 // Rooms, areas and spaces are volumetric bookkeeping, not geometry.
                 if (IsPhantom(e)) { phantoms++; continue; }
-                // Bit 1 marks stairs and bit 2 marks see-through parts. The rod test below can add
-                // bit 2 after the bounds are known.
+                // Bit 1 marks stairs, bit 2 see-through parts and bit 4 windows and curtain panels,
+                // which the rain's view ray looks through. The rod test below can add bit 2 after
+                // the bounds are known.
                 byte pathFlags = 0;
                 if (IsStairCategory(e)) pathFlags |= 1;
                 if (IsSeeThroughCategory(e)) pathFlags |= 2;
-                ctx.Collision.CurrentFlags = pathFlags;
                 ctx.CurrentXRay = (byte)XRayCategories.Of(e);
+                if (ctx.CurrentXRay == (byte)XRayCategory.Windows) pathFlags |= 4;
+                ctx.Collision.CurrentFlags = pathFlags;
 
                 // Lights are taken before any geometry check, so a fixture whose geometry is later
                 // skipped or over budget still lights the scene.

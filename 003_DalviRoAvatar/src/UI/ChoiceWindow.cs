@@ -8,8 +8,8 @@ namespace DalviRo.Avatar.UI
 {
     /// <summary>
     /// A small modal question answered by clicking one of its rows, in the look of the load
-    /// options: the BCF coordinates and the delete confirmations of the Markups and Escape windows
-    /// ask through it.
+    /// options: the BCF coordinates, the delete confirmations of the Markups and Escape windows
+    /// and Walk 3D's question before leaving ask through it.
     /// </summary>
     internal sealed class ChoiceWindow : Window
     {

@@ -223,12 +223,18 @@ namespace DalviRo.Avatar.UI
         private void StepVideo(double now)
         {
             bool first = _videoFrame == 0;
-            if (Pressed(Key.Escape)) { EndVideo(true); return; }
+            // As in ReadInput: counted as held while another window is active, so the Esc that
+            // closes the report or a question does not stop the film on return.
+            if (!IsActive) _keys[Key.Escape] = true;
+            else if (Pressed(Key.Escape)) { EndVideo(true); return; }
             if (first)
             {
                 // Set here, after the live frame that ended the run has put the walk's own back.
                 if (_takeGlass) _renderer.SetXRay(XRayCategories.Mask);
                 _export.Rewind(_renderer);
+                // A run cancelled from the panel ended outside the frame loop, which the export
+                // now replaces, so the panel is brought up to date once here.
+                if (_escapePanel != null) _escapePanel.Update(_escape, CurrentView(), _engine.Avatar.Speed);
             }
             while (_videoFrame < _export.Count && _clock.Elapsed.TotalSeconds < now + 0.05)
                 _export.RenderFrame(_renderer, _engine.Pose, _videoWriter, _videoScale, _videoFrame++);

@@ -76,16 +76,17 @@ public class PlanTests
     {
         var doc = new Document();
         var ground = doc.Add(new Level(0.0) { Name = "Ground" });
+        doc.Add(new Level(M(0.9)) { Name = "Mezzanine" });
         doc.Add(new Level(M(3)) { Name = "First" });
         doc.Add(new Level(M(6)) { Name = "Second" });
-        Wall(doc, ground, 0, 5, 0, 5.2);                // up to 5.2 m: ground and first
-        Wall(doc, ground, 0, 5, 8, 3);                  // storey-high: ground only
+        Wall(doc, ground, 0, 5, 0, 5.2);                // up to 5.2 m: ground to first
+        Wall(doc, ground, 0, 5, 8, 3);                  // storey-high: ground and mezzanine
         Box(doc, BuiltInCategory.OST_Stairs, P(10, 0, 0), P(11, 4, 3), ground);
 
         PlanMap map = PlanReader.Read(doc);
 
-        Assert.Equal(new[] { 2 + 4, 1 + 4, 0 }, map.Levels.Select(l => l.WallSegments));
-        Assert.Equal(1, map.WallsSpanning);
+        Assert.Equal(new[] { 2 + 4, 2 + 4, 1 + 4, 0 }, map.Levels.Select(l => l.WallSegments));
+        Assert.Equal(2, map.WallsSpanning);
         Assert.Equal(2, map.WallsSeen);
     }
 }

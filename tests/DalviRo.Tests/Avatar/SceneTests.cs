@@ -90,6 +90,8 @@ public class SceneTests
         SceneModel scene = m.Scene(out _);
 
         Assert.Equal(84, scene.Collision.Count);
+        // Window and panel alike carry the flag the rain's view ray looks through.
+        Assert.Equal(24, scene.Collision.Flags.Count(f => (f & 4) != 0));
         Assert.Equal(72, scene.RenderTriangles);
         RenderBatch pane = Assert.Single(scene.Batches, b => b.Glass);
         Assert.Equal(12, pane.TriangleCount);
