@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Win32;
@@ -34,10 +33,6 @@ namespace DalviRo.Licensing
                             return guid;
                         }
                     }
-                }
-                else if (File.Exists("/etc/machine-id"))
-                {
-                    return File.ReadAllText("/etc/machine-id").Trim();
                 }
             }
             catch (Exception)

@@ -29,14 +29,14 @@ namespace DalviRo.Licensing
             PostAsync(_config.ValidateEndpoint, Request(productId, licenseKey, pluginVersion, null), Failure);
 
         public Task<LicenseResponse> RequestTrialAsync(TrialRequest request) =>
-            PostAsync(_config.TrialEndpoint, request, Failure);
+            PostAsync("/trial", request, Failure);
 
         /// <summary>Frees the seat held by <paramref name="deviceId"/>; null means this machine.</summary>
         public Task<LicenseResponse> ReleaseDeviceAsync(string productId, string licenseKey, string deviceId) =>
-            PostAsync(_config.ReleaseEndpoint, Request(productId, licenseKey, string.Empty, deviceId), Failure);
+            PostAsync("/release", Request(productId, licenseKey, string.Empty, deviceId), Failure);
 
         public Task<DeviceListResponse> ListDevicesAsync(string productId, string licenseKey) =>
-            PostAsync(_config.DevicesEndpoint, Request(productId, licenseKey, string.Empty, null),
+            PostAsync("/devices", Request(productId, licenseKey, string.Empty, null),
                 (_, message) => new DeviceListResponse { Success = false, Message = message });
 
         private static LicenseRequest Request(string productId, string licenseKey, string pluginVersion, string deviceId) =>

@@ -16,15 +16,6 @@ namespace DalviRo.Licensing
         /// <summary>Path appended to BaseUrl for validation. Defaults to /validate.</summary>
         public string ValidateEndpoint { get; set; } = "/validate";
 
-        /// <summary>Path appended to BaseUrl to start a Free trial. Defaults to /trial.</summary>
-        public string TrialEndpoint { get; set; } = "/trial";
-
-        /// <summary>Path appended to BaseUrl to release a device's seat. Defaults to /release.</summary>
-        public string ReleaseEndpoint { get; set; } = "/release";
-
-        /// <summary>Path appended to BaseUrl to list the devices holding seats. Defaults to /devices.</summary>
-        public string DevicesEndpoint { get; set; } = "/devices";
-
         /// <summary>The product id reported to the server for BWiC-family plug-ins.</summary>
         public string ProductIdBwic { get; set; } = string.Empty;
 

@@ -64,7 +64,7 @@ public class BwicExtractorCommand : IExternalCommand
         var window = new MainWindow(viewModel);
         // Parent to Revit so neither window disappears behind the other.
         new WindowInteropHelper(window).Owner = commandData.Application.MainWindowHandle;
-        if (window.ShowDialog() != true || window.Result == null)
+        if (window.ShowDialog() != true)
         {
             return Result.Cancelled;
         }

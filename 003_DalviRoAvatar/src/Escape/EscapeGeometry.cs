@@ -59,55 +59,15 @@ namespace DalviRo.Avatar.Escape
             return t >= 0 && t <= 1;
         }
 
-        /// <summary>Squared distance from p to the nearest point of triangle abc.</summary>
+        /// <summary>Squared distance from p to the nearest point of triangle abc. A triangle with
+        /// no area gives NaN, which is no hit, and is answered by its edges.</summary>
         private static double PointTriangle2(double px, double py, double pz,
             double ax, double ay, double az, double bx, double by, double bz,
             double cx, double cy, double cz)
         {
-            // Voronoi regions in turn: the three corners, the three edges, then the face.
-            double abx = bx - ax, aby = by - ay, abz = bz - az;
-            double acx = cx - ax, acy = cy - ay, acz = cz - az;
-            double apx = px - ax, apy = py - ay, apz = pz - az;
-            double d1 = abx * apx + aby * apy + abz * apz;
-            double d2 = acx * apx + acy * apy + acz * apz;
-            if (d1 <= 0 && d2 <= 0) return Dist2(px, py, pz, ax, ay, az);
-
-            double bpx = px - bx, bpy = py - by, bpz = pz - bz;
-            double d3 = abx * bpx + aby * bpy + abz * bpz;
-            double d4 = acx * bpx + acy * bpy + acz * bpz;
-            if (d3 >= 0 && d4 <= d3) return Dist2(px, py, pz, bx, by, bz);
-
-            double vc = d1 * d4 - d3 * d2;
-            if (vc <= 0 && d1 >= 0 && d3 <= 0)
-            {
-                double t = d1 / (d1 - d3);
-                return Dist2(px, py, pz, ax + abx * t, ay + aby * t, az + abz * t);
-            }
-
-            double cpx = px - cx, cpy = py - cy, cpz = pz - cz;
-            double d5 = abx * cpx + aby * cpy + abz * cpz;
-            double d6 = acx * cpx + acy * cpy + acz * cpz;
-            if (d6 >= 0 && d5 <= d6) return Dist2(px, py, pz, cx, cy, cz);
-
-            double vb = d5 * d2 - d1 * d6;
-            if (vb <= 0 && d2 >= 0 && d6 <= 0)
-            {
-                double t = d2 / (d2 - d6);
-                return Dist2(px, py, pz, ax + acx * t, ay + acy * t, az + acz * t);
-            }
-
-            double va = d3 * d6 - d5 * d4;
-            if (va <= 0 && d4 - d3 >= 0 && d5 - d6 >= 0)
-            {
-                double t = (d4 - d3) / ((d4 - d3) + (d5 - d6));
-                return Dist2(px, py, pz, bx + (cx - bx) * t, by + (cy - by) * t, bz + (cz - bz) * t);
-            }
-
-            double sum = va + vb + vc;
-            // A triangle with no area has already been answered by its edges above.
-            if (Math.Abs(sum) < 1e-300) return Dist2(px, py, pz, ax, ay, az);
-            double v = vb / sum, w = vc / sum;
-            return Dist2(px, py, pz, ax + abx * v + acx * w, ay + aby * v + acy * w, az + abz * v + acz * w);
+            Scene.MeshCollider.ClosestOnTriangle(px, py, pz, ax, ay, az, bx, by, bz, cx, cy, cz,
+                out double qx, out double qy, out double qz);
+            return Dist2(px, py, pz, qx, qy, qz);
         }
 
         /// <summary>Squared distance between segments p0-p1 and q0-q1.</summary>

@@ -63,18 +63,7 @@ namespace DalviRo.Avatar.Escape
         /// The start in local time, written out, such as "12 March 2025, 14:30". Empty without a
         /// start; a start that does not parse is shown as stored.
         /// </summary>
-        public string LongDate
-        {
-            get
-            {
-                if (string.IsNullOrEmpty(StartedAt)) return "";
-                DateTime when;
-                if (!DateTime.TryParse(StartedAt, CultureInfo.InvariantCulture,
-                        DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out when))
-                    return StartedAt;
-                return when.ToLocalTime().ToString("d MMMM yyyy, HH:mm", CultureInfo.InvariantCulture);
-            }
-        }
+        public string LongDate => ExcelExport.LocalTime(StartedAt, "d MMMM yyyy, HH:mm");
     }
 
     /// <summary>

@@ -247,7 +247,7 @@ namespace DalviRo.Avatar.Review
         /// <summary>
         /// UTF8Encoding(false) writes no byte order mark, matching the UTF-8 declaration from Head.
         /// </summary>
-        private static void PutText(ZipArchive zip, string name, string xml)
+        internal static void PutText(ZipArchive zip, string name, string xml)
         {
             // In Create mode ZipArchive allows one open entry at a time. The writer is disposed,
             // closing the entry, before the next CreateEntry.
@@ -296,7 +296,7 @@ namespace DalviRo.Avatar.Review
             return string.IsNullOrEmpty(value) ? (other ?? "") : value;
         }
 
-        private static string Escape(string s)
+        internal static string Escape(string s)
         {
             if (string.IsNullOrEmpty(s)) return "";
 

@@ -190,14 +190,14 @@ namespace DalviRo.Avatar.Review
         }
 
         /// <summary>A stored UTC time shown in local time; text that does not parse is shown as stored.</summary>
-        internal static string LocalTime(string iso)
+        internal static string LocalTime(string iso, string format = "yyyy-MM-dd HH:mm")
         {
             DateTime when;
             if (string.IsNullOrEmpty(iso)) return "";
             if (!DateTime.TryParse(iso, CultureInfo.InvariantCulture,
                     DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out when))
                 return iso;
-            return when.ToLocalTime().ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
+            return when.ToLocalTime().ToString(format, CultureInfo.InvariantCulture);
         }
     }
 }

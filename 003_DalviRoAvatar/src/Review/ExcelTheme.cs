@@ -32,15 +32,7 @@ namespace DalviRo.Avatar.Review
         private const int HeaderMax = 200;
 
         /// <summary>Writes one part of the package as UTF-8 without a byte-order mark.</summary>
-        public static void Put(ZipArchive zip, string name, string content)
-        {
-            ZipArchiveEntry entry = zip.CreateEntry(name, CompressionLevel.Optimal);
-            using (var s = entry.Open())
-            {
-                byte[] bytes = new UTF8Encoding(false).GetBytes(content ?? "");
-                s.Write(bytes, 0, bytes.Length);
-            }
-        }
+        public static void Put(ZipArchive zip, string name, string content) => BcfExport.PutText(zip, name, content);
 
         public static string ContentTypes()
         {
@@ -68,7 +60,7 @@ namespace DalviRo.Avatar.Review
             return "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" +
                    "<workbook xmlns=\"" + MainNs + "\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\">" +
                    "<bookViews><workbookView/></bookViews>" +
-                   "<sheets><sheet name=\"" + Escape(sheetName) + "\" sheetId=\"1\" r:id=\"rId1\"/></sheets>" +
+                   "<sheets><sheet name=\"" + BcfExport.Escape(sheetName) + "\" sheetId=\"1\" r:id=\"rId1\"/></sheets>" +
                    "</workbook>";
         }
 
@@ -206,7 +198,7 @@ namespace DalviRo.Avatar.Review
         {
             b.Append("<c r=\"").Append(cell).Append("\" s=\"").Append(style.ToString(CultureInfo.InvariantCulture)).Append('"');
             if (text == null) { b.Append("/>"); return; }
-            b.Append(" t=\"inlineStr\"><is><t xml:space=\"preserve\">").Append(Escape(text)).Append("</t></is></c>");
+            b.Append(" t=\"inlineStr\"><is><t xml:space=\"preserve\">").Append(BcfExport.Escape(text)).Append("</t></is></c>");
         }
 
         /// <summary>
@@ -249,8 +241,8 @@ namespace DalviRo.Avatar.Review
             b.Append("<pageMargins left=\"0.4\" right=\"0.4\" top=\"0.6\" bottom=\"0.6\" header=\"0.3\" footer=\"0.3\"/>");
             b.Append("<pageSetup paperSize=\"9\" orientation=\"landscape\" fitToWidth=\"1\" fitToHeight=\"0\"/>");
             b.Append("<headerFooter>");
-            b.Append("<oddHeader>").Append(Escape("&L" + head)).Append("</oddHeader>");
-            b.Append("<oddFooter>").Append(Escape("&L" + Strings.ExcelFootnote + "&R" + Strings.ExcelPageOf)).Append("</oddFooter>");
+            b.Append("<oddHeader>").Append(BcfExport.Escape("&L" + head)).Append("</oddHeader>");
+            b.Append("<oddFooter>").Append(BcfExport.Escape("&L" + Strings.ExcelFootnote + "&R" + Strings.ExcelPageOf)).Append("</oddFooter>");
             b.Append("</headerFooter>");
         }
 
@@ -275,30 +267,6 @@ namespace DalviRo.Avatar.Review
                    (numFmt != 0 ? " applyNumberFormat=\"1\"" : "") +
                    " applyFont=\"1\" applyFill=\"1\" applyBorder=\"1\"" +
                    (alignment != null ? " applyAlignment=\"1\">" + alignment + "</xf>" : "/>");
-        }
-
-        /// <summary>
-        /// XML text: the five reserved characters escaped and the control characters XML cannot
-        /// carry dropped. Tab and line breaks stay.
-        /// </summary>
-        private static string Escape(string text)
-        {
-            var s = new StringBuilder(text.Length + 16);
-            foreach (char c in text)
-            {
-                switch (c)
-                {
-                    case '&': s.Append("&amp;"); break;
-                    case '<': s.Append("&lt;"); break;
-                    case '>': s.Append("&gt;"); break;
-                    case '"': s.Append("&quot;"); break;
-                    case '\'': s.Append("&apos;"); break;
-                    default:
-                        if (c >= 32 || c == 9 || c == 10 || c == 13) s.Append(c);
-                        break;
-                }
-            }
-            return s.ToString();
         }
     }
 }

@@ -577,7 +577,7 @@ namespace DalviRo.Avatar.Scene
         /// <summary>
         /// Il punto del triangolo più vicino a p.
         /// </summary>
-        private static void ClosestOnTriangle(double px, double py, double pz,
+        internal static void ClosestOnTriangle(double px, double py, double pz,
             double ax, double ay, double az, double bx, double by, double bz, double cx, double cy, double cz,
             out double qx, out double qy, out double qz)
         {

@@ -16,7 +16,7 @@ internal sealed class AvatarModel
     public readonly Document Doc = new Document("House");
     public readonly Level Level;
     public readonly View3D View;
-    public readonly Element Floor, WallWest, WallEast, Step;
+    public readonly Element WallWest;
     public readonly FamilyInstance Door;
     public readonly Room Room;
 
@@ -24,11 +24,11 @@ internal sealed class AvatarModel
     {
         Level = Doc.Add(new Level(0.0) { Name = "Ground" });
         View = Doc.Add(new View3D(new ViewOrientation3D(P(0, -20, 10), new XYZ(0, 1, 1), new XYZ(0, 1, -1))));
-        Floor = Box(Doc, BuiltInCategory.OST_Floors, P(-6, -6, -0.3), P(6, 6, 0), Level);
+        Box(Doc, BuiltInCategory.OST_Floors, P(-6, -6, -0.3), P(6, 6, 0), Level);
         if (slabOnly) return;
         WallWest = Wall(Doc, Level, -6, 2, 4.1, 3);
-        WallEast = Wall(Doc, Level, 3, 6, 4.1, 3);
-        Step = Box(Doc, BuiltInCategory.OST_Floors, P(-6, -6, 0), P(6, -2, 0.15), Level);
+        Wall(Doc, Level, 3, 6, 4.1, 3);
+        Box(Doc, BuiltInCategory.OST_Floors, P(-6, -6, 0), P(6, -2, 0.15), Level);
         Door = AddDoor(2.5, 4.1);
         Room = NewRoom(Level, "101", "Hall", 3, (-6, -2), (6, -2), (6, 4), (-6, 4));
         Doc.Add(Room);

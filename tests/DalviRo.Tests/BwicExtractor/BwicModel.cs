@@ -44,6 +44,6 @@ internal sealed class BwicModel
     }
 
     /// <summary>A duct along X through y = <paramref name="y"/>, 1 ft square.</summary>
-    public T Run<T>(T element, double y, BuiltInCategory category = BuiltInCategory.INVALID) where T : Element =>
-        Box(element, new XYZ(-5, y - 0.5, -0.5), new XYZ(5, y + 0.5, 0.5), category);
+    public T Run<T>(T element, double y) where T : Element =>
+        Box(element, new XYZ(-5, y - 0.5, -0.5), new XYZ(5, y + 0.5, 0.5));
 }
