@@ -11,7 +11,7 @@ namespace DalviRo.Avatar.Core
     /// </summary>
     internal static partial class ElementInspector
     {
-        static readonly double MaxPickDistance = AvatarUnits.M(60); // ignore beams hitting empty sky (feet)
+        internal static readonly double MaxPickDistance = AvatarUnits.M(60); // ignore beams hitting empty sky (feet)
 
         public static ElementInfo Describe(Document hostDoc, long elementId, long linkInstanceId,
                                             double distanceMeters)

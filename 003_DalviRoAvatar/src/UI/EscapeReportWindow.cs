@@ -94,7 +94,7 @@ namespace DalviRo.Avatar.UI
                                   new Thickness(0, 4, 0, 8)));
             if (_sim.Status != EscapeStatus.Completed)
             {
-                TextBlock note = Text(Strings.EscapeReportNotCompletePrefix + _sim.Status.ToString().ToUpperInvariant() +
+                TextBlock note = Text(Strings.EscapeReportNotCompletePrefix + (_sim.Status == EscapeStatus.Failed ? Strings.EscapeStateFailed : Strings.EscapeStateCancelled) +
                                       Strings.EscapeReportNotCompleteSuffix, 12, new Thickness(0, 0, 0, 8));
                 note.Foreground = new SolidColorBrush(Warn);
                 top.Children.Add(note);
@@ -198,7 +198,7 @@ namespace DalviRo.Avatar.UI
         {
             ListBoxItem item = list.SelectedItem as ListBoxItem;
             EscapeClashEvent c = item != null ? item.Tag as EscapeClashEvent : null;
-            if (c == null || c.ElementId == 0 || _handler == null) return;
+            if (c == null || c.ElementId == 0) return;
             _handler.QueueSelectInRevit(c.ElementId, c.LinkId);
             _status.Text = Strings.EscapeSelectedInRevit + c.ElementId.ToString(CultureInfo.InvariantCulture);
         }

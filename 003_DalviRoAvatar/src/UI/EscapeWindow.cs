@@ -44,7 +44,7 @@ namespace DalviRo.Avatar.UI
         {
             _ownerHandle = ownerHandle;
             _handler = handler;
-            _store = store ?? new EscapeStore();
+            _store = store;
             Setup(this, ownerHandle, Strings.EscapeTitle);
             Width = 720;
             Height = 860;

@@ -47,7 +47,7 @@ namespace DalviRo.Avatar.UI
             MinHeight = 380;
 
             BuildVisualTree();
-            Attach(store ?? new ReviewStore());
+            Attach(store);
 
             KeyDown += (s, e) => { if (e.Key == Key.Escape) { Close(); e.Handled = true; } };
             // The store outlives the window; the subscription must not.
@@ -272,9 +272,7 @@ namespace DalviRo.Avatar.UI
             _handler.QueueImportBcf(dlg.FileName, coordinates, _store, (outcome, error) => OnUi(this, () =>
             {
                 Say("");
-                // The job has changed the store in place; the list follows it through Changed,
-                // and is filled again here in case nothing raised it.
-                Fill();
+                // The job has changed the store in place; the list follows it through Changed.
                 if (outcome == null)
                 {
                     MessageBox.Show(this, Strings.MarkupsBcfImportFailedPrefix + (error ?? ""), Strings.MarkupsBcfImportFailedTitle,
@@ -321,10 +319,10 @@ namespace DalviRo.Avatar.UI
                 Strings.MarkupsDeleteBody, new[] { Strings.MarkupsDeleteConfirm, Strings.MarkupsDeleteCancel }, null, null);
             if (answer != 0) return;
             _store.Remove(m);
-            _handler.QueueSaveReview(_store, ok => OnUi(this, () =>
+            _handler.QueueSaveReview(_store, ok =>
             {
                 if (!ok) Log.Warn("Markups: " + m.Id + " tolto dalla lista ma non salvato nel modello");
-            }));
+            });
         }
 
         /// <summary>Reads the markups from the model again, as saved there.</summary>

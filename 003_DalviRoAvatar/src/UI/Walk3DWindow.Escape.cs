@@ -63,14 +63,7 @@ namespace DalviRo.Avatar.UI
                 FontWeight = FontWeights.SemiBold,
                 FontFamily = new FontFamily("Consolas, Segoe UI")
             });
-            stack.Children.Add(new TextBlock
-            {
-                Text = Strings.VideoExportWait,
-                Foreground = new SolidColorBrush(Muted),
-                FontSize = 11,
-                TextWrapping = TextWrapping.Wrap,
-                Margin = new Thickness(0, 6, 0, 8)
-            });
+            stack.Children.Add(WindowKit.Text(Strings.VideoExportWait, 11, new Thickness(0, 6, 0, 8)));
             _videoBar = new ProgressBar { Height = 8, Maximum = 1 };
             stack.Children.Add(_videoBar);
             _videoProgress = new TextBlock

@@ -79,7 +79,6 @@ namespace DalviRo.Avatar.UI
         {
             SnapHit hit = _snap.Resolve(view, x, y, PickReach);
             if (!hit.Valid) return;
-            _measureTool.Kind = _panel.Kind;
             Measurement m = _measureTool.AddPoint(hit);
             if (m != null) _store.Add(m);
         }
@@ -190,19 +189,14 @@ namespace DalviRo.Avatar.UI
                 return;
             }
             bool was = ReleaseCursor();
-            var dialog = new Microsoft.Win32.SaveFileDialog
-            {
-                Title = Strings.ExportDialogTitle,
-                Filter = Strings.ReviewFileFilter,
-                DefaultExt = ".json",
-                FileName = (string.IsNullOrEmpty(_docTitle) ? "walk3d" : _docTitle) + "-review.json"
-            };
-            if (dialog.ShowDialog(this) == true)
+            string path = WindowKit.SaveAs(this, Strings.ExportDialogTitle, Strings.ReviewFileFilter,
+                                           WindowKit.FileName(_docTitle, "walk3d") + "-review.json");
+            if (path != null)
             {
                 try
                 {
-                    _store.Save(dialog.FileName);
-                    MessageBox.Show(this, dialog.FileName, Strings.ExportDoneTitle);
+                    _store.Save(path);
+                    MessageBox.Show(this, path, Strings.ExportDoneTitle);
                 }
                 catch (Exception ex)
                 {
@@ -264,7 +258,6 @@ namespace DalviRo.Avatar.UI
                 {
                     XYZ current = hover.Valid ? hover.Point : null;
                     XYZ a, b;
-                    _measureTool.Kind = _panel.Kind;
                     _measureTool.PreviewSegment(current, out a, out b);
                     _overlay.DrawPendingMeasure(view, a, b, _measureTool.PreviewLabel(current));
                 }
@@ -308,18 +301,7 @@ namespace DalviRo.Avatar.UI
                 FontSize = 16,
                 FontWeight = FontWeights.SemiBold
             });
-            string element = m.Element == null || m.Element.IsEmpty
-                ? Strings.MarkupNoElement
-                : (m.Element.Missing ? Strings.ElementMissing + "  " : "")
-                  + (m.Element.Category ?? "") + "  " + (m.Element.Name ?? "") + "  (" + Strings.LabelElementId + " " + m.Element.ElementId + ")";
-            root.Children.Add(new TextBlock
-            {
-                Text = element,
-                Foreground = new SolidColorBrush(Muted),
-                FontSize = 11,
-                TextWrapping = TextWrapping.Wrap,
-                Margin = new Thickness(0, 4, 0, 12)
-            });
+            root.Children.Add(WindowKit.Text(ExcelExport.ElementText(m.Element), 11, new Thickness(0, 4, 0, 12)));
 
             ComboBox kind = Choice(root, Strings.MarkupType, typeof(MarkupKind), m.Kind);
             ComboBox priority = Choice(root, Strings.MarkupPriority, typeof(MarkupPriority), m.Priority);

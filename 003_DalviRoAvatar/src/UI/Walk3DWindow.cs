@@ -33,7 +33,7 @@ namespace DalviRo.Avatar.UI
         private static readonly Color Muted = Color.FromRgb(134, 144, 162);
 
         /// <summary>How far a click looks for an element, the same reach the inspector allows.</summary>
-        private static readonly double PickReach = AvatarUnits.M(60);
+        private static readonly double PickReach = ElementInspector.MaxPickDistance;
 
         private readonly Walk3DEngine _engine;
         private readonly RevitQueryHandler _handler;
@@ -108,19 +108,9 @@ namespace DalviRo.Avatar.UI
             _escape = escape;
             _escapeStore = escapeStore;
 
-            Title = Strings.Walk3DTitle;
+            WindowKit.Setup(this, owner, Strings.Walk3DTitle);
             Width = 1280;
             Height = 800;
-            WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            Background = new SolidColorBrush(Panel);
-            UseLayoutRounding = true;
-
-            if (owner != IntPtr.Zero)
-            {
-                // A failure is only logged; the window then opens without an owner.
-                try { new WindowInteropHelper(this).Owner = owner; }
-                catch (Exception ex) { Log.Warn("Walk 3D owner window: " + ex.Message); }
-            }
 
             // Scene, doors and avatar are handed over before the surface is shown, so the first
             // frame already has all three.
@@ -525,12 +515,7 @@ namespace DalviRo.Avatar.UI
         /// <summary>The settings can change from the X-Ray window or any other thread.</summary>
         private void OnXRayChanged()
         {
-            try
-            {
-                if (Dispatcher.CheckAccess()) ApplyXRay();
-                else Dispatcher.BeginInvoke((Action)ApplyXRay);
-            }
-            catch (Exception ex) { Log.Warn("Walk 3D X-Ray: " + ex.Message); }
+            WindowKit.OnUi(this, ApplyXRay);
         }
 
         // ---- Frame ----
@@ -683,23 +668,8 @@ namespace DalviRo.Avatar.UI
         private void ShowElement(ElementInfo info)
         {
             if (info == null) { _info.Text = Strings.ElementNotResolved; return; }
-            var sb = new System.Text.StringBuilder();
-            Row(sb, Strings.LabelCategory, info.Category);
-            Row(sb, Strings.LabelFamily, info.Family);
-            Row(sb, Strings.LabelType, info.TypeName);
-            Row(sb, Strings.LabelLevel, info.Level);
-            Row(sb, Strings.LabelElementId, info.ElementId);
-            if (!string.IsNullOrEmpty(info.Mark)) Row(sb, Strings.LabelMark, info.Mark);
-            if (!string.IsNullOrEmpty(info.Comments)) Row(sb, Strings.LabelComments, info.Comments);
-            if (_pickedLink != 0 && !string.IsNullOrEmpty(info.DocumentName)) Row(sb, Strings.LabelLink, info.DocumentName);
-            Row(sb, Strings.LabelDistance, info.DistanceMeters.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + " m");
-            _info.Text = sb.ToString().TrimEnd('\n');
+            _info.Text = ElementInspector.Describe(info);
             _info.Foreground = Brushes.White;
-        }
-
-        private static void Row(System.Text.StringBuilder sb, string label, string value)
-        {
-            sb.Append(label.PadRight(11)).Append(value).Append('\n');
         }
 
         // ---- Closing ----

@@ -55,14 +55,8 @@ namespace DalviRo.Avatar.Util
 
         private static string Locate()
         {
-            // Some accounts (services, Linux) have no desktop folder: the home folder, then the
-            // temporary folder, takes the file instead.
-            string dir = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-            if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir))
-                dir = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir))
-                dir = Path.GetTempPath();
-            return Path.Combine(dir, FileName);
+            // On the Desktop, where Strings.SeeLogFile sends the user.
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), FileName);
         }
     }
 }
