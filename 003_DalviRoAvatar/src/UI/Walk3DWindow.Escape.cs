@@ -54,18 +54,7 @@ namespace DalviRo.Avatar.UI
         /// <summary>The export's progress, shown at the top of the column while the film is drawn.</summary>
         private UIElement BuildVideoCard()
         {
-            StackPanel stack = new StackPanel();
-            stack.Children.Add(new TextBlock
-            {
-                Text = Strings.VideoExportTitle,
-                Foreground = Brushes.White,
-                FontSize = 12,
-                FontWeight = FontWeights.SemiBold,
-                FontFamily = new FontFamily("Consolas, Segoe UI")
-            });
-            stack.Children.Add(WindowKit.Text(Strings.VideoExportWait, 11, new Thickness(0, 6, 0, 8)));
             _videoBar = new ProgressBar { Height = 8, Maximum = 1 };
-            stack.Children.Add(_videoBar);
             _videoProgress = new TextBlock
             {
                 Foreground = Brushes.White,
@@ -73,20 +62,11 @@ namespace DalviRo.Avatar.UI
                 FontFamily = new FontFamily("Consolas"),
                 Margin = new Thickness(0, 6, 0, 0)
             };
-            stack.Children.Add(_videoProgress);
             Button stop = SideButton(Strings.VideoExportCancel, Panel, new Thickness(0, 10, 0, 0));
             stop.Click += (s, e) => { if (_videoWriter != null) EndVideo(true); };
-            stack.Children.Add(stop);
-
-            _videoCard = new Border
-            {
-                Background = new SolidColorBrush(Card),
-                CornerRadius = new CornerRadius(8),
-                Padding = new Thickness(14, 12, 14, 12),
-                Margin = new Thickness(0, 16, 16, 0),
-                Visibility = Visibility.Collapsed,
-                Child = stack
-            };
+            _videoCard = SideCard(Strings.VideoExportTitle,
+                WindowKit.Text(Strings.VideoExportWait, 11, new Thickness(0, 0, 0, 8)), _videoBar, _videoProgress, stop);
+            _videoCard.Visibility = Visibility.Collapsed;
             return _videoCard;
         }
 

@@ -260,32 +260,20 @@ namespace DalviRo.Avatar.UI
             };
         }
 
-        private UIElement BuildInfoCard()
+        /// <summary>A card of the side column: a title over the given rows.</summary>
+        private static Border SideCard(string title, params UIElement[] rows)
         {
             StackPanel stack = new StackPanel();
             stack.Children.Add(new TextBlock
             {
-                Text = Strings.ElementPanelTitle,
+                Text = title,
                 Foreground = Brushes.White,
                 FontSize = 12,
                 FontWeight = FontWeights.SemiBold,
                 FontFamily = new FontFamily("Consolas, Segoe UI"),
                 Margin = new Thickness(0, 0, 0, 8)
             });
-            _info = new TextBlock
-            {
-                Text = Strings.NothingUnderCrosshair,
-                Foreground = new SolidColorBrush(Muted),
-                FontSize = 11,
-                FontFamily = new FontFamily("Consolas"),
-                TextWrapping = TextWrapping.Wrap
-            };
-            stack.Children.Add(_info);
-            _selectInRevit = SideButton(Strings.SelectInRevit, Panel, new Thickness(0, 10, 0, 0));
-            _selectInRevit.IsEnabled = false;
-            _selectInRevit.Click += (s, e) => _handler.QueueSelectInRevit(_pickedId, _pickedLink);
-            stack.Children.Add(_selectInRevit);
-
+            foreach (UIElement row in rows) stack.Children.Add(row);
             return new Border
             {
                 Background = new SolidColorBrush(Card),
@@ -294,6 +282,22 @@ namespace DalviRo.Avatar.UI
                 Margin = new Thickness(0, 16, 16, 0),
                 Child = stack
             };
+        }
+
+        private UIElement BuildInfoCard()
+        {
+            _info = new TextBlock
+            {
+                Text = Strings.NothingUnderCrosshair,
+                Foreground = new SolidColorBrush(Muted),
+                FontSize = 11,
+                FontFamily = new FontFamily("Consolas"),
+                TextWrapping = TextWrapping.Wrap
+            };
+            _selectInRevit = SideButton(Strings.SelectInRevit, Panel, new Thickness(0, 10, 0, 0));
+            _selectInRevit.IsEnabled = false;
+            _selectInRevit.Click += (s, e) => _handler.QueueSelectInRevit(_pickedId, _pickedLink);
+            return SideCard(Strings.ElementPanelTitle, _info, _selectInRevit);
         }
 
         private UIElement BuildHelpCard()
