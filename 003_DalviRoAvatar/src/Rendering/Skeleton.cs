@@ -108,7 +108,7 @@ namespace DalviRo.Avatar.Rendering
                 w.Tz = AvatarUnits.M(z[b] * scale);
                 RestWorld[b] = w;
                 InverseBind[b] = w.InverseRigid();
-                _restLocal[b] = Parent[b] < 0 ? w : Transform3.Mul(RestWorld[Parent[b]].InverseRigid(), w);
+                _restLocal[b] = Parent[b] < 0 ? w : Transform3.Mul(InverseBind[Parent[b]], w);
                 World[b] = w;
                 Skin[b] = Transform3.Identity;
             }

@@ -425,7 +425,7 @@ namespace DalviRo.Avatar.Scene
                 if (IsStairCategory(e)) pathFlags |= 1;
                 if (IsSeeThroughCategory(e)) pathFlags |= 2;
                 ctx.CurrentXRay = (byte)XRayCategories.Of(e);
-                if (ctx.CurrentXRay == (byte)XRayCategory.Windows) pathFlags |= 4;
+                if (ctx.CurrentXRay == (byte)XRayCategory.Windows) pathFlags |= CollisionSoup.FlagWindow;
                 ctx.Collision.CurrentFlags = pathFlags;
 
                 // Lights are taken before any geometry check, so a fixture whose geometry is later

@@ -65,8 +65,8 @@ namespace DalviRo.Avatar.Scene
         public long[]  ElementIds; // opzionale, uno per triangolo
         /// <summary>Id del link di provenienza, uno per triangolo.</summary>
         public long[]  LinkIds;
-        /// <summary>Bit per triangolo: <see cref="FlagStair"/>, <see cref="FlagSeeThrough"/>.
-        /// Opzionale.</summary>
+        /// <summary>Bit per triangolo: <see cref="FlagStair"/>, <see cref="FlagSeeThrough"/>,
+        /// <see cref="FlagWindow"/>. Opzionale.</summary>
         public byte[]  Flags;
 
         /// <summary>
@@ -75,6 +75,8 @@ namespace DalviRo.Avatar.Scene
         /// </summary>
         public const byte FlagStair = 1;
         public const byte FlagSeeThrough = 2;
+        /// <summary>Windows and curtain panels, which the rain's view ray looks through.</summary>
+        public const byte FlagWindow = 4;
         public int     Count; // numero di triangoli
 
         public double MinX, MinY, MinZ, MaxX, MaxY, MaxZ;

@@ -589,13 +589,13 @@ namespace DalviRo.Avatar.UI
         /// <summary>
         /// 1 outdoors, 0 indoors, for the rain: covered above the eye is indoors, unless the view
         /// looks out past the model - out of a window, through an open door. The view ray passes
-        /// windows and curtain panels (collision flag 4).
+        /// windows and curtain panels.
         /// </summary>
         private double WeatherExposure(XYZ eye, XYZ forward)
         {
             double reach = _renderer.ViewDistanceFeet, distance;
             if (!_engine.Collider.Raycast(eye, XYZ.BasisZ, reach, out distance)) return 1.0;
-            return _engine.Collider.Raycast(eye, forward, reach, 4, out distance, out _, out _, out _) ? 0.0 : 1.0;
+            return _engine.Collider.Raycast(eye, forward, reach, CollisionSoup.FlagWindow, out distance, out _, out _, out _) ? 0.0 : 1.0;
         }
 
         private ViewProjection CurrentView()

@@ -44,8 +44,7 @@ internal sealed class GraphicsDevice : IDisposable
             // BGRA support for the B8G8R8A8 textures of TextureManager. The highest level the
             // driver offers wins, down to 10_0, where ShaderCompiler falls back to model 4.
             var result = D3D11.D3D11CreateDevice(null, DriverType.Hardware, DeviceCreationFlags.BgraSupport,
-                new[] { FeatureLevel.Level_11_1, FeatureLevel.Level_11_0, FeatureLevel.Level_10_1, FeatureLevel.Level_10_0 },
-                out _device, out FeatureLevel level, out _context);
+                GpuCapabilities.Levels, out _device, out FeatureLevel level, out _context);
             if (result.Failure || _device == null || _context == null)
             {
                 LastError = "creazione del device fallita (" + result.ToString() + ")";
