@@ -1,9 +1,9 @@
 // Stand-in for Revit's API (Autodesk.Revit.Attributes): how a command asks for transactions and regeneration.
 namespace Autodesk.Revit.Attributes;
 
-public enum TransactionMode { Automatic, Manual, ReadOnly }
+public enum TransactionMode { Manual, ReadOnly }
 
-public enum RegenerationOption { Automatic, Manual }
+public enum RegenerationOption { Manual }
 
 [AttributeUsage(AttributeTargets.Class)]
 public class TransactionAttribute : Attribute

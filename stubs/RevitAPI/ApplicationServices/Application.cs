@@ -21,8 +21,6 @@ namespace Autodesk.Revit.ApplicationServices
         public DefinitionFile OpenSharedParameterFile() =>
             string.IsNullOrWhiteSpace(SharedParametersFilename) || !System.IO.File.Exists(SharedParametersFilename)
                 ? null : DefinitionFile.For(SharedParametersFilename);
-
-        internal void OnDocumentClosing(Document document) => DocumentClosing?.Invoke(this, new DocumentClosingEventArgs(document));
     }
 
     /// <summary>The Revit session as an add-in sees it while starting.</summary>
@@ -51,22 +49,5 @@ namespace Autodesk.Revit.DB.Events
 {
     public class ApplicationInitializedEventArgs : EventArgs { }
 
-    public class DocumentClosingEventArgs : EventArgs
-    {
-        internal DocumentClosingEventArgs(Document document) { Document = document; }
-        public Document Document { get; }
-    }
-}
-
-namespace Autodesk.Revit.DB
-{
-    public partial class Document
-    {
-        /// <summary>Closes the model: the session's DocumentClosing handlers run first.</summary>
-        public bool Close(bool saveModified = false)
-        {
-            Application.OnDocumentClosing(this);
-            return true;
-        }
-    }
+    public class DocumentClosingEventArgs : EventArgs { }
 }

@@ -8,13 +8,6 @@ public class BoundingBoxXYZ
     public XYZ Max { get; set; } = XYZ.Zero;
     public Transform Transform { get; set; } = Transform.Identity;
 
-    /// <summary>The eight corners in model coordinates.</summary>
-    internal IEnumerable<XYZ> WorldCorners()
-    {
-        for (int i = 0; i < 8; i++)
-            yield return Transform.OfPoint(new XYZ((i & 1) == 0 ? Min.X : Max.X, (i & 2) == 0 ? Min.Y : Max.Y, (i & 4) == 0 ? Min.Z : Max.Z));
-    }
-
     /// <summary>The axis-aligned model-space box around <paramref name="points"/>, or null when there are none.</summary>
     internal static BoundingBoxXYZ Around(IEnumerable<XYZ> points)
     {
@@ -43,9 +36,9 @@ public class Outline
     public XYZ MinimumPoint { get; }
     public XYZ MaximumPoint { get; }
 
-    /// <summary>True when the two boxes overlap or touch within <paramref name="tolerance"/>.</summary>
-    public bool Intersects(Outline outline, double tolerance) =>
-        MinimumPoint.X - tolerance <= outline.MaximumPoint.X && outline.MinimumPoint.X - tolerance <= MaximumPoint.X
-        && MinimumPoint.Y - tolerance <= outline.MaximumPoint.Y && outline.MinimumPoint.Y - tolerance <= MaximumPoint.Y
-        && MinimumPoint.Z - tolerance <= outline.MaximumPoint.Z && outline.MinimumPoint.Z - tolerance <= MaximumPoint.Z;
+    /// <summary>True when the two boxes overlap or touch.</summary>
+    internal bool Intersects(Outline outline) =>
+        MinimumPoint.X <= outline.MaximumPoint.X && outline.MinimumPoint.X <= MaximumPoint.X
+        && MinimumPoint.Y <= outline.MaximumPoint.Y && outline.MinimumPoint.Y <= MaximumPoint.Y
+        && MinimumPoint.Z <= outline.MaximumPoint.Z && outline.MinimumPoint.Z <= MaximumPoint.Z;
 }

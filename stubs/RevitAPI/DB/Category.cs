@@ -2,7 +2,7 @@
 // category it is asked for, named as Revit names it in English.
 namespace Autodesk.Revit.DB;
 
-public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
+public enum CategoryType { Model, Annotation, Internal }
 
 public class Category
 {

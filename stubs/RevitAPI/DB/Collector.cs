@@ -64,9 +64,7 @@ public class BoundingBoxIntersectsFilter : ElementFilter
     internal override bool Passes(Element element)
     {
         BoundingBoxXYZ box = element.get_BoundingBox(null);
-        if (box == null) return false;
-        BoundingBoxXYZ world = BoundingBoxXYZ.Around(box.WorldCorners());
-        return _outline.Intersects(new Outline(world.Min, world.Max), 0.0);
+        return box != null && _outline.Intersects(new Outline(box.Min, box.Max));
     }
 }
 

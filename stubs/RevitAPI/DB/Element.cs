@@ -36,22 +36,17 @@ public partial class Element
     /// <summary>The level the element is placed on (fill: set it before or after adding).</summary>
     public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
 
-    /// <summary>The element's workset (fill: the id of a workset added with Document.AddWorkset).</summary>
-    public WorksetId WorksetId { get; set; } = WorksetId.InvalidWorksetId;
+    /// <summary>The element's workset: none, the models not being workshared.</summary>
+    public WorksetId WorksetId => WorksetId.InvalidWorksetId;
 
     /// <summary>The element's location (fill: a LocationPoint or LocationCurve).</summary>
     public Location Location { get; set; }
 
-    /// <summary>Fill: the element's type id, answered by GetTypeId.</summary>
-    public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
-
-    public virtual ElementId GetTypeId() => TypeId;
+    /// <summary>No type; a family instance answers its symbol.</summary>
+    public virtual ElementId GetTypeId() => ElementId.InvalidElementId;
 
     /// <summary>Fill: the element's own geometry (solids, meshes, curves) in model coordinates.</summary>
     public List<GeometryObject> GeometryObjects { get; } = new();
-
-    /// <summary>Fill: a model box for an element without geometry; when null the box is computed from the geometry.</summary>
-    public BoundingBoxXYZ BoundingBox { get; set; }
 
     internal virtual BuiltInCategory DefaultCategory => BuiltInCategory.INVALID;
 
@@ -59,30 +54,20 @@ public partial class Element
     public GeometryElement get_Geometry(Options options)
     {
         var list = new List<GeometryObject>();
-        CollectGeometry(list, options ?? new Options());
+        CollectGeometry(list);
         return list.Count == 0 ? null : new GeometryElement(list);
     }
 
-    internal virtual void CollectGeometry(List<GeometryObject> into, Options options)
-    {
-        foreach (var g in GeometryObjects)
-            if (options.IncludeNonVisibleObjects || g.Visibility == Visibility.Visible)
-                into.Add(g);
-    }
+    internal virtual void CollectGeometry(List<GeometryObject> into) => into.AddRange(GeometryObjects);
 
-    /// <summary>The model-space axis-aligned box of all the element's geometry (or the fill box); null when it has none.</summary>
-    public BoundingBoxXYZ get_BoundingBox(View view)
-    {
-        if (BoundingBox != null)
-            return new BoundingBoxXYZ { Min = BoundingBox.Min, Max = BoundingBox.Max, Transform = new Transform(BoundingBox.Transform) };
-        return BoundingBoxXYZ.Around(ExtentPoints());
-    }
+    /// <summary>The model-space axis-aligned box of all the element's geometry; null when it has none.</summary>
+    public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBoxXYZ.Around(ExtentPoints());
 
-    /// <summary>Points whose box is the element's box: all its geometry, visible or not.</summary>
+    /// <summary>Points whose box is the element's box: all its geometry.</summary>
     internal virtual IEnumerable<XYZ> ExtentPoints()
     {
         var list = new List<GeometryObject>();
-        CollectGeometry(list, new Options { IncludeNonVisibleObjects = true });
+        CollectGeometry(list);
         return list.SelectMany(g => g.Points());
     }
 
@@ -96,16 +81,16 @@ public partial class Element
     public Parameter LookupParameter(string name) => AllParameters().FirstOrDefault(p => p.Definition.Name == name);
 
     /// <summary>Fill: gives the element a built-in parameter; the value's type sets the storage type (string, double, int, ElementId).</summary>
-    public Parameter AddParameter(BuiltInParameter builtInParameter, object value, bool isReadOnly = false, ForgeTypeId spec = null) =>
-        AddParameter(new InternalDefinition(builtInParameter.ToString(), builtInParameter, spec), value, isReadOnly, spec);
+    public Parameter AddParameter(BuiltInParameter builtInParameter, object value, bool isReadOnly = false) =>
+        AddParameter(new InternalDefinition(builtInParameter.ToString(), builtInParameter), value, isReadOnly);
 
     /// <summary>Fill: gives the element a named (family or project) parameter.</summary>
-    public Parameter AddParameter(string name, object value, bool isReadOnly = false, ForgeTypeId spec = null) =>
-        AddParameter(new InternalDefinition(name, BuiltInParameter.INVALID, spec), value, isReadOnly, spec);
+    public Parameter AddParameter(string name, object value, bool isReadOnly = false) =>
+        AddParameter(new InternalDefinition(name, BuiltInParameter.INVALID), value, isReadOnly);
 
-    private Parameter AddParameter(Definition definition, object value, bool isReadOnly, ForgeTypeId spec)
+    private Parameter AddParameter(Definition definition, object value, bool isReadOnly)
     {
-        var p = new Parameter(this, definition, Parameter.StorageOf(value), value, isReadOnly, spec);
+        var p = new Parameter(this, definition, Parameter.StorageOf(value), value, isReadOnly);
         _parameters.Add(p);
         return p;
     }
@@ -138,10 +123,8 @@ public abstract class Location { }
 
 public class LocationPoint : Location
 {
-    public LocationPoint(XYZ point, double rotation = 0.0) { Point = point; Rotation = rotation; }
+    public LocationPoint(XYZ point) { Point = point; }
     public XYZ Point { get; }
-    /// <summary>Rotation about Z in radians.</summary>
-    public double Rotation { get; }
 }
 
 public class LocationCurve : Location

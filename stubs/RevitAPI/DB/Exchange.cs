@@ -11,17 +11,16 @@ namespace Autodesk.Revit.DB
         public Transform GetTotalTransform() => new Transform(_total);
     }
 
-    /// <summary>The project base point (IsShared false) or the survey point (IsShared true).</summary>
+    /// <summary>The project base point.</summary>
     public class BasePoint : Element
     {
         /// <summary>Fill: a base point at <paramref name="position"/> in internal coordinates.</summary>
-        public BasePoint(XYZ position, bool isShared = false) { Position = position; IsShared = isShared; }
+        public BasePoint(XYZ position) { Position = position; }
         public XYZ Position { get; }
-        public bool IsShared { get; }
 
         /// <summary>The model's project base point, or null when it has none.</summary>
         public static BasePoint GetProjectBasePoint(Document document) =>
-            document.Elements.OfType<BasePoint>().FirstOrDefault(b => !b.IsShared);
+            document.Elements.OfType<BasePoint>().FirstOrDefault();
     }
 
     public static class ExportUtils
@@ -41,11 +40,11 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum ExportRange { VisibleRegionOfCurrentView, CurrentView, SetOfViews }
-    public enum ImageFileType { BMP, JPEGLossy, JPEGMedium, JPEGSmooth, JPEGLossless, PNG, TARGA, TIFF }
-    public enum ImageResolution { DPI_72, DPI_150, DPI_300, DPI_600 }
-    public enum ZoomFitType { FitToPage, Zoom }
-    public enum FitDirectionType { Horizontal, Vertical }
+    public enum ExportRange { SetOfViews }
+    public enum ImageFileType { PNG }
+    public enum ImageResolution { DPI_150 }
+    public enum ZoomFitType { FitToPage }
+    public enum FitDirectionType { Horizontal }
 
     public class ImageExportOptions
     {
@@ -82,9 +81,7 @@ namespace Autodesk.Revit.DB
             string folder = System.IO.Path.GetDirectoryName(options.FilePath);
             if (string.IsNullOrEmpty(folder) || !System.IO.Directory.Exists(folder))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The folder of FilePath does not exist.");
-            IEnumerable<ElementId> views = options.ExportRange == ExportRange.SetOfViews ? options.Views
-                : ActiveView != null ? new[] { ActiveView.Id } : Array.Empty<ElementId>();
-            foreach (ElementId id in views)
+            foreach (ElementId id in options.Views)
             {
                 View view = GetElement(id) as View ?? throw new Autodesk.Revit.Exceptions.ArgumentException("Id " + id + " is not a view.");
                 Console.WriteLine("[ExportImage] " + view.Name + " -> " + options.FilePath + " (" + options.PixelSize + " px): not rendered by the Revit stand-in");

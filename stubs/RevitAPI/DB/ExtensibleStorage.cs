@@ -2,7 +2,7 @@
 // each element keeps a copy of the entity set on it, in memory, until it is replaced.
 namespace Autodesk.Revit.DB.ExtensibleStorage
 {
-    public enum AccessLevel { Public, Vendor, Application }
+    public enum AccessLevel { Public }
 
     public class Field
     {
@@ -16,12 +16,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     {
         internal FieldBuilder(Field field) { Field = field; }
         internal Field Field { get; }
-        internal string Documentation { get; private set; }
-        public FieldBuilder SetDocumentation(string documentation)
-        {
-            Documentation = documentation;
-            return this;
-        }
+        public FieldBuilder SetDocumentation(string documentation) => this;
     }
 
     public class Schema

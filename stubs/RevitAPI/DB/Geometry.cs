@@ -6,22 +6,18 @@ using System.Collections;
 
 namespace Autodesk.Revit.DB;
 
-public enum Visibility { Visible, Invisible }
-
-public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
+public enum ViewDetailLevel { Coarse, Medium, Fine }
 
 public class Options
 {
     public bool ComputeReferences { get; set; }
+    /// <summary>Ignored: the stand-in's geometry is all visible.</summary>
     public bool IncludeNonVisibleObjects { get; set; }
     public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
 }
 
 public abstract class GeometryObject
 {
-    /// <summary>Fill: Invisible objects are handed out only when Options.IncludeNonVisibleObjects is set.</summary>
-    public Visibility Visibility { get; set; } = Visibility.Visible;
-
     /// <summary>Fill: the graphics style (subcategory) the object is drawn with.</summary>
     public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
 
@@ -33,7 +29,6 @@ public abstract class GeometryObject
 
     internal T CopyStyle<T>(T copy) where T : GeometryObject
     {
-        copy.Visibility = Visibility;
         copy.GraphicsStyleId = GraphicsStyleId;
         return copy;
     }
@@ -199,8 +194,6 @@ public class Mesh : GeometryObject
     {
         _vertices = vertices.ToList();
         _indices = triangleIndices.ToArray();
-        if (_indices.Length % 3 != 0 || _indices.Any(i => i < 0 || i >= _vertices.Count))
-            throw new Autodesk.Revit.Exceptions.ArgumentException("Triangle indices must come in threes and name existing vertices.");
     }
 
     /// <summary>Fill: the material of the whole mesh.</summary>

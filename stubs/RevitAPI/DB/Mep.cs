@@ -28,17 +28,17 @@ namespace Autodesk.Revit.DB
 namespace Autodesk.Revit.DB.Mechanical
 {
     public class Duct : MEPCurve { internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_DuctCurves; }
-    public class FlexDuct : MEPCurve { internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_FlexDuctCurves; }
+    public class FlexDuct : MEPCurve { }
 }
 
 namespace Autodesk.Revit.DB.Plumbing
 {
     public class Pipe : MEPCurve { internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_PipeCurves; }
-    public class FlexPipe : MEPCurve { internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_FlexPipeCurves; }
+    public class FlexPipe : MEPCurve { }
 }
 
 namespace Autodesk.Revit.DB.Electrical
 {
-    public class CableTray : MEPCurve { internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_CableTray; }
-    public class Conduit : MEPCurve { internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Conduit; }
+    public class CableTray : MEPCurve { }
+    public class Conduit : MEPCurve { }
 }

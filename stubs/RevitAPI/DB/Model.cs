@@ -23,12 +23,7 @@ public class Color
 public class ColorWithTransparency
 {
     private readonly uint _red, _green, _blue;
-    public ColorWithTransparency(uint red, uint green, uint blue, uint transparency)
-    {
-        if (red > 255 || green > 255 || blue > 255 || transparency > 255)
-            throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException(red > 255 ? nameof(red) : green > 255 ? nameof(green) : blue > 255 ? nameof(blue) : nameof(transparency));
-        (_red, _green, _blue) = (red, green, blue);
-    }
+    public ColorWithTransparency(uint red, uint green, uint blue, uint transparency) => (_red, _green, _blue) = (red, green, blue);
     public uint GetRed() => _red;
     public uint GetGreen() => _green;
     public uint GetBlue() => _blue;
@@ -64,42 +59,31 @@ public class CurveElement : Element
     internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Lines;
 }
 
-public class ReferencePlane : Element
-{
-    internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_CLines;
-}
+public class ReferencePlane : Element { }
 
 public class ProjectInfo : Element { }
 
-public enum WorksetKind { OtherWorkset, UserWorkset, FamilyWorkset, StandardWorkset, ViewWorkset }
+public enum WorksetKind { UserWorkset }
 
-public class WorksetId : IEquatable<WorksetId>
+public class WorksetId
 {
-    public WorksetId(int id) { IntegerValue = id; }
+    private WorksetId(int id) { IntegerValue = id; }
     public int IntegerValue { get; }
     public static WorksetId InvalidWorksetId => new WorksetId(-1);
-    public bool Equals(WorksetId other) => other is not null && other.IntegerValue == IntegerValue;
-    public override bool Equals(object obj) => Equals(obj as WorksetId);
-    public override int GetHashCode() => IntegerValue;
 }
 
+/// <summary>Shell: the stand-in's models are never workshared, so no workset is ever made.</summary>
 public class Workset
 {
-    internal Workset(WorksetId id, string name, WorksetKind kind, bool isOpen, bool isVisibleByDefault)
-    {
-        Id = id; Name = name; Kind = kind; IsOpen = isOpen; IsVisibleByDefault = isVisibleByDefault;
-    }
-    public WorksetId Id { get; }
-    public string Name { get; }
+    private Workset() { }
     public WorksetKind Kind { get; }
     public bool IsOpen { get; }
     public bool IsVisibleByDefault { get; }
 }
 
+/// <summary>Shell: Document.GetWorksetTable refuses, the models not being workshared.</summary>
 public class WorksetTable
 {
-    private readonly List<Workset> _worksets;
-    internal WorksetTable(List<Workset> worksets) { _worksets = worksets; }
-    /// <summary>The workset with that id, or null.</summary>
-    public Workset GetWorkset(WorksetId id) => _worksets.FirstOrDefault(w => w.Id.Equals(id));
+    private WorksetTable() { }
+    public Workset GetWorkset(WorksetId id) => null;
 }

@@ -6,20 +6,20 @@ using System.Globalization;
 
 namespace Autodesk.Revit.DB;
 
-public enum StorageType { None, Integer, Double, String, ElementId }
+public enum StorageType { Integer, Double, String, ElementId }
 
 public abstract class Definition
 {
-    protected Definition(string name, ForgeTypeId dataType) { Name = name; DataType = dataType; }
+    private readonly ForgeTypeId _dataType;
+    protected Definition(string name, ForgeTypeId dataType) { Name = name; _dataType = dataType; }
     public string Name { get; }
-    internal ForgeTypeId DataType { get; }
-    public ForgeTypeId GetDataType() => DataType;
+    public ForgeTypeId GetDataType() => _dataType;
 }
 
 /// <summary>A built-in or project parameter's definition.</summary>
 public class InternalDefinition : Definition
 {
-    internal InternalDefinition(string name, BuiltInParameter builtInParameter, ForgeTypeId dataType) : base(name, dataType)
+    internal InternalDefinition(string name, BuiltInParameter builtInParameter) : base(name, null)
     {
         BuiltInParameter = builtInParameter;
     }
@@ -51,16 +51,14 @@ public class ExternalDefinitionCreationOptions
 public class Parameter
 {
     private object _value;
-    private readonly ForgeTypeId _spec;
 
-    internal Parameter(Element element, Definition definition, StorageType storageType, object value, bool isReadOnly, ForgeTypeId spec = null)
+    internal Parameter(Element element, Definition definition, StorageType storageType, object value, bool isReadOnly)
     {
         Element = element;
         Definition = definition;
         StorageType = storageType;
         _value = value;
         IsReadOnly = isReadOnly;
-        _spec = spec ?? definition.GetDataType();
     }
 
     public Element Element { get; }
@@ -73,21 +71,13 @@ public class Parameter
     public double AsDouble() => StorageType == StorageType.Double && _value != null ? (double)_value : 0.0;
     public ElementId AsElementId() => StorageType == StorageType.ElementId && _value != null ? (ElementId)_value : ElementId.InvalidElementId;
 
-    /// <summary>The value as the user reads it: lengths in the document's length unit, ids as the element's name.</summary>
+    /// <summary>The value as the user reads it: numbers as they are, ids as the element's name.</summary>
     public string AsValueString()
     {
         if (_value == null) return null;
         switch (StorageType)
         {
-            case StorageType.Double:
-                double v = (double)_value;
-                if (_spec == SpecTypeId.Length && Element.Document != null)
-                {
-                    ForgeTypeId unit = Element.Document.GetUnits().GetFormatOptions(SpecTypeId.Length).GetUnitTypeId();
-                    return UnitUtils.ConvertFromInternalUnits(v, unit).ToString("0.###", CultureInfo.InvariantCulture)
-                        + (unit == UnitTypeId.Millimeters ? " mm" : unit == UnitTypeId.Inches || unit == UnitTypeId.FractionalInches ? "\"" : "'");
-                }
-                return v.ToString("0.###", CultureInfo.InvariantCulture);
+            case StorageType.Double: return ((double)_value).ToString("0.###", CultureInfo.InvariantCulture);
             case StorageType.Integer: return ((int)_value).ToString(CultureInfo.InvariantCulture);
             case StorageType.ElementId: return Element.Document?.GetElement((ElementId)_value)?.Name ?? _value.ToString();
             default: return (string)_value;

@@ -53,9 +53,7 @@ namespace Autodesk.Revit.DB
             _loops.Select(l => (IList<BoundarySegment>)l.Select(c => new BoundarySegment(c)).ToList()).ToList();
 
         /// <summary>Inside the outline (even-odd over all loops) and between the floor and the height.</summary>
-        public bool IsPointInRoom(XYZ point) => IsPointInside(point);
-
-        internal bool IsPointInside(XYZ point)
+        public bool IsPointInRoom(XYZ point)
         {
             double z0 = Bottom;
             if (_loops.Count == 0 || point.Z < z0 || point.Z > z0 + UnboundedHeight) return false;
@@ -97,10 +95,10 @@ namespace Autodesk.Revit.DB
     {
         /// <summary>The room (in the last phase: here, any) whose volume holds <paramref name="point"/>, or null.</summary>
         public Autodesk.Revit.DB.Architecture.Room GetRoomAtPoint(XYZ point) =>
-            Elements.OfType<Autodesk.Revit.DB.Architecture.Room>().FirstOrDefault(r => r.IsPointInside(point));
+            Elements.OfType<Autodesk.Revit.DB.Architecture.Room>().FirstOrDefault(r => r.IsPointInRoom(point));
 
         public Autodesk.Revit.DB.Mechanical.Space GetSpaceAtPoint(XYZ point) =>
-            Elements.OfType<Autodesk.Revit.DB.Mechanical.Space>().FirstOrDefault(s => s.IsPointInside(point));
+            Elements.OfType<Autodesk.Revit.DB.Mechanical.Space>().FirstOrDefault(s => s.IsPointInRoom(point));
     }
 }
 
@@ -120,6 +118,5 @@ namespace Autodesk.Revit.DB.Mechanical
     {
         /// <summary>Fill: see SpatialElement.</summary>
         public Space(double height, params IList<Curve>[] boundaryLoops) : base(height, boundaryLoops) { }
-        internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_MEPSpaces;
     }
 }

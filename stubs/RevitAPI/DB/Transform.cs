@@ -21,18 +21,14 @@ public class Transform
 
     public static Transform CreateTranslation(XYZ vector) => new Transform(vector, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
 
-    /// <summary>Rotation by <paramref name="angle"/> radians about <paramref name="axis"/> through <paramref name="origin"/> (Rodrigues).</summary>
-    public static Transform CreateRotationAtPoint(XYZ axis, double angle, XYZ origin)
+    /// <summary>Rotation by <paramref name="angle"/> radians about <paramref name="axis"/> through the origin (Rodrigues).</summary>
+    public static Transform CreateRotation(XYZ axis, double angle)
     {
         XYZ k = axis.Normalize();
         double c = Math.Cos(angle), s = Math.Sin(angle);
         XYZ Rot(XYZ v) => v * c + k.CrossProduct(v) * s + k * (k.DotProduct(v) * (1 - c));
-        var r = new Transform(XYZ.Zero, Rot(XYZ.BasisX), Rot(XYZ.BasisY), Rot(XYZ.BasisZ));
-        r.Origin = origin - r.OfVector(origin);
-        return r;
+        return new Transform(XYZ.Zero, Rot(XYZ.BasisX), Rot(XYZ.BasisY), Rot(XYZ.BasisZ));
     }
-
-    public static Transform CreateRotation(XYZ axis, double angle) => CreateRotationAtPoint(axis, angle, XYZ.Zero);
 
     public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
     public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
@@ -44,8 +40,8 @@ public class Transform
     public double Determinant => BasisX.DotProduct(BasisY.CrossProduct(BasisZ));
 
     public bool IsIdentity =>
-        Origin.IsAlmostEqualTo(XYZ.Zero) && BasisX.IsAlmostEqualTo(XYZ.BasisX)
-        && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
+        Origin.IsAlmostEqualTo(XYZ.Zero, 1e-9) && BasisX.IsAlmostEqualTo(XYZ.BasisX, 1e-9)
+        && BasisY.IsAlmostEqualTo(XYZ.BasisY, 1e-9) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ, 1e-9);
 
     /// <summary>Orthogonal bases of one common length: no skew, no non-uniform scale.</summary>
     public bool IsConformal

@@ -23,14 +23,9 @@ public static class UnitTypeId
     public static ForgeTypeId FractionalInches => new("autodesk.unit.unit:fractionalInches-1.0.0");
     public static ForgeTypeId Millimeters => new("autodesk.unit.unit:millimeters-1.0.1");
 
-    /// <summary>Feet per unit of each length unit the stand-in knows.</summary>
-    internal static double FeetPer(ForgeTypeId unit)
-    {
-        if (unit == Feet || unit == FeetFractionalInches) return 1.0;
-        if (unit == Inches || unit == FractionalInches) return 1.0 / 12.0;
-        if (unit == Millimeters) return 1.0 / 304.8;
-        throw new Autodesk.Revit.Exceptions.ArgumentException("The stand-in does not convert unit " + unit + ".");
-    }
+    /// <summary>Feet per unit: the stand-in converts millimetres only.</summary>
+    internal static double FeetPer(ForgeTypeId unit) => unit == Millimeters ? 1.0 / 304.8
+        : throw new Autodesk.Revit.Exceptions.ArgumentException("The stand-in does not convert unit " + unit + ".");
 }
 
 public static class SpecTypeId
@@ -54,20 +49,13 @@ public static class UnitUtils
     public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value / UnitTypeId.FeetPer(unitTypeId);
 }
 
-public enum UnitSystem { Metric, Imperial }
-
-/// <summary>A document's display units: one FormatOptions per spec.</summary>
+/// <summary>A document's display units: metric, lengths in millimetres.</summary>
 public class Units
 {
-    private readonly Dictionary<ForgeTypeId, FormatOptions> _options = new();
-
-    public Units(UnitSystem unitSystem)
-    {
-        _options[SpecTypeId.Length] = new FormatOptions(unitSystem == UnitSystem.Metric ? UnitTypeId.Millimeters : UnitTypeId.FeetFractionalInches);
-    }
+    internal Units() { }
 
     public FormatOptions GetFormatOptions(ForgeTypeId specTypeId) =>
-        _options.TryGetValue(specTypeId, out var o) ? o
+        specTypeId == SpecTypeId.Length ? new FormatOptions(UnitTypeId.Millimeters)
         : throw new Autodesk.Revit.Exceptions.ArgumentException("No format options for " + specTypeId + ".");
 }
 

@@ -3,11 +3,11 @@
 // view in a model need a transaction, as in Revit.
 namespace Autodesk.Revit.DB;
 
-public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, Report, DraftingView, Legend, EngineeringPlan, AreaPlan, Section, Detail, Walkthrough, Rendering }
+public enum ViewType { FloorPlan, CeilingPlan, ThreeD, Schedule, DrawingSheet, Legend, EngineeringPlan, AreaPlan }
 
-public enum ViewFamily { Invalid, ThreeDimensional, FloorPlan, CeilingPlan, Elevation, Section }
+public enum ViewFamily { ThreeDimensional }
 
-public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges, Rendering, Realistic }
+public enum DisplayStyle { HLR, ShadingWithEdges }
 
 public class View : Element
 {
@@ -64,7 +64,7 @@ public class ViewSheet : View
 public class ViewPlan : View
 {
     /// <summary>Fill: a plan generated from <paramref name="genLevel"/>.</summary>
-    public ViewPlan(Level genLevel, ViewType viewType = ViewType.FloorPlan) : base(viewType) { GenLevel = genLevel; }
+    public ViewPlan(Level genLevel) : base(ViewType.FloorPlan) { GenLevel = genLevel; }
     public Level GenLevel { get; }
 }
 
@@ -98,14 +98,11 @@ public class View3D : View
     private bool _sectionBoxActive, _locked;
 
     /// <summary>Fill: a 3D view looking as <paramref name="orientation"/> says.</summary>
-    public View3D(ViewOrientation3D orientation, bool isPerspective = false) : base(ViewType.ThreeD)
+    public View3D(ViewOrientation3D orientation) : base(ViewType.ThreeD)
     {
         _orientation = orientation;
         UpDirection = orientation.UpDirection;
-        IsPerspective = isPerspective;
     }
-
-    public bool IsPerspective { get; }
 
     /// <summary>Fill: a locked view keeps its orientation until unlocked.</summary>
     public bool IsLocked { get => _locked; set => _locked = value; }
@@ -133,24 +130,11 @@ public class View3D : View
         UpDirection = newViewOrientation3D.UpDirection;
     }
 
-    /// <summary>
-    /// A new perspective view of the 3D type <paramref name="viewFamilyTypeId"/>, named "3D View n", looking at the
-    /// whole model from the south-east and above, as Revit's default 3D view does.
-    /// </summary>
+    /// <summary>A new perspective view of the 3D type <paramref name="viewFamilyTypeId"/>, at the origin looking north.</summary>
     public static View3D CreatePerspective(Document document, ElementId viewFamilyTypeId)
     {
         if (document.GetElement(viewFamilyTypeId) is not ViewFamilyType { ViewFamily: ViewFamily.ThreeDimensional })
             throw new Autodesk.Revit.Exceptions.ArgumentException("viewFamilyTypeId is not a 3D view family type.");
-        BoundingBoxXYZ extent = BoundingBoxXYZ.Around(document.Elements.Where(e => e is not View)
-            .Select(e => e.get_BoundingBox(null)).Where(b => b != null).SelectMany(b => b.WorldCorners()));
-        XYZ centre = extent == null ? XYZ.Zero : (extent.Min + extent.Max) * 0.5;
-        double reach = extent == null ? 10.0 : Math.Max(10.0, extent.Min.DistanceTo(extent.Max));
-        XYZ forward = new XYZ(-1, 1, -1).Normalize();
-        XYZ up = forward.CrossProduct(XYZ.BasisZ).CrossProduct(forward).Normalize();
-        var view = new View3D(new ViewOrientation3D(centre - forward * reach, up, forward), true) { TypeId = viewFamilyTypeId };
-        int n = 1;
-        while (document.Elements.Any(e => e is View && e.Name == "3D View " + n)) n++;
-        view.Name = "3D View " + n;
-        return document.Create(view);
+        return document.Create(new View3D(new ViewOrientation3D(XYZ.Zero, XYZ.BasisZ, XYZ.BasisY)));
     }
 }

@@ -35,7 +35,6 @@ public class XYZ
         return len < 1e-12 ? new XYZ(0, 0, 0) : this / len;
     }
 
-    public bool IsAlmostEqualTo(XYZ source) => IsAlmostEqualTo(source, 1e-9);
     public bool IsAlmostEqualTo(XYZ source, double tolerance) => DistanceTo(source) <= tolerance;
 
     public override string ToString() => string.Format(System.Globalization.CultureInfo.InvariantCulture, "({0:0.000000000}, {1:0.000000000}, {2:0.000000000})", X, Y, Z);

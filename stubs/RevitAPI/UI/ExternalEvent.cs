@@ -2,7 +2,7 @@
 // always idle, calls it at once on the UIApplication of the session the event was created in.
 namespace Autodesk.Revit.UI;
 
-public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
+public enum ExternalEventRequest { Accepted, Denied }
 
 public interface IExternalEventHandler
 {

@@ -10,12 +10,7 @@ public class UIControlledApplication
     private readonly Dictionary<string, List<RibbonPanel>> _tabs = new();
 
     /// <summary>Fill: the session as the host hands it to each add-in's OnStartup.</summary>
-    public UIControlledApplication(ControlledApplication controlledApplication = null)
-    {
-        ControlledApplication = controlledApplication ?? new ControlledApplication();
-    }
-
-    public ControlledApplication ControlledApplication { get; }
+    public ControlledApplication ControlledApplication { get; } = new ControlledApplication();
 
     /// <summary>Fill: the tabs created so far, in order, for the host to print.</summary>
     public IReadOnlyCollection<string> RibbonTabs => _tabs.Keys.ToList();

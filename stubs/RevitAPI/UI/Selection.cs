@@ -1,13 +1,13 @@
-// Stand-in for Revit's API (Autodesk.Revit.UI.Selection): the user's selection, held in memory, and the user's
-// clicks, which a test or the host queues beforehand; with no click left the user has pressed Esc.
+// Stand-in for Revit's API (Autodesk.Revit.UI.Selection): the user's selection, held in memory. With nobody to
+// click, every pick ends as if the user pressed Esc.
 using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI.Selection
 {
-    public enum ObjectType { Nothing, Element, PointOnElement, Edge, Face, LinkedElement, Subelement }
+    public enum ObjectType { Element, Face }
 
     [Flags]
-    public enum ObjectSnapTypes { None = 0, Endpoints = 1, Midpoints = 2, Nearest = 4, WorkPlaneGrid = 8, Intersections = 16, Centers = 32 }
+    public enum ObjectSnapTypes { Endpoints = 1, Midpoints = 2, Nearest = 4, Intersections = 16 }
 
     public interface ISelectionFilter
     {
@@ -20,12 +20,6 @@ namespace Autodesk.Revit.UI.Selection
         private readonly Document _doc;
         private List<ElementId> _ids = new();
         internal Selection(Document document) { _doc = document; }
-
-        /// <summary>Fill: the points the user will click, in order, for PickPoint.</summary>
-        public Queue<XYZ> PointClicks { get; } = new();
-
-        /// <summary>Fill: the elements (and where on them) the user will click, in order, for PickObject.</summary>
-        public Queue<Reference> ObjectClicks { get; } = new();
 
         public ICollection<ElementId> GetElementIds() => _ids.ToList();
 
@@ -40,21 +34,14 @@ namespace Autodesk.Revit.UI.Selection
         public XYZ PickPoint(ObjectSnapTypes snapSettings, string statusPrompt)
         {
             Console.WriteLine("[PickPoint] " + statusPrompt);
-            return PointClicks.Count > 0 ? PointClicks.Dequeue() : throw Escape();
+            throw Escape();
         }
 
         public Reference PickObject(ObjectType objectType, string statusPrompt) => PickObject(objectType, null, statusPrompt);
 
-        /// <summary>The next click the filter allows; Revit doesn't let the user pick the others.</summary>
         public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt)
         {
             Console.WriteLine("[PickObject] " + statusPrompt);
-            while (ObjectClicks.Count > 0)
-            {
-                Reference r = ObjectClicks.Dequeue();
-                if (selectionFilter == null || selectionFilter.AllowElement(_doc.GetElement(r)))
-                    return r;
-            }
             throw Escape();
         }
 
@@ -64,15 +51,10 @@ namespace Autodesk.Revit.UI.Selection
 
 namespace Autodesk.Revit.DB
 {
-    /// <summary>What a pick points at: an element and the clicked point on it.</summary>
+    /// <summary>What a pick points at: an element and the clicked point on it. No pick succeeds in the stand-in.</summary>
     public class Reference
     {
-        /// <summary>Fill: a click on <paramref name="element"/> at <paramref name="globalPoint"/>.</summary>
-        public Reference(Element element, XYZ globalPoint = null)
-        {
-            ElementId = element.Id;
-            GlobalPoint = globalPoint;
-        }
+        private Reference() { }
         public ElementId ElementId { get; }
         public XYZ GlobalPoint { get; }
     }

@@ -1,7 +1,7 @@
 // Stand-in for Revit's API (TaskDialog): prints the dialog to the console; with nobody to click, it is closed.
 namespace Autodesk.Revit.UI;
 
-public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8 }
+public enum TaskDialogResult { Close = 8 }
 
 public class TaskDialog
 {

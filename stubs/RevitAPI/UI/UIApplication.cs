@@ -102,10 +102,9 @@ namespace Autodesk.Revit.UI
 
 namespace Autodesk.Revit.DB
 {
-    /// <summary>A set of elements, as Revit hands a command the elements to highlight on failure.</summary>
+    /// <summary>A set of elements, as Revit hands a command the elements to highlight on failure: empty in the stand-in.</summary>
     public class ElementSet : System.Collections.IEnumerable
     {
-        private readonly List<Element> _items = new();
-        public System.Collections.IEnumerator GetEnumerator() => _items.GetEnumerator();
+        public System.Collections.IEnumerator GetEnumerator() => Enumerable.Empty<Element>().GetEnumerator();
     }
 }
