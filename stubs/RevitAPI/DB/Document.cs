@@ -9,6 +9,7 @@ public partial class Document
 {
     private readonly Dictionary<long, Element> _elements = new();
     private readonly List<Element> _order = new();
+    private readonly List<Workset> _worksets = new();
     private readonly Guid _episode = Guid.NewGuid();
     private readonly Units _units = new Units();
     private long _nextId = 100000;
@@ -26,14 +27,13 @@ public partial class Document
     public Settings Settings { get; } = new Settings();
     public BindingMap ParameterBindings { get; }
 
-    /// <summary>The stand-in's models are never read-only.</summary>
-    public bool IsReadOnly => false;
+    /// <summary>Fill: a linked or read-only model refuses transactions.</summary>
+    public bool IsReadOnly { get; set; }
 
     /// <summary>Fill: the view the user is looking at.</summary>
     public View ActiveView { get; set; }
 
-    /// <summary>The stand-in's models are never workshared.</summary>
-    public bool IsWorkshared => false;
+    public bool IsWorkshared => _worksets.Count > 0;
 
     public Element GetElement(ElementId id) => id != null && _elements.TryGetValue(id.Value, out var e) ? e : null;
     public Element GetElement(string uniqueId) => _order.FirstOrDefault(e => e.UniqueId == uniqueId);
@@ -41,7 +41,7 @@ public partial class Document
     public Units GetUnits() => _units;
 
     public WorksetTable GetWorksetTable() =>
-        throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not workshared.");
+        IsWorkshared ? new WorksetTable(_worksets) : throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is not workshared.");
 
     /// <summary>
     /// Fill: adds an element to the model, giving it the next id, a unique id and its category (when none is
@@ -58,6 +58,14 @@ public partial class Document
         _elements[id] = element;
         _order.Add(element);
         return element;
+    }
+
+    /// <summary>Fill: adds a user workset; the document becomes workshared.</summary>
+    public Workset AddWorkset(string name, bool isOpen = true, bool isVisibleByDefault = true)
+    {
+        var ws = new Workset(new WorksetId(_worksets.Count + 1), name, WorksetKind.UserWorkset, isOpen, isVisibleByDefault);
+        _worksets.Add(ws);
+        return ws;
     }
 
     /// <summary>Elements in the order they were added.</summary>
@@ -89,6 +97,8 @@ public partial class Document
     {
         if (_undo != null)
             throw new Autodesk.Revit.Exceptions.InvalidOperationException("Starting a new transaction is not permitted: another transaction is open.");
+        if (IsReadOnly)
+            throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document is read-only.");
         _undo = new List<Action>();
     }
 

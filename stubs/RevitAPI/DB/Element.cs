@@ -36,17 +36,22 @@ public partial class Element
     /// <summary>The level the element is placed on (fill: set it before or after adding).</summary>
     public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
 
-    /// <summary>The element's workset: none, the models not being workshared.</summary>
-    public WorksetId WorksetId => WorksetId.InvalidWorksetId;
+    /// <summary>The element's workset (fill: the id of a workset added with Document.AddWorkset).</summary>
+    public WorksetId WorksetId { get; set; } = WorksetId.InvalidWorksetId;
 
     /// <summary>The element's location (fill: a LocationPoint or LocationCurve).</summary>
     public Location Location { get; set; }
 
-    /// <summary>No type; a family instance answers its symbol.</summary>
-    public virtual ElementId GetTypeId() => ElementId.InvalidElementId;
+    /// <summary>Fill: the element's type id, answered by GetTypeId.</summary>
+    public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
+
+    public virtual ElementId GetTypeId() => TypeId;
 
     /// <summary>Fill: the element's own geometry (solids, meshes, curves) in model coordinates.</summary>
     public List<GeometryObject> GeometryObjects { get; } = new();
+
+    /// <summary>Fill: a model box for an element without geometry; when null the box is computed from the geometry.</summary>
+    public BoundingBoxXYZ BoundingBox { get; set; }
 
     internal virtual BuiltInCategory DefaultCategory => BuiltInCategory.INVALID;
 
@@ -54,20 +59,30 @@ public partial class Element
     public GeometryElement get_Geometry(Options options)
     {
         var list = new List<GeometryObject>();
-        CollectGeometry(list);
+        CollectGeometry(list, options ?? new Options());
         return list.Count == 0 ? null : new GeometryElement(list);
     }
 
-    internal virtual void CollectGeometry(List<GeometryObject> into) => into.AddRange(GeometryObjects);
+    internal virtual void CollectGeometry(List<GeometryObject> into, Options options)
+    {
+        foreach (var g in GeometryObjects)
+            if (options.IncludeNonVisibleObjects || g.Visibility == Visibility.Visible)
+                into.Add(g);
+    }
 
-    /// <summary>The model-space axis-aligned box of all the element's geometry; null when it has none.</summary>
-    public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBoxXYZ.Around(ExtentPoints());
+    /// <summary>The model-space axis-aligned box of all the element's geometry (or the fill box); null when it has none.</summary>
+    public BoundingBoxXYZ get_BoundingBox(View view)
+    {
+        if (BoundingBox != null)
+            return new BoundingBoxXYZ { Min = BoundingBox.Min, Max = BoundingBox.Max, Transform = new Transform(BoundingBox.Transform) };
+        return BoundingBoxXYZ.Around(ExtentPoints());
+    }
 
-    /// <summary>Points whose box is the element's box: all its geometry.</summary>
+    /// <summary>Points whose box is the element's box: all its geometry, visible or not.</summary>
     internal virtual IEnumerable<XYZ> ExtentPoints()
     {
         var list = new List<GeometryObject>();
-        CollectGeometry(list);
+        CollectGeometry(list, new Options { IncludeNonVisibleObjects = true });
         return list.SelectMany(g => g.Points());
     }
 
@@ -123,8 +138,10 @@ public abstract class Location { }
 
 public class LocationPoint : Location
 {
-    public LocationPoint(XYZ point) { Point = point; }
+    public LocationPoint(XYZ point, double rotation = 0.0) { Point = point; Rotation = rotation; }
     public XYZ Point { get; }
+    /// <summary>Rotation about Z in radians.</summary>
+    public double Rotation { get; }
 }
 
 public class LocationCurve : Location

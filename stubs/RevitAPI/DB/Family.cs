@@ -36,11 +36,23 @@ public class FamilyInstance : Instance
 {
     private MEPModel _mepModel;
 
-    /// <summary>Fill: an instance of <paramref name="symbol"/> at <paramref name="point"/>.</summary>
-    public FamilyInstance(FamilySymbol symbol, XYZ point) : base(Transform.CreateTranslation(point))
+    /// <summary>Fill: an instance of <paramref name="symbol"/> at <paramref name="point"/>, turned by <paramref name="rotation"/> radians about Z.</summary>
+    public FamilyInstance(FamilySymbol symbol, XYZ point, double rotation = 0.0)
+        : this(symbol, Placement(point, rotation)) { }
+
+    /// <summary>Fill: an instance of <paramref name="symbol"/> placed by <paramref name="placement"/>.</summary>
+    public FamilyInstance(FamilySymbol symbol, Transform placement) : base(placement)
     {
         Symbol = symbol;
-        Location = new LocationPoint(point);
+        Transform t = GetTransform();
+        Location = new LocationPoint(t.Origin, Math.Atan2(t.BasisX.Y, t.BasisX.X));
+    }
+
+    private static Transform Placement(XYZ point, double rotation)
+    {
+        Transform t = Transform.CreateRotation(XYZ.BasisZ, rotation);
+        t.Origin = point;
+        return t;
     }
 
     public FamilySymbol Symbol { get; }
@@ -59,11 +71,13 @@ public class FamilyInstance : Instance
     internal override BuiltInCategory DefaultCategory => Symbol?.Family?.FamilyCategoryKey ?? BuiltInCategory.INVALID;
 
     /// <summary>Own geometry, then the symbol's geometry placed by the instance transform.</summary>
-    internal override void CollectGeometry(List<GeometryObject> into)
+    internal override void CollectGeometry(List<GeometryObject> into, Options options)
     {
-        base.CollectGeometry(into);
-        if (Symbol?.GeometryObjects is { Count: > 0 } symbolGeometry)
-            into.Add(new GeometryInstance(symbolGeometry.ToList(), GetTransform()));
+        base.CollectGeometry(into, options);
+        var symbolGeometry = Symbol?.GeometryObjects
+            .Where(g => options.IncludeNonVisibleObjects || g.Visibility == Visibility.Visible).ToList();
+        if (symbolGeometry is { Count: > 0 })
+            into.Add(new GeometryInstance(symbolGeometry, GetTransform()));
     }
 }
 

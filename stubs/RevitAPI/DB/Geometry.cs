@@ -6,18 +6,22 @@ using System.Collections;
 
 namespace Autodesk.Revit.DB;
 
+public enum Visibility { Visible, Invisible }
+
 public enum ViewDetailLevel { Coarse, Medium, Fine }
 
 public class Options
 {
     public bool ComputeReferences { get; set; }
-    /// <summary>Ignored: the stand-in's geometry is all visible.</summary>
     public bool IncludeNonVisibleObjects { get; set; }
     public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
 }
 
 public abstract class GeometryObject
 {
+    /// <summary>Fill: Invisible objects are handed out only when Options.IncludeNonVisibleObjects is set.</summary>
+    public Visibility Visibility { get; set; } = Visibility.Visible;
+
     /// <summary>Fill: the graphics style (subcategory) the object is drawn with.</summary>
     public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
 
@@ -29,6 +33,7 @@ public abstract class GeometryObject
 
     internal T CopyStyle<T>(T copy) where T : GeometryObject
     {
+        copy.Visibility = Visibility;
         copy.GraphicsStyleId = GraphicsStyleId;
         return copy;
     }

@@ -28,17 +28,17 @@ namespace Autodesk.Revit.DB
 namespace Autodesk.Revit.DB.Mechanical
 {
     public class Duct : MEPCurve { internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_DuctCurves; }
-    public class FlexDuct : MEPCurve { }
+    public class FlexDuct : MEPCurve { internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_FlexDuctCurves; }
 }
 
 namespace Autodesk.Revit.DB.Plumbing
 {
     public class Pipe : MEPCurve { internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_PipeCurves; }
-    public class FlexPipe : MEPCurve { }
+    public class FlexPipe : MEPCurve { internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_FlexPipeCurves; }
 }
 
 namespace Autodesk.Revit.DB.Electrical
 {
-    public class CableTray : MEPCurve { }
-    public class Conduit : MEPCurve { }
+    public class CableTray : MEPCurve { internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_CableTray; }
+    public class Conduit : MEPCurve { internal override BuiltInCategory DefaultCategory => BuiltInCategory.OST_Conduit; }
 }

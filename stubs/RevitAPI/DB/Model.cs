@@ -63,27 +63,35 @@ public class ReferencePlane : Element { }
 
 public class ProjectInfo : Element { }
 
-public enum WorksetKind { UserWorkset }
+public enum WorksetKind { OtherWorkset, UserWorkset, FamilyWorkset, StandardWorkset, ViewWorkset }
 
-public class WorksetId
+public class WorksetId : IEquatable<WorksetId>
 {
-    private WorksetId(int id) { IntegerValue = id; }
+    public WorksetId(int id) { IntegerValue = id; }
     public int IntegerValue { get; }
     public static WorksetId InvalidWorksetId => new WorksetId(-1);
+    public bool Equals(WorksetId other) => other is not null && other.IntegerValue == IntegerValue;
+    public override bool Equals(object obj) => Equals(obj as WorksetId);
+    public override int GetHashCode() => IntegerValue;
 }
 
-/// <summary>Shell: the stand-in's models are never workshared, so no workset is ever made.</summary>
 public class Workset
 {
-    private Workset() { }
+    internal Workset(WorksetId id, string name, WorksetKind kind, bool isOpen, bool isVisibleByDefault)
+    {
+        Id = id; Name = name; Kind = kind; IsOpen = isOpen; IsVisibleByDefault = isVisibleByDefault;
+    }
+    public WorksetId Id { get; }
+    public string Name { get; }
     public WorksetKind Kind { get; }
     public bool IsOpen { get; }
     public bool IsVisibleByDefault { get; }
 }
 
-/// <summary>Shell: Document.GetWorksetTable refuses, the models not being workshared.</summary>
 public class WorksetTable
 {
-    private WorksetTable() { }
-    public Workset GetWorkset(WorksetId id) => null;
+    private readonly List<Workset> _worksets;
+    internal WorksetTable(List<Workset> worksets) { _worksets = worksets; }
+    /// <summary>The workset with that id, or null.</summary>
+    public Workset GetWorkset(WorksetId id) => _worksets.FirstOrDefault(w => w.Id.Equals(id));
 }

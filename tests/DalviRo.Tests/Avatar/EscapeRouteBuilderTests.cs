@@ -55,4 +55,22 @@ public class EscapeRouteBuilderTests
         Assert.Null(RouteBuilder.FromSelection(_uidoc, out error));
         Assert.StartsWith("The selection holds no model or detail lines.", error);
     }
+
+    [Fact]
+    public void Points_clicked_on_the_plan_give_a_route_on_its_level_and_one_click_then_Esc_is_refused()
+    {
+        foreach (var p in new[] { new XYZ(0, 0, 0), new XYZ(10, 0, 0), new XYZ(10, 5, 0) })
+            _uidoc.Selection.PointClicks.Enqueue(p);
+
+        EscapeRoute route = RouteBuilder.Pick(_uidoc, out string error);
+
+        Assert.Null(error);
+        double z = 12 + M(0.05);
+        Assert.Equal(new[] { new Vec3(0, 0, z), new Vec3(10, 0, z), new Vec3(10, 5, z) }, route.Points);
+        Assert.Equal(("Level 2", _level.Id.Value), (route.LevelName, route.LevelId));
+
+        _uidoc.Selection.PointClicks.Enqueue(new XYZ(3, 3, 0));
+        Assert.Null(RouteBuilder.Pick(_uidoc, out error));
+        Assert.Equal("An escape route needs at least two points.", error);
+    }
 }

@@ -108,4 +108,35 @@ public class IntersectionEngineTests
         Assert.Equal(new[] { room.Id, sleeve.Id }, Found(excludeRooms: false, familyNameFilter: ""));
         Assert.Empty(Found(excludeRooms: true, familyNameFilter: "bwic"));
     }
+
+    [Fact]
+    public void Hidden_worksets_turned_openings_and_non_visible_opening_solids_are_honoured()
+    {
+        static BwicIntersectionResult Find(BwicModel model, Element bwic) =>
+            Assert.Single(IntersectionEngine.FindIntersections(model.Doc, new RunOptions { SelectedBwicInstanceIds = new[] { bwic.Id }, Mode = RunMode.Import }));
+
+        // A duct on a user workset that is open but hidden by default is skipped and counted.
+        var model = new BwicModel();
+        var bwic = model.Place(model.Opening);
+        var shown = model.Run(new Duct(), y: 0);
+        shown.WorksetId = model.Doc.AddWorkset("MEP").Id;
+        model.Run(new Duct(), y: 0).WorksetId = model.Doc.AddWorkset("Hidden MEP", isVisibleByDefault: false).Id;
+        var result = Find(model, bwic);
+        Assert.Equal((shown.Id, 1), (Assert.Single(result.IntersectingElements).ElementId, result.HiddenWorksetSkipped));
+
+        // An opening turned 45 degrees: a duct in the corner of its world box is off the slot.
+        model = new BwicModel();
+        var turned = model.Doc.Add(new FamilyInstance(model.Opening, XYZ.Zero, Math.PI / 4) { LevelId = model.Level.Id });
+        var through = model.Run(new Duct(), y: 0);
+        model.Box(new Duct(), new XYZ(-5, 1.2, -0.1), new XYZ(-1.2, 1.4, 0.1));
+        Assert.Equal(new[] { through.Id }, Find(model, turned).IntersectingElements.Select(e => e.ElementId));
+
+        // An opening whose only solid is an invisible void still finds the duct through it.
+        model = new BwicModel();
+        var voidOpening = model.Symbol("BWIC Void", BuiltInCategory.OST_GenericModel);
+        voidOpening.GeometryObjects[0].Visibility = Visibility.Invisible;
+        var duct = model.Run(new Duct(), y: 0);
+        result = Find(model, model.Place(voidOpening));
+        Assert.Equal(("void/non-visible solids", duct.Id), (result.GeometryStrategy, Assert.Single(result.IntersectingElements).ElementId));
+    }
 }
