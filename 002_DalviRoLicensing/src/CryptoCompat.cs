@@ -32,6 +32,6 @@ namespace DalviRo.Licensing
 
         /// <summary>Compares two byte arrays in time that does not depend on where they differ.</summary>
         public static bool FixedTimeEquals(byte[] left, byte[] right) =>
-            left != null && right != null && CryptographicOperations.FixedTimeEquals(left, right);
+            CryptographicOperations.FixedTimeEquals(left, right);
     }
 }

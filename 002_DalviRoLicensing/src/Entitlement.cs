@@ -73,11 +73,6 @@ namespace DalviRo.Licensing
                 ? rows
                 : (int?)null;
 
-            if (status == null && rowLimit == null)
-            {
-                return Unlimited(licenseType);
-            }
-
             // A trial state this build does not know is not taken as a paid licence: it reads
             // as an ended trial, which the server can only lift by signing a known state.
             var trialStatus = status == null

@@ -85,8 +85,7 @@ namespace DalviRo.Licensing
                 return failure(LicenseResultCode.NetworkError, "The licence server did not answer in time.");
             }
 
-            return JsonConvert.DeserializeObject<T>(json)
-                   ?? failure(LicenseResultCode.ServerError, "The licence server sent an empty answer.");
+            return JsonConvert.DeserializeObject<T>(json);
         }
     }
 }

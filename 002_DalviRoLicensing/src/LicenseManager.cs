@@ -29,9 +29,8 @@ namespace DalviRo.Licensing
         {
             _productId = productId;
             _pluginVersion = pluginVersion;
-            // The config is loaded by file name alone, so it is resolved against whatever the
-            // process's current directory or loader search rules make of that name; every product
-            // in the process reads the same file.
+            // The config is loaded by file name alone and looked for beside the licensing DLL;
+            // every product in the process reads the same file.
             _config = LicenseConfigLoader.Load("raldalia-license-config.json");
             _client = new LicenseClient(_config);
             _validator = new TokenValidator(_config);

@@ -83,15 +83,8 @@ namespace DalviRo.Licensing.Telemetry
             panel.Children.Add(Text("Nothing recorded names your files, your projects or the people who worked on them. You can change this at any time from Help."));
 
             var window = BuildWindow(productName + " — Usage and diagnostic data", panel, ownerHwnd, out var buttons);
-            var settings = new Button { Content = "Settings…", Width = 90, Height = 28, Margin = new Thickness(0, 0, 8, 0) };
-            settings.Click += (_, _) =>
-            {
-                window.Close();
-                Show(store, productName, ownerHwnd);
-            };
             var ok = new Button { Content = "OK", Width = 80, Height = 28, IsDefault = true, IsCancel = true };
             ok.Click += (_, _) => window.Close();
-            buttons.Children.Add(settings);
             buttons.Children.Add(ok);
             window.ShowDialog();
         }

@@ -96,25 +96,9 @@ namespace DalviRo.Avatar.Escape
         /// </summary>
         private static string Sheet(EscapeSimulation sim)
         {
-            var b = new StringBuilder(16 * 1024);
-            b.Append("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>");
-            b.Append("<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\">");
-            b.Append("<sheetPr><pageSetUpPr fitToPage=\"1\"/></sheetPr>");
-            b.Append("<sheetViews><sheetView showGridLines=\"0\" workbookViewId=\"0\">");
             // Freezes rows 1 to HeaderRow so the cards and headers stay in view while scrolling.
             // The scrolling pane starts at A8.
-            b.Append("<pane ySplit=\"" + HeaderRow + "\" topLeftCell=\"A" + (HeaderRow + 1) +
-                     "\" activePane=\"bottomLeft\" state=\"frozen\"/>");
-            b.Append("</sheetView></sheetViews>");
-            b.Append("<sheetFormatPr defaultRowHeight=\"15\"/>");
-            b.Append("<cols>");
-            for (int c = 0; c < Widths.Length; c++)
-            {
-                b.Append("<col min=\"" + (c + 1) + "\" max=\"" + (c + 1) + "\" width=\"" +
-                         Widths[c].ToString(CultureInfo.InvariantCulture) + "\" customWidth=\"1\"/>");
-            }
-            b.Append("</cols>");
-            b.Append("<sheetData>");
+            StringBuilder b = ExcelTheme.SheetStart(HeaderRow, Widths);
 
             ExcelTheme.Band(b, 1, ColumnCount, 2, "ESCAPE  SIMULATION", 34.0);
             ExcelTheme.Band(b, 2, ColumnCount, 3, Subtitle(sim), 18.0);

@@ -1,4 +1,5 @@
 using System;
+using DalviRo.Avatar.Core;
 
 namespace DalviRo.Avatar.Escape
 {
@@ -88,7 +89,7 @@ namespace DalviRo.Avatar.Escape
             if (a <= Eps)
             {
                 s = 0;
-                t = Clamp01(f / e);
+                t = AvatarUnits.Clamp(f / e, 0, 1);
             }
             else
             {
@@ -96,24 +97,22 @@ namespace DalviRo.Avatar.Escape
                 if (e <= Eps)
                 {
                     t = 0;
-                    s = Clamp01(-c / a);
+                    s = AvatarUnits.Clamp(-c / a, 0, 1);
                 }
                 else
                 {
                     double b = d1x * d2x + d1y * d2y + d1z * d2z;
                     double denom = a * e - b * b;
                     // Parallel segments: any s will do, so start from p0 and let t settle it.
-                    s = denom > Eps ? Clamp01((b * f - c * e) / denom) : 0;
+                    s = denom > Eps ? AvatarUnits.Clamp((b * f - c * e) / denom, 0, 1) : 0;
                     t = (b * s + f) / e;
-                    if (t < 0) { t = 0; s = Clamp01(-c / a); }
-                    else if (t > 1) { t = 1; s = Clamp01((b - c) / a); }
+                    if (t < 0) { t = 0; s = AvatarUnits.Clamp(-c / a, 0, 1); }
+                    else if (t > 1) { t = 1; s = AvatarUnits.Clamp((b - c) / a, 0, 1); }
                 }
             }
             return Dist2(p0x + d1x * s, p0y + d1y * s, p0z + d1z * s,
                          q0x + d2x * t, q0y + d2y * t, q0z + d2z * t);
         }
-
-        private static double Clamp01(double v) { return v < 0 ? 0 : (v > 1 ? 1 : v); }
 
         private static double Dist2(double ax, double ay, double az, double bx, double by, double bz)
         {

@@ -69,7 +69,7 @@ namespace DalviRo.Avatar.Escape
         {
             get
             {
-                if (Points == null || Points.Count == 0) return Strings.EscapeRouteEmpty;
+                if (Points.Count == 0) return Strings.EscapeRouteEmpty;
                 if (Points.Count < 2) return Strings.EscapeRouteTooFewPoints;
                 if (LengthFeet < MinLength) return Strings.EscapeRouteTooShort;
                 foreach (Vec3 p in Points)

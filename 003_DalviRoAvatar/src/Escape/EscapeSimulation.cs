@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using DalviRo.Avatar.Core;
 using DalviRo.Avatar.Review;
 
@@ -31,10 +30,7 @@ namespace DalviRo.Avatar.Escape
         public EscapeStatus Status;
         public List<EscapeClashEvent> Clashes = new List<EscapeClashEvent>();
 
-        public static string UtcNow()
-        {
-            return DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
-        }
+        public static string UtcNow() => ReviewDocument.UtcNow();
 
         public double DistanceMeters => AvatarUnits.ToMeters(DistanceFeet);
         public double NominalSpeedMetersPerSecond => AvatarUnits.ToMeters(NominalSpeedFeetPerSecond);
@@ -54,7 +50,7 @@ namespace DalviRo.Avatar.Escape
             {
                 var keys = new HashSet<long>();
                 foreach (EscapeClashEvent c in Clashes)
-                    if (c != null) keys.Add(c.Key);
+                    keys.Add(c.Key);
                 return keys.Count;
             }
         }

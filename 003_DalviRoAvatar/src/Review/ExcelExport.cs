@@ -52,7 +52,6 @@ namespace DalviRo.Avatar.Review
         /// <summary>Writes the workbook, replacing any file at the same path.</summary>
         public static void Write(string path, IList<Markup> markups, string modelName)
         {
-            if (markups == null) throw new ArgumentNullException(nameof(markups));
             using (var stream = new FileStream(path, FileMode.Create, FileAccess.Write))
             using (var zip = new ZipArchive(stream, ZipArchiveMode.Create))
             {
@@ -70,21 +69,7 @@ namespace DalviRo.Avatar.Review
         private static string Sheet(IList<Markup> markups, string modelName)
         {
             int columns = Headers.Length;
-            var b = new StringBuilder(16 * 1024);
-            b.Append("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>");
-            b.Append("<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\">");
-            b.Append("<sheetPr><pageSetUpPr fitToPage=\"1\"/></sheetPr>");
-            b.Append("<sheetViews><sheetView showGridLines=\"0\" workbookViewId=\"0\">");
-            b.Append("<pane ySplit=\"" + HeaderRow + "\" topLeftCell=\"A" + (HeaderRow + 1) +
-                     "\" activePane=\"bottomLeft\" state=\"frozen\"/>");
-            b.Append("</sheetView></sheetViews>");
-            b.Append("<sheetFormatPr defaultRowHeight=\"15\"/>");
-            b.Append("<cols>");
-            for (int c = 0; c < Widths.Length; c++)
-                b.Append("<col min=\"" + (c + 1) + "\" max=\"" + (c + 1) + "\" width=\"" +
-                         Widths[c].ToString(CultureInfo.InvariantCulture) + "\" customWidth=\"1\"/>");
-            b.Append("</cols>");
-            b.Append("<sheetData>");
+            StringBuilder b = ExcelTheme.SheetStart(HeaderRow, Widths);
 
             ExcelTheme.Band(b, 1, columns, 2, Strings.ExcelMarkupsTitle, 34.0);
             ExcelTheme.Band(b, 2, columns, 3, Summary(markups, modelName), 18.0);
@@ -98,7 +83,6 @@ namespace DalviRo.Avatar.Review
             int row = HeaderRow + 1;
             foreach (Markup m in markups)
             {
-                if (m == null) continue;
                 bool alt = row % 2 == 0;
                 string r = row.ToString(CultureInfo.InvariantCulture);
                 b.Append("<row r=\"" + r + "\">");
@@ -138,7 +122,6 @@ namespace DalviRo.Avatar.Review
             int total = 0, open = 0, progress = 0, resolved = 0, critical = 0;
             foreach (Markup m in markups)
             {
-                if (m == null) continue;
                 total++;
                 if (m.Status == MarkupStatus.Open) open++;
                 else if (m.Status == MarkupStatus.InProgress || m.Status == MarkupStatus.Assigned) progress++;

@@ -181,6 +181,30 @@ namespace DalviRo.Avatar.Review
         }
 
         /// <summary>
+        /// The sheet's opening up to sheetData: fit to one page wide, no grid lines, rows 1 to
+        /// headerRow frozen, and the column widths.
+        /// </summary>
+        public static StringBuilder SheetStart(int headerRow, double[] widths)
+        {
+            var b = new StringBuilder(16 * 1024);
+            b.Append("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>");
+            b.Append("<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\">");
+            b.Append("<sheetPr><pageSetUpPr fitToPage=\"1\"/></sheetPr>");
+            b.Append("<sheetViews><sheetView showGridLines=\"0\" workbookViewId=\"0\">");
+            b.Append("<pane ySplit=\"" + headerRow + "\" topLeftCell=\"A" + (headerRow + 1) +
+                     "\" activePane=\"bottomLeft\" state=\"frozen\"/>");
+            b.Append("</sheetView></sheetViews>");
+            b.Append("<sheetFormatPr defaultRowHeight=\"15\"/>");
+            b.Append("<cols>");
+            for (int c = 0; c < widths.Length; c++)
+                b.Append("<col min=\"" + (c + 1) + "\" max=\"" + (c + 1) + "\" width=\"" +
+                         widths[c].ToString(CultureInfo.InvariantCulture) + "\" customWidth=\"1\"/>");
+            b.Append("</cols>");
+            b.Append("<sheetData>");
+            return b;
+        }
+
+        /// <summary>
         /// A full-width coloured row: the text in column A, which runs on over the empty styled
         /// cells beside it.
         /// </summary>

@@ -13,9 +13,6 @@ namespace DalviRo.Avatar.UI
     /// </summary>
     internal sealed class ChoiceWindow : Window
     {
-        private static readonly Color Panel = Color.FromRgb(0x16, 0x1A, 0x22);
-        private static readonly Color Edge = Color.FromRgb(0x2E, 0x35, 0x43);
-        private static readonly Color Accent = Color.FromRgb(0x4F, 0x9D, 0xE0);
         private static readonly Color Muted = Color.FromRgb(0x8A, 0x94, 0xA6);
         private static readonly Color Row = Color.FromRgb(0x1D, 0x22, 0x2C);
         private static readonly Color RowOver = Color.FromRgb(0x25, 0x2C, 0x39);
@@ -43,7 +40,7 @@ namespace DalviRo.Avatar.UI
             SizeToContent = SizeToContent.Height;
             ResizeMode = ResizeMode.NoResize;
             ShowInTaskbar = false;
-            Background = new SolidColorBrush(Panel);
+            Background = new SolidColorBrush(WindowKit.Panel);
             UseLayoutRounding = true;
             // An owned dialog opens over the window that asked and stays above it.
             if (owner != null) { Owner = owner; WindowStartupLocation = WindowStartupLocation.CenterOwner; }
@@ -84,7 +81,7 @@ namespace DalviRo.Avatar.UI
                     Margin = new Thickness(0, 6, 0, 0),
                     Foreground = Brushes.White,
                     Background = new SolidColorBrush(Row),
-                    BorderBrush = new SolidColorBrush(Edge),
+                    BorderBrush = new SolidColorBrush(WindowKit.Line),
                     HorizontalAlignment = HorizontalAlignment.Right,
                     Cursor = Cursors.Hand
                 };
@@ -101,7 +98,7 @@ namespace DalviRo.Avatar.UI
             inner.Children.Add(new TextBlock
             {
                 Text = label,
-                Foreground = new SolidColorBrush(Accent),
+                Foreground = new SolidColorBrush(WindowKit.Accent),
                 FontSize = 13.5,
                 FontWeight = FontWeights.SemiBold
             });
@@ -119,7 +116,7 @@ namespace DalviRo.Avatar.UI
             Border b = new Border
             {
                 Background = new SolidColorBrush(Row),
-                BorderBrush = new SolidColorBrush(Edge),
+                BorderBrush = new SolidColorBrush(WindowKit.Line),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(6),
                 Padding = new Thickness(14, 10, 14, 11),

@@ -35,20 +35,12 @@ namespace DalviRo.Avatar.UI
         public static bool AnyOpen => _open.Count > 0;
 
         /// <summary>
-        /// Opens the report of <paramref name="sim"/>, or brings forward the one already showing
-        /// it. Called from the history of the Escape window and when a run ends.
+        /// Opens the report of <paramref name="sim"/>. Called from the history of the Escape window
+        /// and when a run ends.
         /// </summary>
         public static void Open(IntPtr ownerHandle, RevitQueryHandler handler, EscapeSimulation sim)
         {
             if (sim == null) return;
-            foreach (EscapeReportWindow w in _open)
-            {
-                if (w._sim == sim || (!string.IsNullOrEmpty(sim.Id) && w._sim.Id == sim.Id))
-                {
-                    try { w.Activate(); } catch { }
-                    return;
-                }
-            }
             var report = new EscapeReportWindow(ownerHandle, handler, sim);
             report.Show();
             report.Activate();

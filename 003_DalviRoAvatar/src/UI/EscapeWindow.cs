@@ -191,7 +191,6 @@ namespace DalviRo.Avatar.UI
             root.Children.Add(header);
             _history = Table();
             _history.Height = 190;
-            _history.MouseDoubleClick += (s, e) => Log.Guard("Escape report", ViewReport);
             root.Children.Add(_history);
             _noHistory = Text(Strings.EscapeNoHistory, 12, new Thickness(8, 8, 8, 0));
             root.Children.Add(_noHistory);

@@ -77,7 +77,6 @@ namespace DalviRo.Avatar.UI
             root.Children.Add(header);
 
             _list = Table();
-            _list.MouseDoubleClick += (s, e) => Log.Guard("Markups show", ShowInModel);
             Grid.SetRow(_list, 2);
             root.Children.Add(_list);
 

@@ -225,8 +225,8 @@ namespace DalviRo.Avatar.UI
         }
 
         /// <summary>
-        /// WPF has no folder dialog of its own, so a save dialog is shown and only the folder of
-        /// the name given is kept, as its title tells the user.
+        /// A save dialog is shown and only the folder of the name given is kept, as its title
+        /// tells the user.
         /// </summary>
         private void ChooseFolder()
         {

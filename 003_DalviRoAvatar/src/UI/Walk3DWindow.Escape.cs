@@ -62,7 +62,7 @@ namespace DalviRo.Avatar.UI
                 FontFamily = new FontFamily("Consolas"),
                 Margin = new Thickness(0, 6, 0, 0)
             };
-            Button stop = SideButton(Strings.VideoExportCancel, Panel, new Thickness(0, 10, 0, 0));
+            Button stop = SideButton(Strings.VideoExportCancel, WindowKit.Panel, new Thickness(0, 10, 0, 0));
             stop.Click += (s, e) => { if (_videoWriter != null) EndVideo(true); };
             _videoCard = SideCard(Strings.VideoExportTitle,
                 WindowKit.Text(Strings.VideoExportWait, 11, new Thickness(0, 0, 0, 8)), _videoBar, _videoProgress, stop);

@@ -290,7 +290,7 @@ namespace DalviRo.Avatar.UI
                 ResizeMode = ResizeMode.NoResize,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 ShowInTaskbar = false,
-                Background = new SolidColorBrush(Panel)
+                Background = new SolidColorBrush(WindowKit.Panel)
             };
             StackPanel root = new StackPanel { Margin = new Thickness(20) };
             w.Content = root;
@@ -366,7 +366,7 @@ namespace DalviRo.Avatar.UI
             return new TextBlock
             {
                 Text = text,
-                Foreground = new SolidColorBrush(Muted),
+                Foreground = new SolidColorBrush(WindowKit.Muted),
                 FontSize = 11,
                 Margin = new Thickness(0, 8, 0, 3)
             };

@@ -27,10 +27,7 @@ namespace DalviRo.Avatar.UI
     /// </summary>
     internal sealed partial class Walk3DWindow : Window
     {
-        private static readonly Color Panel = Color.FromRgb(22, 26, 34);
         private static readonly Color Card = Color.FromRgb(28, 33, 43);
-        private static readonly Color Line = Color.FromRgb(46, 53, 67);
-        private static readonly Color Muted = Color.FromRgb(134, 144, 162);
 
         /// <summary>How far a click looks for an element, the same reach the inspector allows.</summary>
         private static readonly double PickReach = ElementInspector.MaxPickDistance;
@@ -229,7 +226,7 @@ namespace DalviRo.Avatar.UI
                 Content = side,
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
                 HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
-                Background = new SolidColorBrush(Panel)
+                Background = new SolidColorBrush(WindowKit.Panel)
             };
             Grid.SetColumn(scroll, 1);
             root.Children.Add(scroll);
@@ -253,7 +250,7 @@ namespace DalviRo.Avatar.UI
                 Margin = margin,
                 Background = new SolidColorBrush(back),
                 Foreground = Brushes.White,
-                BorderBrush = new SolidColorBrush(Line),
+                BorderBrush = new SolidColorBrush(WindowKit.Line),
                 BorderThickness = new Thickness(1),
                 FontSize = 11.5,
                 Cursor = Cursors.Hand
@@ -289,12 +286,12 @@ namespace DalviRo.Avatar.UI
             _info = new TextBlock
             {
                 Text = Strings.NothingUnderCrosshair,
-                Foreground = new SolidColorBrush(Muted),
+                Foreground = new SolidColorBrush(WindowKit.Muted),
                 FontSize = 11,
                 FontFamily = new FontFamily("Consolas"),
                 TextWrapping = TextWrapping.Wrap
             };
-            _selectInRevit = SideButton(Strings.SelectInRevit, Panel, new Thickness(0, 10, 0, 0));
+            _selectInRevit = SideButton(Strings.SelectInRevit, WindowKit.Panel, new Thickness(0, 10, 0, 0));
             _selectInRevit.IsEnabled = false;
             _selectInRevit.Click += (s, e) => _handler.QueueSelectInRevit(_pickedId, _pickedLink);
             return SideCard(Strings.ElementPanelTitle, _info, _selectInRevit);
@@ -305,7 +302,7 @@ namespace DalviRo.Avatar.UI
             return new TextBlock
             {
                 Text = Strings.HelpText,
-                Foreground = new SolidColorBrush(Muted),
+                Foreground = new SolidColorBrush(WindowKit.Muted),
                 FontSize = 10.5,
                 FontFamily = new FontFamily("Consolas"),
                 Margin = new Thickness(14, 16, 16, 16)

@@ -8,8 +8,6 @@ namespace Autodesk.Revit.ApplicationServices
     /// <summary>The Revit session as a command sees it.</summary>
     public class Application
     {
-        public string VersionNumber => "2027";
-
         /// <summary>The shared-parameter file path; empty until set.</summary>
         public string SharedParametersFilename { get; set; } = string.Empty;
 

@@ -61,9 +61,9 @@ public partial class Document
     }
 
     /// <summary>Fill: adds a user workset; the document becomes workshared.</summary>
-    public Workset AddWorkset(string name, bool isOpen = true, bool isVisibleByDefault = true)
+    public Workset AddWorkset(string name, bool isOpen = true, bool isVisibleByDefault = true, WorksetKind kind = WorksetKind.UserWorkset)
     {
-        var ws = new Workset(new WorksetId(_worksets.Count + 1), name, WorksetKind.UserWorkset, isOpen, isVisibleByDefault);
+        var ws = new Workset(new WorksetId(_worksets.Count + 1), name, kind, isOpen, isVisibleByDefault);
         _worksets.Add(ws);
         return ws;
     }
@@ -72,10 +72,10 @@ public partial class Document
     internal IEnumerable<Element> Elements => _order;
 
     /// <summary>Element created through an API member (DataStorage.Create…): needs a transaction, undone on roll-back.</summary>
-    internal T Create<T>(T element, BuiltInCategory category = BuiltInCategory.INVALID) where T : Element
+    internal T Create<T>(T element) where T : Element
     {
         Modifying(() => Remove(element));
-        return Add(element, category);
+        return Add(element);
     }
 
     private void Remove(Element element)

@@ -8,9 +8,6 @@ public class ElementId : IEquatable<ElementId>
 
     public long Value { get; }
 
-    /// <summary>The id as a 32-bit integer, as older callers read it.</summary>
-    public int IntegerValue => (int)Value;
-
     public static ElementId InvalidElementId => new ElementId(-1);
 
     public bool Equals(ElementId other) => other is not null && Value == other.Value;

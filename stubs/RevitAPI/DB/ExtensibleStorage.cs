@@ -24,10 +24,9 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         private static readonly Dictionary<Guid, Schema> Registered = new();
         private readonly List<Field> _fields;
 
-        internal Schema(Guid guid, string name, List<Field> fields) { GUID = guid; SchemaName = name; _fields = fields; }
+        internal Schema(Guid guid, List<Field> fields) { GUID = guid; _fields = fields; }
 
         public Guid GUID { get; }
-        public string SchemaName { get; }
 
         /// <summary>The session's schema with that guid, or null.</summary>
         public static Schema Lookup(Guid guid)
@@ -78,7 +77,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public Schema Finish()
         {
             if (string.IsNullOrEmpty(_name)) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The schema has no name.");
-            return Schema.Register(new Schema(_guid, _name, _fields.Select(f => f.Field).ToList()));
+            return Schema.Register(new Schema(_guid, _fields.Select(f => f.Field).ToList()));
         }
     }
 

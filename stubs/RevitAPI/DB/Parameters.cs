@@ -113,7 +113,7 @@ public class ParameterSet : IEnumerable
     public IEnumerator GetEnumerator() => _items.GetEnumerator();
 }
 
-public class CategorySet : IEnumerable
+public class CategorySet
 {
     private readonly List<Category> _items = new();
     public bool Insert(Category category)
@@ -123,7 +123,6 @@ public class CategorySet : IEnumerable
         return true;
     }
     public bool Contains(Category category) => category != null && _items.Any(c => c.Id == category.Id);
-    public IEnumerator GetEnumerator() => _items.GetEnumerator();
 }
 
 public abstract class Binding { }
@@ -173,7 +172,6 @@ public class DefinitionBindingMapIterator
     public void Reset() => _index = -1;
     public bool MoveNext() => ++_index < _items.Count;
     public Definition Key => _items[_index].Definition;
-    public object Current => _items[_index].Binding;
 }
 
 /// <summary>

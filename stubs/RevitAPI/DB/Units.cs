@@ -49,13 +49,16 @@ public static class UnitUtils
     public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value / UnitTypeId.FeetPer(unitTypeId);
 }
 
-/// <summary>A document's display units: metric, lengths in millimetres.</summary>
+/// <summary>A document's display units: lengths in millimetres unless another unit is filled in.</summary>
 public class Units
 {
     internal Units() { }
 
+    /// <summary>Fill: the unit the model's lengths are shown in.</summary>
+    public ForgeTypeId LengthUnit { get; set; } = UnitTypeId.Millimeters;
+
     public FormatOptions GetFormatOptions(ForgeTypeId specTypeId) =>
-        specTypeId == SpecTypeId.Length ? new FormatOptions(UnitTypeId.Millimeters)
+        specTypeId == SpecTypeId.Length ? new FormatOptions(LengthUnit)
         : throw new Autodesk.Revit.Exceptions.ArgumentException("No format options for " + specTypeId + ".");
 }
 

@@ -19,7 +19,6 @@ public class XYZ
     public static XYZ operator -(XYZ a, XYZ b) => new XYZ(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static XYZ operator -(XYZ a) => new XYZ(-a.X, -a.Y, -a.Z);
     public static XYZ operator *(XYZ a, double s) => new XYZ(a.X * s, a.Y * s, a.Z * s);
-    public static XYZ operator *(double s, XYZ a) => a * s;
     public static XYZ operator /(XYZ a, double s) => new XYZ(a.X / s, a.Y / s, a.Z / s);
 
     public double DotProduct(XYZ source) => X * source.X + Y * source.Y + Z * source.Z;

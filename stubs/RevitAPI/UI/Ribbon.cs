@@ -85,16 +85,9 @@ public class PushButtonData : RibbonItemData
 
 public class RibbonItem
 {
-    internal RibbonItem(RibbonItemData data)
-    {
-        Name = data.Name;
-        ToolTip = data.ToolTip;
-        LongDescription = data.LongDescription;
-    }
+    internal RibbonItem(RibbonItemData data) { Name = data.Name; }
     public string Name { get; }
     public string ItemText { get; set; }
-    public string ToolTip { get; set; }
-    public string LongDescription { get; set; }
 }
 
 /// <summary>A button that runs an IExternalCommand: AssemblyName and ClassName tell the host which.</summary>

@@ -102,9 +102,6 @@ namespace Autodesk.Revit.UI
 
 namespace Autodesk.Revit.DB
 {
-    /// <summary>A set of elements, as Revit hands a command the elements to highlight on failure: empty in the stand-in.</summary>
-    public class ElementSet : System.Collections.IEnumerable
-    {
-        public System.Collections.IEnumerator GetEnumerator() => Enumerable.Empty<Element>().GetEnumerator();
-    }
+    /// <summary>A set of elements, as Revit hands a command the elements to highlight on failure.</summary>
+    public class ElementSet { }
 }

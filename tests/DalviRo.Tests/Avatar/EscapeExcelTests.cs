@@ -57,7 +57,6 @@ public class EscapeExcelTests
                 Title = "Duct < beam & slab", Comment = "Clearance 1.9 m",
                 Element = new ElementRef { ElementId = 88, Category = "Ducts", Name = "Round duct", LinkName = "MEP.rvt" },
             },
-            null,
             new Markup { Id = "MK-002", Status = MarkupStatus.Resolved, Title = "Free note" },
         };
         string path = Path.Combine(_folder, "markups.xlsx");

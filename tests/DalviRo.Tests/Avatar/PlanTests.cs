@@ -32,17 +32,20 @@ public class PlanTests
     }
 
     [Fact]
-    public void Room_finder_orders_numbers_by_value_and_finds_the_middle_of_an_L_shaped_room()
+    public void Room_finder_orders_numbers_by_value_finds_the_middle_of_an_L_shaped_room_and_gives_areas_in_the_project_units()
     {
         var doc = new Document();
         var level = doc.Add(new Level(0.0) { Name = "L0" });
         // An L whose bounding box centre (5, 5) lies outside it.
         Room l = doc.Add(NewRoom(level, "10", "L", 3, (0, 0), (10, 0), (10, 4), (4, 4), (4, 10), (0, 10)));
         doc.Add(NewRoom(level, "2", "Small", 3, (20, 0), (23, 0), (23, 3), (20, 3)));
+        doc.GetUnits().LengthUnit = UnitTypeId.FeetFractionalInches;
 
         List<RoomTarget> rooms = RoomFinder.Collect(doc);
 
         Assert.Equal(new[] { "2", "10" }, rooms.Select(r => r.Number));
+        // A project drawn in feet reads areas in square feet: 9 m2 is 96.9 sq ft.
+        Assert.Equal("97 sq ft", rooms[0].AreaText);
         XYZ p = rooms[1].Point;
         Assert.True(l.IsPointInRoom(p + new XYZ(0, 0, M(1))), "point " + p + " is outside the L");
         // The deepest cell, not one on the outline.
