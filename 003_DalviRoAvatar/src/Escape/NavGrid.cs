@@ -208,6 +208,13 @@ namespace DalviRo.Avatar.Escape
                     {
                         bool known = index.TryGetValue(k, out int foundIndex);
                         bool reject = false;
+                        if (known)
+                        {
+                            // A known cell may have been slid; step toward where its node stands.
+                            Node kn = nodes[foundIndex];
+                            nx = kn.X; ny = kn.Y; nz = kn.Z; stair = kn.Stair; rise = nz - cur.Z;
+                            if (rise > allowed || rise < -o.StepDown) { result.TooSteep++; continue; }
+                        }
                         // Fit is tested only for a cell met for the first time; a known cell
                         // already passed it or was slid.
                         if (!known && !probe.Fits(nx, ny, nz))
