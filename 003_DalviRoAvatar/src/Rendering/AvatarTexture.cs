@@ -502,7 +502,8 @@ internal static class AvatarTexture
             Wash(px, size, rect, eu, ev + 0.004, 0.062, 0.055, 0.930); // soft socket shadow
             Wash(px, size, rect, eu, ev - 0.026, 0.055, 0.028, 0.950); // crease shadow above
             Fill(px, size, rect, eu, ev, 0.040, 0.0210, 232, 228, 222, 1.0); // white
-            Fill(px, size, rect, eu, ev, 0.019, 0.0190, p.Iris[0], p.Iris[1], p.Iris[2], 1.0); // iris
+            byte[] iris = p.Iris ?? new byte[] { 96, 126, 140 };
+            Fill(px, size, rect, eu, ev, 0.019, 0.0190, iris[0], iris[1], iris[2], 1.0); // iris
             Fill(px, size, rect, eu, ev, 0.009, 0.0090, 18, 16, 18, 1.0);   // pupil
             Fill(px, size, rect, eu - 0.007, ev - 0.008, 0.005, 0.005, 255, 255, 255, 0.95); // catchlight
             Fill(px, size, rect, eu, ev - 0.019, 0.039, 0.0045, 72, 54, 46, 0.55); // upper lid line
