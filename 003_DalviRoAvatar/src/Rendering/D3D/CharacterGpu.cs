@@ -72,7 +72,7 @@ internal sealed class CharacterGpu : IDisposable
     /// <summary>
     /// True if this very asset is the one uploaded. A reference comparison.
     /// </summary>
-    public bool Holds(CharacterAsset asset) => _asset is not null && ReferenceEquals(_asset, asset);
+    public bool Holds(CharacterAsset asset) => Ready && _asset is not null && ReferenceEquals(_asset, asset);
 
     /// <summary>
     /// Text summary of what is on the GPU, for diagnosis: asset, textures,
@@ -190,6 +190,7 @@ internal sealed class CharacterGpu : IDisposable
         // A different asset: release the old geometry buffers.
         if (_asset is not null && !ReferenceEquals(_asset, asset))
         {
+            Ready = false;
             Release(_indices); _indices = null;
             Release(_vertices); _vertices = null;
             Log.Info("D3D11: personaggio cambiato, buffer ricreati");
