@@ -249,7 +249,7 @@ namespace DalviRo.Avatar.Rendering.D3D
         {
             try
             {
-                ulong v = Convert.ToUInt64(nativeUnsigned);
+                ulong v = nativeUnsigned is UIntPtr p ? p.ToUInt64() : Convert.ToUInt64(nativeUnsigned);
                 // Values above long.MaxValue are clamped. Anything Convert cannot handle yields 0.
                 return (long)(v > (ulong)long.MaxValue ? long.MaxValue : v);
             }
