@@ -106,7 +106,7 @@ namespace DalviRo.Avatar.Rendering.D3D
             // system "static" class, so a surface still exists.
             _hwnd = CreateWindowEx(0, ClassAtom == IntPtr.Zero ? "static" : "RaldaLiaAvatarSurface", "",
                 WsChild | WsVisible | WsClipChildren | WsClipSiblings, 0, 0, w, h,
-                hwndParent.Handle, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+                hwndParent.Handle, IntPtr.Zero, Marshal.GetHINSTANCE(typeof(SwapChainHost).Module), IntPtr.Zero);
             // On failure SurfaceReady is not raised and a zero handle is returned to WPF.
             if (_hwnd == IntPtr.Zero)
                 Log.Warn("D3D11: creazione della finestra di superficie fallita, errore " + Marshal.GetLastWin32Error());
