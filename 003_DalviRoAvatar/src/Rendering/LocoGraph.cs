@@ -87,7 +87,7 @@ internal sealed class LocoGraph
         if (airborne)
         {
             _airTime += dt;
-            if (!_wasAirborne && _airTime > .05)          // coyote frame
+            if (_airTime > .05 && _airTime - dt <= .05)   // coyote frame
                 Begin(LocoState.Jump, 0.34, phase, phase);
             _wasAirborne = true;
             Advance(dt);

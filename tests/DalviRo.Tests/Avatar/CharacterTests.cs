@@ -83,7 +83,7 @@ public class CharacterTests
     }
 
     [Fact]
-    public void Graph_starts_a_walk_as_speed_rises_and_holds_its_gait_between_the_enter_and_exit_speeds()
+    public void Graph_starts_a_walk_as_speed_rises_holds_its_gait_between_the_enter_and_exit_speeds_and_jumps_once_airborne()
     {
         var graph = new LocoGraph();
         const double dt = 1.0 / 60.0;
@@ -111,5 +111,9 @@ public class CharacterTests
         Assert.Equal(LocoState.Walk, graph.State);
         Hold(0.05, 1.0);
         Assert.Equal(LocoState.Idle, graph.State);
+
+        // Off the ground for a tenth of a second at 60 frames a second: the jump begins.
+        for (int i = 0; i < 6; i++) graph.Update(dt, 0.05, 0, 0.3, true, 0);
+        Assert.Equal(LocoState.Jump, graph.State);
     }
 }
