@@ -84,6 +84,7 @@ namespace DalviRo.Avatar.Rendering
                     e.Save(ms);
                     jpeg = ms.ToArray();
                 }
+                if (!Fits(jpeg.Length)) return false;
                 WriteFrame(jpeg);
                 return true;
             }
@@ -103,6 +104,7 @@ namespace DalviRo.Avatar.Rendering
             if (_w == null || _last == null) return false;
             try
             {
+                if (!Fits(_last.Length)) return false;
                 WriteFrame(_last);
                 return true;
             }
@@ -228,6 +230,14 @@ namespace DalviRo.Avatar.Rendering
             // false, and makes Bytes report 0.
             _w = null;
             _file = null;
+        }
+
+        // The file, with this chunk and the idx1 that Dispose appends, must stay within the
+        // signed 32-bit sizes and offsets of AVI 1.0.
+        private bool Fits(int length)
+        {
+            long after = _file.Position + 8 + length + (length & 1) + 8 + (_offsets.Count + 1) * 16L;
+            return after <= int.MaxValue;
         }
 
         private void Patch(long at, int value)
