@@ -488,7 +488,7 @@ namespace DalviRo.Avatar.Rendering
             _mergedDrawCalls = 0;
             // The merged scene is built only with X-Ray off and at most 400,000 triangles. Above
             // that, culling takes over and the merged group is never used.
-            if (scene != null && _xrayMask == 0 && TotalTriangles <= CullingTriangleThreshold)
+            if (scene != null && _xrayMask == 0 && double.IsNaN(_cutHeight) && TotalTriangles <= CullingTriangleThreshold)
             {
                 _staticMerged = BuildMerged(scene.Batches);
                 _mergedDrawCalls = _staticMerged.Children.Count;
@@ -632,7 +632,7 @@ namespace DalviRo.Avatar.Rendering
                 _staticMerged = null;
                 _mergedDrawCalls = 0;
             }
-            else if (_sceneModel != null && _staticMerged == null
+            else if (_sceneModel != null && _staticMerged == null && double.IsNaN(_cutHeight)
                      && TotalTriangles <= CullingTriangleThreshold)
             {
                 _staticMerged = BuildMerged(_sceneModel.Batches);
@@ -1077,6 +1077,9 @@ namespace DalviRo.Avatar.Rendering
 
         public void SetDoors(List<RenderBatch> doorBatches, List<DoorInfo> doors)
         {
+            if (_doorVisuals != null)
+                foreach (var old in _doorVisuals)
+                    if (old != null) Viewport.Children.Remove(old);
             int n = doorBatches == null ? 0 : doorBatches.Count;
             _doorAngles = new AxisAngleRotation3D[n];
             _doorVisuals = new ModelVisual3D[n];
