@@ -247,7 +247,16 @@ namespace DalviRo.Avatar.Review
 
             // Without a bounding box, the position set from the camera stays.
             if (found.Centre != null)
-                m.Position = new Vec3(found.Centre.X, found.Centre.Y, found.Centre.Z);
+            {
+                XYZ centre = found.Centre;
+                // A linked element's centre is in link coordinates and is brought into the host.
+                if (found.LinkInstanceId != 0)
+                {
+                    RevitLinkInstance li = doc.GetElement(new ElementId(found.LinkInstanceId)) as RevitLinkInstance;
+                    if (li != null) centre = li.GetTotalTransform().OfPoint(centre);
+                }
+                m.Position = new Vec3(centre.X, centre.Y, centre.Z);
+            }
         }
 
         /// <summary>
@@ -264,7 +273,7 @@ namespace DalviRo.Avatar.Review
             {
                 if (t == null) continue;
                 foreach (BcfComponent c in t.Components)
-                    if (c != null && !string.IsNullOrEmpty(c.IfcGuid) && HostElement(doc, c.AuthoringToolId) == null)
+                    if (c != null && !string.IsNullOrEmpty(c.IfcGuid))
                         wanted.Add(c.IfcGuid);
             }
             if (wanted.Count == 0) return found;

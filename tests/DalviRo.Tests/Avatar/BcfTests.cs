@@ -99,6 +99,30 @@ public class BcfTests
     }
 
     [Fact]
+    public void A_linked_element_comes_back_from_its_link_and_is_pinned_where_the_link_places_it()
+    {
+        // The annex's duct has the same number in its model as the host's wall has in the host.
+        var annex = new Document("Annex");
+        var duct = new Element { Name = "Duct" };
+        duct.GeometryObjects.Add(new Solid(new XYZ(0, 0, 0), new XYZ(2, 2, 2)));
+        annex.Add(duct, BuiltInCategory.OST_DuctCurves);
+        RevitLinkInstance link = _doc.Add(new RevitLinkInstance(annex, Transform.CreateTranslation(new XYZ(100, 0, 0))));
+        var clash = new Markup
+        {
+            Id = "MK-003", Title = "Duct clash", Author = "anna", CreatedAt = "2025-03-12T12:00:00Z",
+            Element = new ElementRef { ElementId = duct.Id.Value, UniqueId = duct.UniqueId, LinkId = link.Id.Value },
+            Camera = new CameraState { Eye = new Vec3(90, -10, 6), Target = new Vec3(101, 1, 1) },
+        };
+        var store = new ReviewStore { ModelName = "Tower" };
+
+        BcfBuilder.Apply(new UIDocument(_doc), Export(new List<Markup> { clash }), BcfCoordinates.Shared, store);
+
+        Markup back = Assert.Single(store.Markups);
+        Assert.Equal((duct.Id.Value, link.Id.Value), (back.Element.ElementId, back.Element.LinkId));
+        Assert.Equal(new Vec3(101, 1, 1), back.Position);
+    }
+
+    [Fact]
     public void A_file_without_markups_imports_nothing_and_a_broken_topic_is_reported()
     {
         using (var zip = ZipFile.Open(_path, ZipArchiveMode.Create))
