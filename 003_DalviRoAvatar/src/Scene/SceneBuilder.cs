@@ -329,16 +329,22 @@ namespace DalviRo.Avatar.Scene
                 {
                     try
                     {
-                        // The two corners are mapped into the link's coordinates and re-sorted per
-                        // axis, because the inverse transform can swap which corner is the
-                        // minimum. If the inverse fails, linkedOutline stays null and the whole
+                        // All eight corners are mapped into the link's coordinates and their
+                        // per-axis extremes taken, because the inverse transform can rotate the
+                        // box. If the inverse fails, linkedOutline stays null and the whole
                         // link is read unfiltered.
                         Transform inv = xf.Inverse;
-                        XYZ lo = inv.OfPoint(outline.MinimumPoint);
-                        XYZ hi = inv.OfPoint(outline.MaximumPoint);
-                        linkedOutline = new Outline(
-                            new XYZ(Math.Min(lo.X, hi.X), Math.Min(lo.Y, hi.Y), Math.Min(lo.Z, hi.Z)),
-                            new XYZ(Math.Max(lo.X, hi.X), Math.Max(lo.Y, hi.Y), Math.Max(lo.Z, hi.Z)));
+                        XYZ lo = outline.MinimumPoint, hi = outline.MaximumPoint;
+                        double x0 = double.MaxValue, y0 = double.MaxValue, z0 = double.MaxValue;
+                        double x1 = double.MinValue, y1 = double.MinValue, z1 = double.MinValue;
+                        for (int k = 0; k < 8; k++)
+                        {
+                            XYZ q = inv.OfPoint(new XYZ((k & 1) == 0 ? lo.X : hi.X,
+                                (k & 2) == 0 ? lo.Y : hi.Y, (k & 4) == 0 ? lo.Z : hi.Z));
+                            x0 = Math.Min(x0, q.X); y0 = Math.Min(y0, q.Y); z0 = Math.Min(z0, q.Z);
+                            x1 = Math.Max(x1, q.X); y1 = Math.Max(y1, q.Y); z1 = Math.Max(z1, q.Z);
+                        }
+                        linkedOutline = new Outline(new XYZ(x0, y0, z0), new XYZ(x1, y1, z1));
                     }
                     catch { linkedOutline = null; }
                 }

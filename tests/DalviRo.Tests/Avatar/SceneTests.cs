@@ -58,7 +58,7 @@ public class SceneTests
     }
 
     [Fact]
-    public void Linked_model_is_placed_by_its_link_transform_and_its_triangles_carry_the_link_id()
+    public void Linked_model_is_placed_by_its_link_transform_its_triangles_carry_the_link_id_and_a_turned_link_is_searched_whole()
     {
         var m = new AvatarModel();
         var linked = new Document("Annex");
@@ -75,6 +75,14 @@ public class SceneTests
         Assert.Equal(M(4.9), distance, 4);
         Assert.Equal(annexWall.Id.Value, element);
         Assert.Equal(link.Id.Value, linkId);
+
+        // A link turned 45 degrees: its box at link y 5..6 m lies 4 to 5 m from the start, well
+        // inside the search area, and still comes in.
+        var shed = new Document("Shed");
+        Box(shed, BuiltInCategory.OST_GenericModel, P(0, 5, 0), P(1, 6, 1));
+        m.Doc.Add(new RevitLinkInstance(shed, Transform.CreateRotation(XYZ.BasisZ, Math.PI / 4)));
+
+        Assert.Equal(84, m.Scene(out _).Collision.Count);
     }
 
     [Fact]
