@@ -200,18 +200,17 @@ internal sealed class CharacterGpu : IDisposable
         try
         {
             // Character.hlsl together with the shared Common.hlsli.
-            const string fx = "Common.hlsli";
-            var colour = ShaderLibrary.Combined(fx, "Character.hlsl");
-            if (colour is null)
+            var source = ShaderLibrary.Combined("Common.hlsli", "Character.hlsl");
+            if (source is null)
             {
                 LastError = "Character.hlsl non trovato";
                 return false;
             }
 
-            _vs = shaders.VertexShader("character", colour, "VSMain");
-            _ps = shaders.PixelShader("character", colour, "PSMain");
-            _vsShadow = shaders.VertexShader("character_shadow", colour, "VSShadow");
-            _psShadow = shaders.PixelShader("character_shadow", colour, "PSShadow");
+            _vs = shaders.VertexShader("character", source, "VSMain");
+            _ps = shaders.PixelShader("character", source, "PSMain");
+            _vsShadow = shaders.VertexShader("character_shadow", source, "VSShadow");
+            _psShadow = shaders.PixelShader("character_shadow", source, "PSShadow");
             // All four shaders are required; the compiler's own error becomes LastError.
             if (_vs is null || _ps is null || _vsShadow is null || _psShadow is null)
             {

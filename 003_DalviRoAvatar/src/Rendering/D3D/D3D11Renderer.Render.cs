@@ -12,10 +12,6 @@ using Vortice.DXGI;
 using DalviRo.Avatar.Core;
 using DalviRo.Avatar.Scene;
 using DalviRo.Avatar.Util;
-using DxMatrix = System.Numerics.Matrix4x4;
-using DxVector2 = System.Numerics.Vector2;
-using DxVector3 = System.Numerics.Vector3;
-using DxVector4 = System.Numerics.Vector4;
 
 namespace DalviRo.Avatar.Rendering.D3D
 {
@@ -57,7 +53,7 @@ namespace DalviRo.Avatar.Rendering.D3D
             var ctx = _gfx.Context;
             DrawCalls = 0;
 
-            DxMatrix view, projection, light;
+            Matrix4x4 view, projection, light;
             BuildMatrices(out view, out projection, out light);
 
             if (_scene != null) _scene.Cull(_eye, _forward, _verticalFov, _aspect);

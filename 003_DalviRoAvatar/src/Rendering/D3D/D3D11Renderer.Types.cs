@@ -9,10 +9,6 @@ using Vortice.DXGI;
 using DalviRo.Avatar.Core;
 using DalviRo.Avatar.Scene;
 using DalviRo.Avatar.Util;
-using DxMatrix = System.Numerics.Matrix4x4;
-using DxVector2 = System.Numerics.Vector2;
-using DxVector3 = System.Numerics.Vector3;
-using DxVector4 = System.Numerics.Vector4;
 
 namespace DalviRo.Avatar.Rendering.D3D
 {
@@ -50,7 +46,7 @@ namespace DalviRo.Avatar.Rendering.D3D
         /// <summary>
         /// 1 + 2 × 24 = 49 vectors, and 49 × 16 = 784 bytes, the size of _lightCb.
         /// </summary>
-        private readonly DxVector4[] _lightData = new DxVector4[1 + 2 * MaxLights];
+        private readonly Vector4[] _lightData = new Vector4[1 + 2 * MaxLights];
         private readonly int[] _lightIndex = new int[MaxLights];
         /// <summary>
         /// Squared distances from the eye, kept in ascending order by UploadLights.

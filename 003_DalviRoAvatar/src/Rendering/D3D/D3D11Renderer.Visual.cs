@@ -12,7 +12,6 @@ using Vortice.Mathematics;
 using DalviRo.Avatar.Core;
 using DalviRo.Avatar.Scene;
 using DalviRo.Avatar.Util;
-using DxMatrix = System.Numerics.Matrix4x4;
 
 namespace DalviRo.Avatar.Rendering.D3D
 {
@@ -30,7 +29,7 @@ namespace DalviRo.Avatar.Rendering.D3D
         }
 
         // Matrici di vista, proiezione e luce del fotogramma.
-        private void BuildMatrices(out DxMatrix view, out DxMatrix projection, out DxMatrix light)
+        private void BuildMatrices(out Matrix4x4 view, out Matrix4x4 projection, out Matrix4x4 light)
         {
             var eye = new Vector3((float)_eye.X, (float)_eye.Y, (float)_eye.Z);
             var fwd = new Vector3((float)_forward.X, (float)_forward.Y, (float)_forward.Z);
@@ -44,12 +43,12 @@ namespace DalviRo.Avatar.Rendering.D3D
             Vector3 up = Vector3.UnitZ;
             if (Math.Abs(Vector3.Dot(fwd, up)) > 0.999f) up = Vector3.UnitY;
 
-            view = DxMatrix.CreateLookAt(eye, eye + fwd, up);
+            view = Matrix4x4.CreateLookAt(eye, eye + fwd, up);
 
             double v = _verticalFov * Math.PI / 180.0;
             // Near 0.25 and far 2000 give a far/near ratio of 8000, so depth precision depends on
             // keeping the near plane from shrinking.
-            projection = DxMatrix.CreatePerspectiveFieldOfView((float)v, (float)_aspect, 0.25f, 2000.0f);
+            projection = Matrix4x4.CreatePerspectiveFieldOfView((float)v, (float)_aspect, 0.25f, 2000.0f);
 
             // La luce guarda un'area centrata appena davanti all'avatar: le ombre
             // servono dove ci si sta muovendo.
@@ -63,9 +62,9 @@ namespace DalviRo.Avatar.Rendering.D3D
             // Y serves as up instead.
             Vector3 lightUp = Math.Abs(ld.Z) > 0.95f ? Vector3.UnitY : Vector3.UnitZ;
 
-            var lightView = DxMatrix.CreateLookAt(lightEye, subject, lightUp);
+            var lightView = Matrix4x4.CreateLookAt(lightEye, subject, lightUp);
             // A 40 × 40 square on a 2048 map gives about 0.02 units per shadow texel.
-            var lightProj = DxMatrix.CreateOrthographic((float)ShadowExtent, (float)ShadowExtent,
+            var lightProj = Matrix4x4.CreateOrthographic((float)ShadowExtent, (float)ShadowExtent,
                 (float)ShadowNear, (float)ShadowFar);
             light = lightView * lightProj;
         }
@@ -175,7 +174,7 @@ namespace DalviRo.Avatar.Rendering.D3D
         }
 
         // Passaggio principale: scena e avatar insieme, con il suo depth buffer
-        private void MainPass(ID3D11DeviceContext ctx, DxMatrix viewProjection, SkySettings sky)
+        private void MainPass(ID3D11DeviceContext ctx, Matrix4x4 viewProjection, SkySettings sky)
         {
             // Due bersagli: colore e normali di vista. Le normali servono all'SSAO.
             ctx.OMSetRenderTargets(
@@ -219,13 +218,13 @@ namespace DalviRo.Avatar.Rendering.D3D
 
         // ------------------------------------------------------------ cielo
 
-        private void SkyPass(ID3D11DeviceContext ctx, DxMatrix viewProjection, SkySettings sky)
+        private void SkyPass(ID3D11DeviceContext ctx, Matrix4x4 viewProjection, SkySettings sky)
         {
             if (_skyPs == null || _skyVs == null || _skyCb == null) return;
 
-            DxMatrix inv;
+            Matrix4x4 inv;
             // A singular view-projection skips the sky and leaves the horizon colour.
-            if (!DxMatrix.Invert(viewProjection, out inv)) return;
+            if (!Matrix4x4.Invert(viewProjection, out inv)) return;
 
             var c = new SkyConstants
             {
@@ -264,17 +263,17 @@ namespace DalviRo.Avatar.Rendering.D3D
 
         // ------------------------------------------------------------ SSAO
 
-        private void SsaoPass(ID3D11DeviceContext ctx, DxMatrix projection)
+        private void SsaoPass(ID3D11DeviceContext ctx, Matrix4x4 projection)
         {
             // Focal length in AO pixels. Example: height 540 at 55 degrees gives 270 / tan(27.5°)
             // ≈ 519.
-            double diameter = _targets.SsaoHeight * 0.5
+            double focalLength = _targets.SsaoHeight * 0.5
                 / Math.Tan(_verticalFov * Math.PI / 360.0);
 
             var c = new SsaoConstants
             {
                 Params = new Vector4(
-                    (float)SsaoRadiusPixels, (float)SsaoScale, (float)SsaoMedianFactor, (float)diameter),
+                    (float)SsaoRadiusPixels, (float)SsaoScale, (float)SsaoMedianFactor, (float)focalLength),
                 Screen = new Vector4(1.0f / _targets.SsaoWidth, 1.0f / _targets.SsaoHeight,
                     _targets.SsaoWidth, _targets.SsaoHeight),
             };
@@ -350,13 +349,13 @@ namespace DalviRo.Avatar.Rendering.D3D
         private void ApplyPending()
         {
             SceneModel scene = null;
-            List<RenderBatch> doors = null;
+            List<RenderBatch> doorBatches = null;
             List<DoorInfo> doorList = null;
             long elementChoice = -1;
             bool highlightWasPending = false;
             byte xrayMask = 0;
             bool xrayWasPending = false;
-            float cutHeight = 1.0e9f;
+            float cutHeight = SceneGpu.CutOff;
             bool cutWasPending = false;
             KeyValuePair<int, double>[] angles = null;
 
@@ -368,7 +367,7 @@ namespace DalviRo.Avatar.Rendering.D3D
                 if (_pendingScene != null) { scene = _pendingScene; _pendingScene = null; }
                 if (_pendingDoorBatches != null)
                 {
-                    doors = _pendingDoorBatches;
+                    doorBatches = _pendingDoorBatches;
                     doorList = _pendingDoors;
                     _pendingDoorBatches = null;
                     _pendingDoors = null;
@@ -412,9 +411,9 @@ namespace DalviRo.Avatar.Rendering.D3D
             }
             // Doors are applied after the scene so that they attach to the new scene in the same
             // frame.
-            if (doors != null && _scene != null)
+            if (doorBatches != null && _scene != null)
             {
-                _scene.SetDoors(doors, doorList);
+                _scene.SetDoors(doorBatches, doorList);
             }
             if (angles != null && _scene != null)
             {
@@ -650,7 +649,7 @@ namespace DalviRo.Avatar.Rendering.D3D
             sb.AppendLine("  Tone mapping     ATTIVO  (filmic, esposizione " + Exposure.ToString("0.00") + ")");
             sb.AppendLine("  Anti-alias       " + (AntiAliasEnabled ? "FXAA" : "spento"));
             sb.AppendLine("  Materials        " + (_character != null ? _character.MaterialCount : 0));
-            sb.AppendLine("  Bones            " + 64 + " slot");
+            sb.AppendLine("  Bones            " + CharacterGpu.MaxBones + " slot");
             sb.AppendLine("  Avatar triangles " + (_character != null ? _character.TriangleCount : 0));
             sb.AppendLine("  Scene triangles  " + (_scene != null ? _scene.TotalTriangles : 0));
             Log.Info(sb.ToString().TrimEnd());
@@ -675,7 +674,7 @@ namespace DalviRo.Avatar.Rendering.D3D
                 + "  AO " + SsaoMs.ToString("0.00") + "  post " + PostMs.ToString("0.00") + "  present " + PresentMs.ToString("0.00") + " ms\n"
                 + "  textures           " + (_character != null ? _character.TextureCount : 0) + "\n"
                 + "  materials          " + (_character != null ? _character.MaterialCount : 0) + "\n"
-                + "  bones              " + 64 + "\n"
+                + "  bones              " + CharacterGpu.MaxBones + "\n"
                 + "  shadow resolution  " + ShadowMapSize + "\n"
                 + "  AO resolution      " + _targets.SsaoWidth + "x" + _targets.SsaoHeight;
             Log.Info(line);

@@ -11,10 +11,6 @@ using DalviRo.Avatar.Util;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.Mathematics;
-using DxMatrix = System.Numerics.Matrix4x4;
-using DxVector2 = System.Numerics.Vector2;
-using DxVector3 = System.Numerics.Vector3;
-using DxVector4 = System.Numerics.Vector4;
 
 namespace DalviRo.Avatar.Rendering.D3D
 {
@@ -286,7 +282,7 @@ namespace DalviRo.Avatar.Rendering.D3D
         public bool AntiAliasEnabled { get; set; } = true;
         public double Exposure { get; set; } = 1.15;
         public double SsaoStrength { get; set; } = 0.55;
-        private float _pendingCut = 1e9f;
+        private float _pendingCut = SceneGpu.CutOff;
 
         // ------------------------------------------------------------ costruzione
 
@@ -413,7 +409,7 @@ namespace DalviRo.Avatar.Rendering.D3D
         {
             // NaN or an infinity becomes the 1e9 sentinel for "no cut". CutHeight reports the
             // sentinel back as NaN.
-            float cut = double.IsNaN(feet) || double.IsInfinity(feet) ? 1e9f : (float)feet;
+            float cut = double.IsNaN(feet) || double.IsInfinity(feet) ? SceneGpu.CutOff : (float)feet;
             lock (_gate)
             {
                 _pendingCut = cut;
@@ -428,7 +424,7 @@ namespace DalviRo.Avatar.Rendering.D3D
                 lock (_gate)
                 {
                     // Any stored value at or above the sentinel reads back as NaN.
-                    return _pendingCut >= 1e9f ? double.NaN : _pendingCut;
+                    return _pendingCut >= SceneGpu.CutOff ? double.NaN : _pendingCut;
                 }
             }
         }

@@ -32,7 +32,7 @@ namespace DalviRo.Avatar.Rendering.D3D
         /// <summary>
         /// Altezza del taglio nella scena, in piedi.
         /// </summary>
-        public float CutHeight { get; set; } = 1e9f;
+        public float CutHeight { get; set; } = CutOff;
 
         /// <summary>
         /// Il taglio spento per il pass dell'ombra: CutHeight non viene toccato, il valore

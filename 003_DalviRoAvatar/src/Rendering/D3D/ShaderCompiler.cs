@@ -137,9 +137,9 @@ namespace DalviRo.Avatar.Rendering.D3D
                     errors.Dispose();
                 }
 
-                byte[] result2 = bytecode.AsBytes();
+                byte[] compiled = bytecode.AsBytes();
                 bytecode.Dispose();
-                return result2;
+                return compiled;
             }
             catch (Exception ex)
             {

@@ -34,10 +34,12 @@ namespace DalviRo.Avatar.Rendering.D3D
             public IntPtr hIconSm;
         }
 
-        private const int WsChild = unchecked((int)0x40000000);
-        private const int WsVisible = unchecked((int)0x10000000);
-        private const int WsClipChildren = unchecked((int)0x02000000);
-        private const int WsClipSiblings = unchecked((int)0x04000000);
+        private const int WsChild = 0x40000000;
+        private const int WsVisible = 0x10000000;
+        private const int WsClipChildren = 0x02000000;
+        private const int WsClipSiblings = 0x04000000;
+
+        private const int CsOwnDc = 0x0020;
 
         private const int WmSize = 0x0005;
         private const int WmEraseBkgnd = 0x0014;
@@ -202,7 +204,7 @@ namespace DalviRo.Avatar.Rendering.D3D
                 var cls = new WndClassEx
                 {
                     cbSize = Marshal.SizeOf(typeof(WndClassEx)),
-                    style = WmSetCursor,
+                    style = CsOwnDc,
                     lpfnWndProc = Marshal.GetFunctionPointerForDelegate(_keepAlive),
                     hInstance = Marshal.GetHINSTANCE(typeof(SwapChainHost).Module),
                     hbrBackground = IntPtr.Zero,
