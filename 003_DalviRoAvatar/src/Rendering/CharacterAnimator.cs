@@ -206,7 +206,7 @@ namespace DalviRo.Avatar.Rendering
 			//  ease toward the idle loop as the motion stops.
 			if (_move < 1.0)
 			{
-				_idle.SampleFull(_idleTime / 4.2, _rest, _scratch);
+				_idle.SampleFull(_idleTime / AvatarClips.IdlePeriod, _rest, _scratch);
 				double w = _move * _move * (3.0 - 2.0 * _move);   // smoothstep
 				Pose.Blend(_rest, Current, w, Current);
 			}

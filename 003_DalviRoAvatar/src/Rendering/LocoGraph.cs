@@ -88,7 +88,7 @@ internal sealed class LocoGraph
         {
             _airTime += dt;
             if (_airTime > .05 && _airTime - dt <= .05)   // coyote frame
-                Begin(LocoState.Jump, 0.34, phase, phase);
+                Begin(LocoState.Jump, TransitionClips.JumpTime, phase, phase);
             _wasAirborne = true;
             Advance(dt);
             Move = Damp(Move, speed > MoveEnter ? 1 : 0, 5, dt);
@@ -99,7 +99,7 @@ internal sealed class LocoGraph
             _wasAirborne = false;
             // Landing is played only after more than 0.18 s airborne. Shorter hops go straight
             // back to the ground states.
-            if (_airTime > 0.18) Begin(LocoState.Land, 0.40, phase, phase);
+            if (_airTime > 0.18) Begin(LocoState.Land, TransitionClips.LandTime, phase, phase);
             _airTime = 0;
         }
 
@@ -130,7 +130,7 @@ internal sealed class LocoGraph
                     // Starts always run the phase from 0.6 to 1.0, whatever phase the caller
                     // passes.
                     Begin(jog ? LocoState.StartRun : LocoState.StartWalk,
-                        jog ? 0.36 : 0.42,
+                        jog ? TransitionClips.StartRunTime : TransitionClips.StartWalkTime,
                         0.6,      // level pair of feet at rest
                         1.0);
                     _idleTime = 0;
@@ -138,13 +138,13 @@ internal sealed class LocoGraph
                 break;
 
             case LocoState.Walk:
-                if (!move) Begin(LocoState.StopWalk, 0.38, phase, NextContact(phase));
-                else if (jog) Begin(LocoState.StartRun, 0.36, phase, NextContact(phase));
+                if (!move) Begin(LocoState.StopWalk, TransitionClips.StopWalkTime, phase, NextContact(phase));
+                else if (jog) Begin(LocoState.StartRun, TransitionClips.StartRunTime, phase, NextContact(phase));
                 else if (System.Math.Abs(turnRate) > TurnStepRate) BeginTurn(turnRate, phase);
                 break;
 
             case LocoState.Run:
-                if (!move) Begin(LocoState.StopRun, 0.52, phase, NextContact(phase));
+                if (!move) Begin(LocoState.StopRun, TransitionClips.StopRunTime, phase, NextContact(phase));
                 else if (!jog) State = LocoState.Walk;
                 else if (System.Math.Abs(turnRate) > TurnStepRate) BeginTurn(turnRate, phase);
                 break;
@@ -166,7 +166,7 @@ internal sealed class LocoGraph
         bool lookReady = State == LocoState.Idle && _idleTime > IdleForLook;
         _lookWeight = Damp(_lookWeight, lookReady ? 1 : 0, 0.8, dt);
         // _lookTime wraps into [0,1), so the look-around loops every 16 s.
-        if (_lookWeight > 0.01) { _lookTime += dt / 16.0; _lookTime -= System.Math.Floor(_lookTime); }
+        if (_lookWeight > 0.01) { _lookTime += dt / TransitionClips.LookAroundPeriod; _lookTime -= System.Math.Floor(_lookTime); }
         if (State != LocoState.Idle) _idleTime = 0;
     }
 
@@ -182,7 +182,7 @@ internal sealed class LocoGraph
         // Example: a turn rate of 2.65 rad/s gives (2.65 − 1.05) / 1.6 = 1.0. Rates just over the
         // threshold are floored at 0.25.
         _turnAmount = Clamp((System.Math.Abs(turnRate) - TurnStepRate) / 1.6, 0.25, 1.0);
-        Begin(LocoState.TurnStep, 0.3, phase, NextContact(phase));
+        Begin(LocoState.TurnStep, TransitionClips.TurnStepTime, phase, NextContact(phase));
     }
 
     private void Advance(double dt) { _time += dt; if (_time > _duration) _time = _duration; }
