@@ -363,7 +363,7 @@ internal static class AvatarTexture
         // A faint brow shadow when the preset carries full brows.
         double theta = 0.229;
         if (p.BrowWeight >= 1.0)
-            Tint(px, size, rect, 0.5, HeadSculpt.FaceV(-0.029 + 0.09 * theta), 0.22, 0.07, 96, 84, 84, 0.12);
+            Tint(px, size, rect, 0.5, HeadSculpt.FaceV(HeadSculpt.ZBase + 0.09 * theta), 0.22, 0.07, 96, 84, 84, 0.12);
 
         int hr = p.HairColor[0], hg = p.HairColor[1], hb = p.HairColor[2];
         for (int yy = 0; yy < h; yy++)
@@ -466,20 +466,20 @@ internal static class AvatarTexture
     static void PaintFaceLegacy(byte[] px, int size, int[] rect, CharacterPreset p)
     {
         // Feature heights on the face cylinder, placed through HeadSculpt.FaceV.
-        double ev = HeadSculpt.FaceV(0.086),
-               browV = HeadSculpt.FaceV(0.104),
-               noseV = HeadSculpt.FaceV(0.040),
-               mouthV = HeadSculpt.FaceV(0.012);
+        double ev = HeadSculpt.FaceV(HeadSculpt.ZEye),
+               browV = HeadSculpt.FaceV(HeadSculpt.ZBrow),
+               noseV = HeadSculpt.FaceV(HeadSculpt.ZNoseBase),
+               mouthV = HeadSculpt.FaceV(HeadSculpt.ZMouth);
 
-        // Lower features sit at -0.029 + k × theta, so cheeks with k = 0.65 get an argument of
+        // Lower features sit at ZBase + k × theta, so cheeks with k = 0.65 get an argument of
         // about 0.120.
         double theta = 0.229;
-        double cheekV = HeadSculpt.FaceV(-0.029 + 0.65 * theta);
-        double earV = HeadSculpt.FaceV(-0.029 + 0.44 * theta);
-        double templeV = HeadSculpt.FaceV(-0.029 + 0.34 * theta);
-        double noseSideV = HeadSculpt.FaceV(-0.029 + 0.55 * theta);
-        double crownV = HeadSculpt.FaceV(-0.029 + 0.05 * theta);
-        double chinV = HeadSculpt.FaceV(-0.029 - 0.01 * theta);
+        double cheekV = HeadSculpt.FaceV(HeadSculpt.ZBase + 0.65 * theta);
+        double earV = HeadSculpt.FaceV(HeadSculpt.ZBase + 0.44 * theta);
+        double templeV = HeadSculpt.FaceV(HeadSculpt.ZBase + 0.34 * theta);
+        double noseSideV = HeadSculpt.FaceV(HeadSculpt.ZBase + 0.55 * theta);
+        double crownV = HeadSculpt.FaceV(HeadSculpt.ZBase + 0.05 * theta);
+        double chinV = HeadSculpt.FaceV(HeadSculpt.ZBase - 0.01 * theta);
         Wash(px, size, rect, 0.50, cheekV, 0.150, 0.08, 1.055); // under-eye cheeks
         Wash(px, size, rect, 0.50, HeadSculpt.FaceV(0.062), 0.05, 0.07, 1.045); // nose bridge
         Wash(px, size, rect, 0.392, templeV, 0.070, 0.075, 0.972);
@@ -492,7 +492,7 @@ internal static class AvatarTexture
         Wash(px, size, rect, 0.5, crownV, 0.070, 0.040, 1.035);
 
         if (p.BrowWeight >= 1.0)
-            Tint(px, size, rect, 0.5, HeadSculpt.FaceV(-0.029 + 0.09 * theta), 0.17, 0.062, 96, 84, 84, 0.14);
+            Tint(px, size, rect, 0.5, HeadSculpt.FaceV(HeadSculpt.ZBase + 0.09 * theta), 0.17, 0.062, 96, 84, 84, 0.14);
         // Two eyes either side of the nose: socket shading, white, iris, pupil, catchlight and lid lines.
         for (int e = 0; e < 2; e++)
         {

@@ -42,7 +42,7 @@ internal sealed partial class BodyBuilder
             // Asset material 1 goes to the eye region 12, and everything else to region 1.
             const int headRegion = 1, eyeRegion = 12;
             Vertex(to, Ms(x[i]), Ms(y[i]), Ms(z[i]), nx[i], ny[i], nz[i],
-                a.Material[i] == 1 ? eyeRegion : headRegion,
+                a.Material[i] == HeadAsset.MatEye ? eyeRegion : headRegion,
                 a.U[i], a.V[i], 5, 1, 5, 0, 5, 0);
         }
 
@@ -57,7 +57,7 @@ internal sealed partial class BodyBuilder
         double lo = double.MaxValue, hi = double.MinValue;
         // Z range of material 0 only. If there is no such vertex, or the range is flat, nothing is
         // declared, not even the eyes.
-        for (int i = 0; i < a.VertexCount; i++) if (a.Material[i] == 0) { lo = Math.Min(lo, z[i]); hi = Math.Max(hi, z[i]); }
+        for (int i = 0; i < a.VertexCount; i++) if (a.Material[i] == HeadAsset.MatSkin) { lo = Math.Min(lo, z[i]); hi = Math.Max(hi, z[i]); }
         if (hi <= lo) return;
 
         // Head vertices are binned into 24 Z slabs; the widest slab's bounding box gives the
@@ -70,7 +70,7 @@ internal sealed partial class BodyBuilder
         double height = hi - lo;
         for (int i = 0; i < a.VertexCount; i++)
         {
-            if (a.Material[i] != 0) continue;
+            if (a.Material[i] != HeadAsset.MatSkin) continue;
             // Rounded bin: z at lo goes to slab 0, z at hi to 23, and z midway to 12.
             int slab = (int)((z[i] - lo) / height * (slabs - 1) + 0.5);
             if (slab < 0) slab = 0; else if (slab >= slabs) slab = slabs - 1;
@@ -91,7 +91,7 @@ internal sealed partial class BodyBuilder
 
         double aLo = double.MaxValue, aHi = double.MinValue;
         for (int i = 0; i < a.VertexCount; i++)
-            if (a.Material[i] == 1)
+            if (a.Material[i] == HeadAsset.MatEye)
             { aLo = Math.Min(aLo, z[i]); aHi = Math.Max(aHi, z[i]); }
         // The eyes' Z extent d gives a circumference of π·d and a run of d; e.g. d = 0.025 gives
         // 0.0785.
@@ -183,7 +183,7 @@ internal sealed partial class BodyBuilder
     private void EmitSculptedHead(CharacterPreset p)
     {
         // Stored in _head before anything else reads it, because ApertureY needs the relaxed mesh.
-        HeadMesh mesh = new(HeadSculpt.Skull(p), 60, 56);
+        HeadMesh mesh = new(HeadSculpt.Skull(p), HeadSculpt.Sides, HeadSculpt.Rows);
         mesh.Apply(HeadSculpt.Brushes(p));
         mesh.Relax(2, 0.22);
         _head = mesh;
@@ -197,7 +197,7 @@ internal sealed partial class BodyBuilder
 
         // Each row has meridians + 1 vertices. The last is the stored duplicate of column 0, so u
         // reaches 1 without wrapping.
-        int eye = meridians + 1;
+        int rowVertices = meridians + 1;
 
         int[] first = new int[rows];
         for (int i = 0; i < rows; i++)
@@ -206,7 +206,7 @@ internal sealed partial class BodyBuilder
 
             // V runs from 1 on the first row to 0 on the last, through WarpT.
             double v = rows > 1 ? 1.0 - HeadMesh.WarpT((double)i / (rows - 1)) : 0.5;
-            for (int j = 0; j < eye; j++)
+            for (int j = 0; j < rowVertices; j++)
             {
                 int id = mesh.Index(i, j);
                 double u = HeadMesh.WarpU((double)j / meridians);
@@ -244,8 +244,8 @@ internal sealed partial class BodyBuilder
     /// </summary>
     private double ApertureY(CharacterPreset p)
     {
-        double cx = 0.032 * p.HeadSize * p.EyeSpacing; // the eye column
-        double cz = 0.086;                             // the eye row
+        double cx = HeadSculpt.EyeX * p.HeadSize * p.EyeSpacing; // the eye column
+        double cz = HeadSculpt.ZEye;                   // the eye row
         // Searches the +X side only; the eyes are mirrored, so both use the same depth. The fixed
         // 0.079 × HeadSize is used when no vertex falls inside the window.
         double bestY = double.MinValue;
@@ -336,7 +336,7 @@ internal sealed partial class BodyBuilder
     private void EmitEyes(CharacterPreset p)
     {
         // Each eye is a sphere of radius 0.0125 × HeadSize × EyeSize on bone 5.
-        double eyeR = 0.0125 * p.HeadSize * p.EyeSize;
+        double eyeR = HeadSculpt.EyeRadius * p.HeadSize * p.EyeSize;
         Transform3 to = _sk.RestWorld[5];
         const int region = 12;
         // The centre is set back one radius from the surface point, so the sphere's front meets
@@ -345,9 +345,9 @@ internal sealed partial class BodyBuilder
 
         for (int side = -1; side <= 1; side += 2)
         {
-            double cx = side * 0.032 * p.HeadSize * p.EyeSpacing;
+            double cx = side * HeadSculpt.EyeX * p.HeadSize * p.EyeSpacing;
             double cy = centreY;
-            double cz = 0.086;
+            double cz = HeadSculpt.ZEye;
             int start = _inf.Count;
             // 13 rings of 19 vertices each; the 19th vertex repeats the first at the seam.
             for (int ring = 0; ring <= 12; ring++)
@@ -388,8 +388,8 @@ internal sealed partial class BodyBuilder
         double ringLength = 2 * Math.PI * eyeR * _scale;
         if (ringLength > _circ[region])
             _circ[region] = ringLength;
-        double diameter = Math.PI * eyeR * _scale;
-        if (diameter > _run[region])
-            _run[region] = diameter;
+        double halfRing = Math.PI * eyeR * _scale;
+        if (halfRing > _run[region])
+            _run[region] = halfRing;
     }
 }

@@ -397,13 +397,13 @@ internal sealed partial class BodyBuilder
         double first_t = dedup[0].T;
         double last_t = dedup[dedup.Count - 1].T;
         // Starts at j = 1 because the first joint has no ramp of its own (Weights gives it a fixed
-        // 1), so it needs no extra rings. Every other joint gets rings at its centre and HairCurl
+        // 1), so it needs no extra rings. Every other joint gets rings at its centre and 0.55
         // band widths either side, e.g. ±0.031 for a band of 0.056. Only rings strictly inside the
         // chain's span are kept.
         for (int j = 1; j < total; j++)
         for (int ks = -1; ks <= 1; ks++)
         {
-            double t = jointTSorted[j] + ks * HairCurl * band[j];
+            double t = jointTSorted[j] + ks * 0.55 * band[j];
             if (t > first_t + 1e-6 && t < last_t - 1e-6)
                 parameters.Add(t);
         }
@@ -474,12 +474,12 @@ internal sealed partial class BodyBuilder
             double t0 = i > 0 ? levels[i - 1].T : l.T;
             double t2 = i + 1 < levels.Count ? levels[i + 1].T : l.T;
             // The along-axis step for the normal is half the neighbour spacing, held between 1e-5
-            // and HairSkullMargin.
+            // and 0.004.
             double halfSpan = 0.5 * (t2 - t0);
             if (halfSpan < 1e-5)
                 halfSpan = 1e-5;
-            if (halfSpan > HairSkullMargin)
-                halfSpan = HairSkullMargin;
+            if (halfSpan > 0.004)
+                halfSpan = 0.004;
             // Around-ring step as a fraction of the ring, e.g. 0.04 for 10 sides.
             double rr = 0.4 / sides;
 

@@ -100,7 +100,7 @@ internal static class HeadSculpt
             0.075, 0, -1, 0.0, 5.0, 1.4, false, 1.0, 1.0, 1.0));
         // nasion — where the brow meets the bridge
         b.Add(SculptBrush.At(0, Front(skull, 0.112), 0.112,
-            ZNoseBase, 0, 1, 0, 17 * brow, 1.4, false, 1.5, 1.0, 0.9));
+            0.040, 0, 1, 0, 17 * brow, 1.4, false, 1.5, 1.0, 0.9));
         // brow centre — raises the boss above the nasion
         b.Add(SculptBrush.At(EyeX, Front(skull, ZBrow) - 0.004, 0.106,
             0.034, 0, 1, -0.35, 20 * brow, 1.5, true));
@@ -149,7 +149,7 @@ internal static class HeadSculpt
             0.015, 1.0, .25, 0, 10.0, 1.35, true));
         // cheeks
         b.Add(SculptBrush.At(0.055, Front(skull, ZNoseTip) - 0.014, 0.057,
-            EyeX, 0.75, 0.7, .15, 9.0 * cheek, 1.5, true));
+            0.032, 0.75, 0.7, .15, 9.0 * cheek, 1.5, true));
 
         // ── lips ──────────────────────────────────────────────────────────────
         b.Add(SculptBrush.At(0.046, Front(skull, ZLipUp) - 0.010, 0.019,
@@ -160,7 +160,7 @@ internal static class HeadSculpt
         b.Add(SculptBrush.At(0, Front(skull, ZLipLow) + 0.002, 0.003,
             0.018, 0, 1, 0.3, 8 * lip, 1.6, false, 1.8, 1.0, 0.55));
         b.Add(SculptBrush.At(0.025, Front(skull, ZMouth) - 0.002, ZMouth,
-            ZMouth, 0, -1, 0, 4, 2.0, true, 0.9, 1.0, 0.7));   // corner
+            0.012, 0, -1, 0, 4, 2.0, true, 0.9, 1.0, 0.7));   // corner
         b.Add(SculptBrush.At(0, Front(skull, ZMouth) + 0.004, ZMouth,
             0.017, 0, -1, 0, 7.0, 1.6, false, 1.6, 1.0, 0.6));
         b.Add(SculptBrush.At(0, Front(skull, ZLipUp) + 0.004, 0.018,
