@@ -26,13 +26,13 @@ internal sealed partial class BodyBuilder
         }
 
         // The mesh carries its own four-bone influences, so it is emitted in model space.
-        Transform3 skeleton = Transform3.Identity;
+        Transform3 modelSpace = Transform3.Identity;
         int start = _inf.Count;
         for (int i = 0; i < mesh.VertexCount; i++)
         {
             // Weights are stored as bytes: 255 is 1, and 128 is about 0.502.
             double w0 = mesh.W0[i] / 255.0, w1 = mesh.W1[i] / 255.0, w2 = mesh.W2[i] / 255.0, w3 = mesh.W3[i] / 255.0;
-            Vertex4(skeleton, Ms(mesh.Px[i]), Ms(mesh.Py[i]), Ms(mesh.Pz[i]),
+            Vertex4(modelSpace, Ms(mesh.Px[i]), Ms(mesh.Py[i]), Ms(mesh.Pz[i]),
                 mesh.Nx[i], mesh.Ny[i], mesh.Nz[i], mesh.Region[i],
                 mesh.U[i], mesh.V[i], mesh.Bone0[i], w0, mesh.Bone1[i], w1, mesh.Bone2[i], w2, mesh.Bone3[i], w3);
         }

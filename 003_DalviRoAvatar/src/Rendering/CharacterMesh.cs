@@ -128,14 +128,14 @@ namespace DalviRo.Avatar.Rendering {
         /// </summary>
         /// <returns>null on any failure, which the caller treats as "not imported".</returns>
         static CharacterMesh Read(string id) {
-            string result = "Assets." + id.ToLowerInvariant() + ".body";
+            string resourceSuffix = "Assets." + id.ToLowerInvariant() + ".body";
             try {
                 Assembly asm = typeof(CharacterMesh).Assembly;
                 string name = null;
                 foreach (string n in asm.GetManifestResourceNames())
-                    if (n.EndsWith(result, StringComparison.OrdinalIgnoreCase)) { name = n; break; }
+                    if (n.EndsWith(resourceSuffix, StringComparison.OrdinalIgnoreCase)) { name = n; break; }
                 if (name == null) {
-                    Log.Warn("CharacterMesh: risorsa " + result + " non trovata nella DLL");
+                    Log.Warn("CharacterMesh: risorsa " + resourceSuffix + " non trovata nella DLL");
                     return null;
                 }
 

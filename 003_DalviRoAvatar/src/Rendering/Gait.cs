@@ -160,10 +160,10 @@ internal sealed class LegIk
         // Reacquire only if the point being pulled up has genuinely cleared
         // the ground — otherwise the pivot flips every frame and the foot
         // stutters.
-        SolePoint(sk, _pivot, out _, out _, out double alive);
+        SolePoint(sk, _pivot, out _, out _, out double pivotZ);
         // The old pivot must sit at least 4 mm (scaled) above the new lowest point before the lock
         // moves.
-        if (alive - depth < Ms(0.004)) return;
+        if (pivotZ - depth < Ms(0.004)) return;
         _pivot = wanted;
         g.ToGround(x, y, out _lockGX, out _lockGY);
     }

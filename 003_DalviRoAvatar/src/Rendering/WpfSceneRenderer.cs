@@ -850,8 +850,8 @@ namespace DalviRo.Avatar.Rendering
                 var diffuse = solid.Material as DiffuseMaterial;
                 // Fallback tint for models whose material is not a solid-colour DiffuseMaterial.
                 var c = System.Windows.Media.Color.FromRgb(200, 214, 228);
-                var temp = diffuse == null ? null : diffuse.Brush as SolidColorBrush;
-                if (temp != null) c = temp.Color;
+                var solidBrush = diffuse == null ? null : diffuse.Brush as SolidColorBrush;
+                if (solidBrush != null) c = solidBrush.Color;
                 var brush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(alpha, c.R, c.G, c.B));
                 brush.Freeze();
                 var mat = new DiffuseMaterial(brush);
@@ -1000,8 +1000,8 @@ namespace DalviRo.Avatar.Rendering
             // gives tan 0.306 horizontally and 0.408 vertically; radius 1 and half-height 3 need
             // 3.6 and 8.1, so 8.1 wins.
             double horizontal = (radius / Math.Max(half, 0.000001)) * 1.10;
-            double vertical_ = (halfHeight / Math.Max(vertical, 0.000001)) * 1.10;
-            double needed = Math.Max(horizontal, vertical_);
+            double verticalDistance = (halfHeight / Math.Max(vertical, 0.000001)) * 1.10;
+            double needed = Math.Max(horizontal, verticalDistance);
             // The floor radius·2.2 + 0.5 keeps the camera out of a small mesh.
             double minimum = radius * 2.2 + 0.5;
             return needed < minimum ? minimum : needed;
@@ -1295,15 +1295,15 @@ namespace DalviRo.Avatar.Rendering
             _avatarAxisAngle = new AxisAngleRotation3D(new Vector3D(0, 0, 1), 0);
             _avatarRotate = new RotateTransform3D(_avatarAxisAngle);
             _avatarTranslate = new TranslateTransform3D(0, 0, 0);
-            var riser = new Transform3DGroup();
+            var placement = new Transform3DGroup();
             // Rotate first, then translate: the avatar turns about its own local origin before
             // being placed at its world position.
-            riser.Children.Add(_avatarRotate);
-            riser.Children.Add(_avatarTranslate);
+            placement.Children.Add(_avatarRotate);
+            placement.Children.Add(_avatarTranslate);
             _avatarVisual = new ModelVisual3D
             {
                 Content = _avatarBinder.Model,
-                Transform = riser
+                Transform = placement
             };
             // Il personaggio va prima di _glassVisual, così i trasparenti restano gli ultimi.
             {
@@ -1453,17 +1453,17 @@ namespace DalviRo.Avatar.Rendering
             };
             geo.Freeze();
 
-            var brush = new MaterialGroup();
+            var material = new MaterialGroup();
             var diff = new SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 138, 60)); // arancio
             diff.Freeze();
-            brush.Children.Add(new DiffuseMaterial(diff));
+            material.Children.Add(new DiffuseMaterial(diff));
             var emissive = new SolidColorBrush(System.Windows.Media.Color.FromRgb(80, 40, 8));
             emissive.Freeze();
             // The emissive layer keeps the highlight orange even on faces no light reaches.
-            brush.Children.Add(new EmissiveMaterial(emissive));
-            brush.Freeze();
+            material.Children.Add(new EmissiveMaterial(emissive));
+            material.Freeze();
 
-            var model = new GeometryModel3D(geo, brush) { BackMaterial = brush };
+            var model = new GeometryModel3D(geo, material) { BackMaterial = material };
             model.Freeze();
             return model;
         }
