@@ -49,7 +49,7 @@ namespace DalviRo.Avatar.Character
             }
 
             // L'occhio non usa la normal map.
-            m[2].NormalMap = null;
+            m[(int)MaterialKind.Eye].NormalMap = null;
             return m;
         }
 
@@ -117,7 +117,7 @@ namespace DalviRo.Avatar.Character
                 AtlasWidth = atlasSize,
                 AtlasHeight = atlasSize,
                 Materials = perSubmesh ? BuildImportedMaterials(name, imported) : BuildMaterials(name),
-                BoneCount = 50
+                BoneCount = Skeleton.BoneCount
             };
 
             if (perSubmesh)
@@ -151,28 +151,28 @@ namespace DalviRo.Avatar.Character
             {
                 // This is the offset for three floats per vertex. TexCoord and the bone arrays use
                 // their own strides below.
-                int original = v * 3;
+                int offset = v * 3;
 
-                float px = (float)mesh.RestPosition[original];
-                float py = (float)mesh.RestPosition[original + 1];
-                float pz = (float)mesh.RestPosition[original + 2];
-                a.Position[original] = px;
-                a.Position[original + 1] = py;
-                a.Position[original + 2] = pz;
+                float px = (float)mesh.RestPosition[offset];
+                float py = (float)mesh.RestPosition[offset + 1];
+                float pz = (float)mesh.RestPosition[offset + 2];
+                a.Position[offset] = px;
+                a.Position[offset + 1] = py;
+                a.Position[offset + 2] = pz;
                 if (px < minX) minX = px; if (px > maxX) maxX = px;
                 if (py < minY) minY = py; if (py > maxY) maxY = py;
                 if (pz < minZ) minZ = pz; if (pz > maxZ) maxZ = pz;
 
                 // Normals are stored at unit length; a degenerate one falls back to +Z.
-                double nx = mesh.RestNormal[original];
-                double ny = mesh.RestNormal[original + 1];
-                double nz = mesh.RestNormal[original + 2];
+                double nx = mesh.RestNormal[offset];
+                double ny = mesh.RestNormal[offset + 1];
+                double nz = mesh.RestNormal[offset + 2];
                 double ln = Math.Sqrt(nx * nx + ny * ny + nz * nz);
                 if (ln > 1e-12) { nx /= ln; ny /= ln; nz /= ln; }
                 else { nx = 0.0; ny = 0.0; nz = 1.0; }
-                a.Normal[original] = (float)nx;
-                a.Normal[original + 1] = (float)ny;
-                a.Normal[original + 2] = (float)nz;
+                a.Normal[offset] = (float)nx;
+                a.Normal[offset + 1] = (float)ny;
+                a.Normal[offset + 2] = (float)nz;
 
                 a.TexCoord[v * 2] = (float)mesh.TexCoords[v * 2];
                 a.TexCoord[v * 2 + 1] = (float)mesh.TexCoords[v * 2 + 1];
@@ -207,9 +207,9 @@ namespace DalviRo.Avatar.Character
             // giving sqrt(1.3125), about 1.146.
             a.BoundingRadius = (float)Math.Sqrt(hx * hx + hy * hy + hz * hz);
 
-            a.BoneParent = new int[50];
-            a.InverseBind = new Transform3[50];
-            for (int pb = 0; pb < 50; pb++)
+            a.BoneParent = new int[Skeleton.BoneCount];
+            a.InverseBind = new Transform3[Skeleton.BoneCount];
+            for (int pb = 0; pb < Skeleton.BoneCount; pb++)
             {
                 a.BoneParent[pb] = skeleton.Parent[pb];
                 a.InverseBind[pb] = skeleton.InverseBind[pb];
@@ -394,24 +394,24 @@ namespace DalviRo.Avatar.Character
                 double y2 = asset.Position[v2 * 3 + 1] - asset.Position[v0 * 3 + 1];
                 double z2 = asset.Position[v2 * 3 + 2] - asset.Position[v0 * 3 + 2];
 
-                double u1 = asset.TexCoord[v1 * 2] - asset.TexCoord[v0 * 2];
-                double u = asset.TexCoord[v1 * 2 + 1] - asset.TexCoord[v0 * 2 + 1];
-                double s1 = asset.TexCoord[v2 * 2] - asset.TexCoord[v0 * 2];
-                double s = asset.TexCoord[v2 * 2 + 1] - asset.TexCoord[v0 * 2 + 1];
+                double du1 = asset.TexCoord[v1 * 2] - asset.TexCoord[v0 * 2];
+                double dv1 = asset.TexCoord[v1 * 2 + 1] - asset.TexCoord[v0 * 2 + 1];
+                double du2 = asset.TexCoord[v2 * 2] - asset.TexCoord[v0 * 2];
+                double dv2 = asset.TexCoord[v2 * 2 + 1] - asset.TexCoord[v0 * 2 + 1];
 
-                double r = u1 * s - s1 * u;
+                double r = du1 * dv2 - du2 * dv1;
                 // Triangles whose UVs are collinear or repeated have a zero determinant. They add
                 // nothing rather than dividing by zero.
                 if (Math.Abs(r) < 1e-12) { continue; }
                 double k = 1.0 / r;
 
-                double tx = (s * x1 - u * x2) * k;
-                double ty = (s * y1 - u * y2) * k;
-                double tz = (s * z1 - u * z2) * k;
+                double tx = (dv2 * x1 - dv1 * x2) * k;
+                double ty = (dv2 * y1 - dv1 * y2) * k;
+                double tz = (dv2 * z1 - dv1 * z2) * k;
 
-                double bx = (u1 * x2 - s1 * x1) * k;
-                double by = (u1 * y2 - s1 * y1) * k;
-                double bz = (u1 * z2 - s1 * z1) * k;
+                double bx = (du1 * x2 - du2 * x1) * k;
+                double by = (du1 * y2 - du2 * y1) * k;
+                double bz = (du1 * z2 - du2 * z1) * k;
 
                 int[] vs = { v0, v1, v2 };
                 for (int i = 0; i < 3; i++)

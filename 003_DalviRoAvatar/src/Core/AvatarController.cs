@@ -93,8 +93,8 @@ namespace DalviRo.Avatar.Core
         public Locomotion State { get; private set; }
 
         // How much we are willing to step up right now, set by the last Update().
-        double _maxStepUp = AvatarUnits.M(0.30);
-        double _riseAllowed = AvatarUnits.M(0.30);
+        double _maxStepUp = StepUpNormal;
+        double _riseAllowed = StepUpNormal;
 
         const double TurnStiffness = 13.0;    // body follows heading quickly
         const double TurnAgilityAtRest = 1.6; // turns faster while standing still
@@ -543,8 +543,7 @@ namespace DalviRo.Avatar.Core
                 double h = ProbeHeights[i] < floorZ ? floorZ : ProbeHeights[i];
                 if (i > 0 && h == floorZ && ProbeHeights[i - 1] < floorZ) continue;
 
-                double chest = liftedBase + h;
-                XYZ origin = new XYZ(from.X, from.Y, chest);
+                XYZ origin = new XYZ(from.X, from.Y, liftedBase + h);
 
                 double hit;
                 if (probe.Raycast(origin, dir, reach, out hit)) blocked = true;

@@ -297,8 +297,8 @@ namespace DalviRo.Avatar.Core {
             var ty = AvatarUnits.Damp(Target.Y, want.Y, TargetStiffness, dt);
             // Z uses VerticalStiffness (8.5) against 26 for X and Y. This softer easing is what
             // keeps steps and stairs from jolting the view.
-            var tzUnadj = AvatarUnits.Damp(Target.Z, want.Z, VerticalStiffness, dt);
-            Target = new XYZ(tx, ty, tzUnadj);
+            var tz = AvatarUnits.Damp(Target.Z, want.Z, VerticalStiffness, dt);
+            Target = new XYZ(tx, ty, tz);
             // If the pivot lags more than 0.5 m behind (teleport, fast move) or goes non-finite,
             // it jumps to the wanted point.
             if (!AvatarUnits.IsFinite(Target) || Target.DistanceTo(want) > TargetLeash) Target = want;
@@ -434,8 +434,8 @@ namespace DalviRo.Avatar.Core {
             // Forward is nearly vertical here, so the heading axis is used in place of world up.
             if (up.GetLength() < 1e-6) {
                 // looking straight up/down; fall back to the heading axis
-                var right = AvatarUnits.ForwardFromYaw(Yaw);
-                up = right - forward * right.DotProduct(forward);
+                var headingAxis = AvatarUnits.ForwardFromYaw(Yaw);
+                up = headingAxis - forward * headingAxis.DotProduct(forward);
             }
             return new ViewOrientation3D(Eye, up.Normalize(), forward);
         }

@@ -110,8 +110,8 @@ namespace DalviRo.Avatar.Core {
             if (_collider == null || _doors == null) return;
             for (var i = 0; i < _doors.Count; i++) {
                 var d = _doors[i];
-                var keyOn = !passable && !d.IsOpen;
-                _collider.SetRangeEnabled(d.CollisionStart, d.CollisionCount, keyOn);
+                var enabled = !passable && !d.IsOpen;
+                _collider.SetRangeEnabled(d.CollisionStart, d.CollisionCount, enabled);
             }
         }
 

@@ -166,9 +166,9 @@ namespace DalviRo.Avatar.Core
             // Only height differences from the start count. vReach is in model feet, like the
             // coordinates.
             foreach (var p in route.Points) { double d = Math.Abs(p.Z - start.Z); if (d > vReach) vReach = d; }
-            double mine = AvatarUnits.ToMeters(vReach) + 15;
+            double verticalMeters = AvatarUnits.ToMeters(vReach) + 15;
             // The default band can only grow here, never shrink.
-            if (mine > o.VerticalMeters) o.VerticalMeters = mine;
+            if (verticalMeters > o.VerticalMeters) o.VerticalMeters = verticalMeters;
 
             return o;
         }
