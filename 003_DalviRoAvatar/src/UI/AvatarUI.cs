@@ -496,9 +496,8 @@ namespace DalviRo.Avatar.UI
                 Cursor = Cursors.Hand,
                 Child = inner
             };
-            Border row = b;
-            b.MouseEnter += (s, e) => row.Background = new SolidColorBrush(RowOver);
-            b.MouseLeave += (s, e) => row.Background = new SolidColorBrush(Row);
+            b.MouseEnter += (s, e) => b.Background = new SolidColorBrush(RowOver);
+            b.MouseLeave += (s, e) => b.Background = new SolidColorBrush(Row);
             // The choice is made on button release, not on press.
             b.MouseLeftButtonUp += (s, e) => { _choice = value; Close(); };
             return b;

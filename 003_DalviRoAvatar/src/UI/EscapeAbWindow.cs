@@ -52,8 +52,7 @@ namespace DalviRo.Avatar.UI
             {
                 try
                 {
-                    WindowInteropHelper helper = new WindowInteropHelper(this);
-                    helper.Owner = owner;
+                    new WindowInteropHelper(this).Owner = owner;
                 }
                 catch { }
             }

@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using AVX = Autodesk.Revit.DB;
+using XYZ = Autodesk.Revit.DB.XYZ;
 using DalviRo.Avatar.Core;
 using DalviRo.Avatar.Escape;
 using DalviRo.Avatar.Review;
@@ -317,8 +317,8 @@ namespace DalviRo.Avatar.UI
                 // Project failing skips only the drawing. The segment's length is already added to
                 // walked above, so later segments still compare against the true distance along
                 // the route.
-                if (!view.Project(new AVX.XYZ(a.X, a.Y, a.Z + LiftFeet), out ax, out ay, out za)) continue;
-                if (!view.Project(new AVX.XYZ(b.X, b.Y, b.Z + LiftFeet), out bx, out by, out zb)) continue;
+                if (!view.Project(new XYZ(a.X, a.Y, a.Z + LiftFeet), out ax, out ay, out za)) continue;
+                if (!view.Project(new XYZ(b.X, b.Y, b.Z + LiftFeet), out bx, out by, out zb)) continue;
                 // A segment is dropped only when both ends fall outside the 400 px margin. One
                 // visible end is enough, and the canvas clip trims the rest.
                 if (!view.OnScreen(ax, ay, 400) && !view.OnScreen(bx, by, 400)) continue;
@@ -379,7 +379,7 @@ namespace DalviRo.Avatar.UI
             }
 
             double sx, sy, z;
-            if (!view.Project(new AVX.XYZ(p.X, p.Y, p.Z + LiftFeet), out sx, out sy, out z) ||
+            if (!view.Project(new XYZ(p.X, p.Y, p.Z + LiftFeet), out sx, out sy, out z) ||
                 !view.OnScreen(sx, sy, 120))
             {
                 dot.Visibility = Visibility.Collapsed;

@@ -81,8 +81,7 @@ namespace DalviRo.Avatar.UI
 
             StackPanel top = new StackPanel();
             top.Children.Add(Heading(Strings.EscapeReportHeading));
-            string when = _sim.LongDate;
-            top.Children.Add(Text(Join(_sim.RouteName, _sim.LevelName, when, _sim.ModelName, _sim.RunBy), 12,
+            top.Children.Add(Text(Join(_sim.RouteName, _sim.LevelName, _sim.LongDate, _sim.ModelName, _sim.RunBy), 12,
                                   new Thickness(0, 4, 0, 8)));
             if (_sim.Status != EscapeStatus.Completed)
             {

@@ -11,7 +11,7 @@ using DalviRo.Avatar.Util;
 namespace DalviRo.Avatar.UI
 {
     /// <summary>
-    /// Stage 2: a self-contained window that proves the Direct3D 11 surface
+    /// A self-contained window that proves the Direct3D 11 surface
     /// within WPF works before any avatar geometry is attempted.
     ///
     /// It opens its own window rather than being embedded in the panel, so a
@@ -177,8 +177,7 @@ namespace DalviRo.Avatar.UI
                 return;
             }
 
-            var detail = GpuCapabilities.Probe();
-            _status.Text = detail.ToString();
+            _status.Text = GpuCapabilities.Probe().ToString();
         }
 
         private void Shutdown()

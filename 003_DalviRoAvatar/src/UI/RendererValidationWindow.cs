@@ -329,11 +329,11 @@ namespace DalviRo.Avatar.UI
                 _avatar.Update(dt, Locomotion.Idle, forward);
             }
 
-            double stride = _pose == PreviewPose.Rest ? 0 : _time * 0.22;
+            double heading = _pose == PreviewPose.Rest ? 0 : _time * 0.22;
 
             // The character is always drawn at the origin. Only its animation and the camera move.
             var character = new Autodesk.Revit.DB.XYZ(0, 0, 0);
-            _renderer.UpdateAvatar(character, stride, dt, 0);
+            _renderer.UpdateAvatar(character, heading, dt, 0);
 
             double lookHeight = AvatarUnits.M(1.02);
             Autodesk.Revit.DB.XYZ look = new Autodesk.Revit.DB.XYZ(0, 0, lookHeight);

@@ -83,7 +83,7 @@ namespace DalviRo.Avatar.UI
             KeyDown += OnKeyDownHandler;
             // Focus starts in the filter box so the user can type right away. A failure to focus
             // is ignored.
-            Loaded += (_, __1) => { try { _search.Focus(); } catch { } };
+            Loaded += (s, e) => { try { _search.Focus(); } catch { } };
         }
 
         private void BuildVisualTree()
@@ -128,7 +128,7 @@ namespace DalviRo.Avatar.UI
                 Template = FieldTemplate()
             };
             // The list is rebuilt on every keystroke.
-            _search.TextChanged += (_, __2) => Fill(_search.Text);
+            _search.TextChanged += (s, e) => Fill(_search.Text);
             root.Children.Add(_search);
 
             root.Children.Add(Caption("Room"));
@@ -198,7 +198,7 @@ namespace DalviRo.Avatar.UI
                 FontSize = 12.5,
                 Cursor = Cursors.Hand
             };
-            cancel.Click += (_, __3) => Close();
+            cancel.Click += (s, e) => Close();
             Grid.SetColumn(cancel, 1);
             actions.Children.Add(cancel);
 
@@ -214,7 +214,7 @@ namespace DalviRo.Avatar.UI
                 FontWeight = FontWeights.SemiBold,
                 Cursor = Cursors.Hand
             };
-            _find.Click += (_, __4) => Accept();
+            _find.Click += (s, e) => Accept();
             Grid.SetColumn(_find, 2);
             actions.Children.Add(_find);
         }

@@ -154,9 +154,9 @@ namespace DalviRo.Avatar.UI
 
             StackPanel bulk = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
             Button all = Small("All");
-            // 31 sets the low five bits of the mask. Paint ticks each box whose category value
+            // All sets the low five bits of the mask. Paint ticks each box whose category value
             // shares a bit with it.
-            all.Click += (s, e) => AvatarSettings.XRayCategoriesMask = 31;
+            all.Click += (s, e) => AvatarSettings.XRayCategoriesMask = XRayCategories.All;
             bulk.Children.Add(all);
             Button none = Small("None");
             // With the main switch on, an empty mask makes Paint show the warning below.
