@@ -21,8 +21,7 @@ namespace DalviRo.Avatar.Review
             // Reads only the first value and ignores any text after it. Empty or whitespace-only
             // input gives Value.Empty, so callers never get null.
             int i = 0;
-            var v = ParseValue(text, ref i);
-            return v ?? Value.Empty;
+            return ParseValue(text, ref i) ?? Value.Empty;
         }
 
         private static void SkipWhite(string s, ref int i)

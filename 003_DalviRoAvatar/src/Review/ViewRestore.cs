@@ -170,8 +170,8 @@ namespace DalviRo.Avatar.Review
         {
             try
             {
-                ElementRef link = m.Element;
-                if (link == null || link.IsEmpty)
+                ElementRef elementRef = m.Element;
+                if (elementRef == null || elementRef.IsEmpty)
                 {
                     // No saved element: clear the selection rather than keep whatever was selected
                     // before, which would look like the markup's.
@@ -179,13 +179,13 @@ namespace DalviRo.Avatar.Review
                     return;
                 }
                 // The link id wins over the element id when one is set.
-                long hostId = link.LinkId != 0 ? link.LinkId : link.ElementId;
-                if (hostId == 0 && !string.IsNullOrEmpty(link.UniqueId))
+                long hostId = elementRef.LinkId != 0 ? elementRef.LinkId : elementRef.ElementId;
+                if (hostId == 0 && !string.IsNullOrEmpty(elementRef.UniqueId))
                 {
                     // No numeric id: look the element up by its unique id. No match means there is
                     // nothing to select, not an error.
-                    Element mirror = uidoc.Document.GetElement(link.UniqueId);
-                    if (mirror != null) hostId = mirror.Id.Value;
+                    Element byUniqueId = uidoc.Document.GetElement(elementRef.UniqueId);
+                    if (byUniqueId != null) hostId = byUniqueId.Id.Value;
                 }
                 if (hostId == 0) return;
                 ElementId id = new ElementId(hostId);

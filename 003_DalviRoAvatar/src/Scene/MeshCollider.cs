@@ -79,7 +79,7 @@ namespace DalviRo.Avatar.Scene
             // sqrt(area/(tris/80)): in media 80 triangoli per cella.
             double cells = soup.Count / TargetTrianglesPerCell;
             if (cells < 1)
-                return 4.0;
+                return MaxCellMeters;
             double c = Math.Sqrt(area / cells);
             if (c < MinCellMeters)
                 c = MinCellMeters;
@@ -253,7 +253,7 @@ namespace DalviRo.Avatar.Scene
         public bool IsStair(int t)
         {
             // Flag bit 1 marks stairs.
-            return _flags != null && t >= 0 && t < _triangleCount && (_flags[t] & 1) != 0;
+            return _flags != null && t >= 0 && t < _triangleCount && (_flags[t] & CollisionSoup.FlagStair) != 0;
         }
 
         /// <summary>
@@ -312,7 +312,7 @@ namespace DalviRo.Avatar.Scene
                 // never tests them a second time.
                 _stamp[t] = _currentStamp;
                 // Disabled triangles and those with flag bit 2 never stop the camera sphere.
-                if (_disabled[t] || (_flags[t] & 2) != 0)
+                if (_disabled[t] || (_flags[t] & CollisionSoup.FlagSeeThrough) != 0)
                     continue;
                 if (SweepTriangle(t, ox, oy, oz, dx, dy, dz, radius, best, out double d))
                 {
@@ -343,7 +343,7 @@ namespace DalviRo.Avatar.Scene
                         if (_stamp[t] == _currentStamp)
                             continue;
                         _stamp[t] = _currentStamp;
-                        if (_disabled[t] || (_flags[t] & 2) != 0)
+                        if (_disabled[t] || (_flags[t] & CollisionSoup.FlagSeeThrough) != 0)
                             continue;
                         if (SweepTriangle(t, ox, oy, oz, dx, dy, dz, radius, best, out double d))
                         {
@@ -638,7 +638,7 @@ namespace DalviRo.Avatar.Scene
         /// </summary>
         public bool RaycastForCamera(XYZ origin, XYZ direction, double maxDistance, out double distance)
         {
-            return Raycast(origin, direction, maxDistance, 2, out distance, out _, out _, out _);
+            return Raycast(origin, direction, maxDistance, CollisionSoup.FlagSeeThrough, out distance, out _, out _, out _);
         }
 
         public bool Raycast(XYZ origin, XYZ direction, double maxDistance, out double distance)

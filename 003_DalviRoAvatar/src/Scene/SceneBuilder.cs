@@ -298,7 +298,7 @@ namespace DalviRo.Avatar.Scene
             List<ElementId> linkIds = new List<ElementId>(col.OfClass(typeof(RevitLinkInstance)).ToElementIds());
 
             // One slice of the progress range per link, so the bar moves on every one of them.
-            double fromA = ctx.PhaseFrom, fromB = ctx.PhaseTo;
+            double linksFrom = ctx.PhaseFrom, linksTo = ctx.PhaseTo;
             // The floor of 1 keeps the slice division finite when the view holds no link
             // instances.
             int linkCount = Math.Max(1, linkIds.Count);
@@ -311,8 +311,8 @@ namespace DalviRo.Avatar.Scene
                 // The index advances even for an element that cannot be fetched, so each remaining
                 // link keeps its own slice of the progress bar.
                 if (e == null) { linkIndex++; continue; }
-                ctx.PhaseFrom = fromA + (fromB - fromA) * linkIndex / (double)linkCount;
-                ctx.PhaseTo = fromA + (fromB - fromA) * (linkIndex + 1) / (double)linkCount;
+                ctx.PhaseFrom = linksFrom + (linksTo - linksFrom) * linkIndex / (double)linkCount;
+                ctx.PhaseTo = linksFrom + (linksTo - linksFrom) * (linkIndex + 1) / (double)linkCount;
                 linkIndex++;
                 RevitLinkInstance link = e as RevitLinkInstance;
                 if (link == null) continue;
@@ -428,8 +428,8 @@ namespace DalviRo.Avatar.Scene
                 // which the rain's view ray looks through. The rod test below can add bit 2 after
                 // the bounds are known.
                 byte pathFlags = 0;
-                if (IsStairCategory(e)) pathFlags |= 1;
-                if (IsSeeThroughCategory(e)) pathFlags |= 2;
+                if (IsStairCategory(e)) pathFlags |= CollisionSoup.FlagStair;
+                if (IsSeeThroughCategory(e)) pathFlags |= CollisionSoup.FlagSeeThrough;
                 ctx.CurrentXRay = (byte)XRayCategories.Of(e);
                 if (ctx.CurrentXRay == (byte)XRayCategory.Windows) pathFlags |= CollisionSoup.FlagWindow;
                 ctx.Collision.CurrentFlags = pathFlags;
@@ -508,7 +508,7 @@ namespace DalviRo.Avatar.Scene
                 // A thin-and-long element is a rod, whatever its category says - a tube,
                 // a rail, a handle. Decided on the whole element.
                 if (IsRodLike(maxX - minX, maxY - minY, maxZ - minZ))
-                    ctx.Collision.CurrentFlags |= 2;
+                    ctx.Collision.CurrentFlags |= CollisionSoup.FlagSeeThrough;
 
                 long elementId = e.Id.Value;
 
@@ -643,7 +643,7 @@ namespace DalviRo.Avatar.Scene
                 RenderBatch b = new RenderBatch
                 {
                     Positions = pos.ToArray(), Normals = nrm.ToArray(), Indices = idx.ToArray(),
-                    R = chosen[0], G = chosen[1], B = chosen[2], XRay = 8,
+                    R = chosen[0], G = chosen[1], B = chosen[2], XRay = (byte)XRayCategory.Doors,
                     ElementId = elementId, MinX = bx0, MinY = by0, MinZ = bz0, MaxX = bx1, MaxY = by1, MaxZ = bz1
                 };
                 ctx.Result.DoorBatches.Add(b);
