@@ -100,7 +100,7 @@ namespace DalviRo.Avatar.Escape
                 // points 3 and 4. Starting at 1 keeps i-1 valid, so the first point's flag is
                 // never read.
                 bool inside = false;
-                for (int i = 1; i < r.Points.Count && cells.Count < 6; i++)
+                for (int i = 1; i < r.Points.Count && cells.Count < CrossLooks; i++)
                 {
                     if (!r.Points[i].Blocked) { inside = false; continue; }
                     if (inside) continue;
@@ -164,7 +164,7 @@ namespace DalviRo.Avatar.Escape
             // With no points, nothing is logged and the label is left unchanged.
             if (points == null || points.Count == 0) return;
             // Each call gets a fresh dictionary, so an element is unique within one call only.
-            Dictionary<long, long> left = new Dictionary<long, long>();
+            Dictionary<long, long> nearby = new Dictionary<long, long>();
             StringBuilder places = new StringBuilder();
             foreach (var cell in points)
             {
@@ -172,16 +172,16 @@ namespace DalviRo.Avatar.Escape
                 places.Append("(").Append(AvatarUnits.ToMeters(cell.X).ToString("0.0"))
                     .Append(", ").Append(AvatarUnits.ToMeters(cell.Y).ToString("0.0"))
                     .Append(", ").Append(AvatarUnits.ToMeters(cell.Z).ToString("0.0")).Append(")");
-                probe.Around3(cell.X, cell.Y, cell.Z, reach, left);
+                probe.Around3(cell.X, cell.Y, cell.Z, reach, nearby);
             }
             Log.Info("Escape planner: " + what + " in " + points.Count + " punti, a   " + places);
-            if (left.Count == 0) return;
+            if (nearby.Count == 0) return;
 
             if (into == null) into = new List<long[]>();
             // The first call that finds something sets the label, and later calls append to it.
             label = label == null ? what : label + ", e che cosa " + what;
             // The third slot is 0 here, while StuckBlockers puts a stop count there.
-            foreach (var w in left)
+            foreach (var w in nearby)
                 into.Add(new long[] { w.Key, w.Value, 0 });
         }
 

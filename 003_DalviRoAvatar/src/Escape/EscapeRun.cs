@@ -18,7 +18,7 @@ namespace DalviRo.Avatar.Escape
         private bool _ghostSaved;           // the ghost flag was switched while the run was on
         private double _duration;           // measured when the run ends - see Elapsed
         private string _startedAt = "";     // when the watch started, for the saved result
-        private bool _settled;              // the run has been released once
+        private bool _released;              // the run has been released once
         private int _crossings;             // steps the plan had to cross through
         private double _crossedFeet;
         private readonly Dictionary<long, int> _wall = new Dictionary<long, int>();   // what it has walked into, and how often
@@ -362,8 +362,8 @@ namespace DalviRo.Avatar.Escape
         private void Release(Walk3DEngine engine)
         {
             // This runs at most once per run, since Finish and Cancel can both reach it.
-            if (engine == null || _settled) return;
-            _settled = true;
+            if (engine == null || _released) return;
+            _released = true;
             try
             {
                 // The driver is cleared only if it is still this pilot, so one set elsewhere
