@@ -207,8 +207,7 @@ namespace DalviRo.Licensing
                 {
                     try
                     {
-                        var raw = File.ReadAllText(file);
-                        var presence = JsonConvert.DeserializeObject<PresenceFile>(raw);
+                        var presence = JsonConvert.DeserializeObject<PresenceFile>(File.ReadAllText(file));
                         if (presence == null || string.IsNullOrWhiteSpace(presence.ProductId))
                         {
                             continue;

@@ -134,11 +134,11 @@ internal static partial class ElementInfoExtractor
         {
             var curveParts = new List<string>();
 
-            string systemName = GetSystemName(element as MEPCurve);
+            string systemName = GetSystemName(element);
             if (systemName != "-")
                 curveParts.Add(systemName);
 
-            string size = GetSize(element as MEPCurve);
+            string size = GetSize(element);
             if (size != "-")
                 curveParts.Add(size);
 

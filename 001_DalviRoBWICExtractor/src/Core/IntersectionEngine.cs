@@ -245,19 +245,19 @@ namespace DalviRo.BWICExtractor.Core
 
             // Exact solid intersection per BWIC solid. In BoundingBox mode the inflated probe also
             // catches services that stop flush against the BWIC.
-            var intersectingHost = new HashSet<long>();
+            var solidHits = new HashSet<long>();
 
             // Each solid is tested separately, and hits accumulate by element id, so a service
             // crossing several BWIC solids is counted once here.
             foreach (var solid in bwicSolids)
-                CollectIntersecting(target, outline, solid, intersectingHost);
+                CollectIntersecting(target, outline, solid, solidHits);
 
-            var partOfBwic = new HashSet<long>();
+            var probeHits = new HashSet<long>();
 
             // Probe hits are kept apart from true solid hits because they only count under the
             // rule applied below.
             if (probe != null && options.IntersectionMode == IntersectionMode.BoundingBox)
-                CollectIntersecting(target, outline, probe, partOfBwic);
+                CollectIntersecting(target, outline, probe, probeHits);
 
             bool anyTolerance = options.ToleranceMm > 0;
 
@@ -290,8 +290,8 @@ namespace DalviRo.BWICExtractor.Core
                 // A real solid intersection always clashes. A probe-only touch (flush contact or
                 // within tolerance) clashes only when a tolerance is set or the element is a
                 // cuttable host category.
-                bool isClash = intersectingHost.Contains(hid)
-                    || (partOfBwic.Contains(hid) && (anyTolerance || Constants.IsCuttableHostCategory(element.Category)));
+                bool isClash = solidHits.Contains(hid)
+                    || (probeHits.Contains(hid) && (anyTolerance || Constants.IsCuttableHostCategory(element.Category)));
 
                 // The bounding-box fallback runs only for elements that are not already clashes
                 // and have no solid geometry. Elements that have solids but missed are never

@@ -539,8 +539,8 @@ namespace DalviRo.BWICExtractor.UI
             {
                 // The first text applies when the document is a service only, or when a loaded
                 // link is a service without also being a host.
-                bool anyLink = Links.Any(l => l.IsLoaded && l.UseAsService && !l.UseAsHost);
-                return (ActiveDocumentRoles == ScanRoles.Services) || anyLink
+                bool anyServiceOnlyLink = Links.Any(l => l.IsLoaded && l.UseAsService && !l.UseAsHost);
+                return (ActiveDocumentRoles == ScanRoles.Services) || anyServiceOnlyLink
                     ? "This list decides what the Services tick collects, and what "
                       + "BWIC_DataExtract_MEPTotCounts counts."
                     : "Every model above is ticked in both roles, so nothing is filtered out of the "
