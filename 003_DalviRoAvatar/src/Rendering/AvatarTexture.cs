@@ -39,6 +39,8 @@ internal static class AvatarTexture
     /// RegionBase returns this before any Build has run, or for an index outside the palette.
     /// </summary>
     static byte[] _fallback = { 225, 183, 152 };
+    /// <summary>The iris colour of a preset that sets none.</summary>
+    static readonly byte[] IrisFallback = { 96, 126, 140 };
 
     // Colours the atlas was last painted with, indexed by region.
     static byte[][] _lastPalette;
@@ -89,7 +91,7 @@ internal static class AvatarTexture
     static void PaintEye(byte[] px, int size, int[] rect, CharacterPreset p)
     {
         int rx = rect[0], ry = rect[1], w = rect[2], h = rect[3];
-        byte[] iris = p.Iris ?? new byte[] { 96, 126, 140 };
+        byte[] iris = p.Iris ?? IrisFallback;
         // This is decided once per eye. With a detail mesh, the lid clipping below is skipped.
         bool mayaFeatures = CharacterMesh.Load(p.Id) != null;
         for (int yy = 0; yy < h; yy++)
@@ -502,7 +504,7 @@ internal static class AvatarTexture
             Wash(px, size, rect, eu, ev + 0.004, 0.062, 0.055, 0.930); // soft socket shadow
             Wash(px, size, rect, eu, ev - 0.026, 0.055, 0.028, 0.950); // crease shadow above
             Fill(px, size, rect, eu, ev, 0.040, 0.0210, 232, 228, 222, 1.0); // white
-            byte[] iris = p.Iris ?? new byte[] { 96, 126, 140 };
+            byte[] iris = p.Iris ?? IrisFallback;
             Fill(px, size, rect, eu, ev, 0.019, 0.0190, iris[0], iris[1], iris[2], 1.0); // iris
             Fill(px, size, rect, eu, ev, 0.009, 0.0090, 18, 16, 18, 1.0);   // pupil
             Fill(px, size, rect, eu - 0.007, ev - 0.008, 0.005, 0.005, 255, 255, 255, 0.95); // catchlight

@@ -188,7 +188,7 @@ namespace DalviRo.Avatar.Review
         {
             var b = new StringBuilder(16 * 1024);
             b.Append("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>");
-            b.Append("<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\">");
+            b.Append("<worksheet xmlns=\"" + MainNs + "\">");
             b.Append("<sheetPr><pageSetUpPr fitToPage=\"1\"/></sheetPr>");
             b.Append("<sheetViews><sheetView showGridLines=\"0\" workbookViewId=\"0\">");
             b.Append("<pane ySplit=\"" + headerRow + "\" topLeftCell=\"A" + (headerRow + 1) +

@@ -135,6 +135,6 @@ public class View3D : View
     {
         if (document.GetElement(viewFamilyTypeId) is not ViewFamilyType { ViewFamily: ViewFamily.ThreeDimensional })
             throw new Autodesk.Revit.Exceptions.ArgumentException("viewFamilyTypeId is not a 3D view family type.");
-        return document.Create(new View3D(new ViewOrientation3D(XYZ.Zero, XYZ.BasisZ, XYZ.BasisY)));
+        return document.Create(new View3D(new ViewOrientation3D(XYZ.Zero, XYZ.BasisZ, XYZ.BasisY)) { TypeId = viewFamilyTypeId });
     }
 }
